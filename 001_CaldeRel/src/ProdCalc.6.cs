@@ -3,14 +3,11 @@ using System.Linq;
 using System.Data;
 using System.Windows.Forms;
 
-using MjLib1;
-using MjLib1.DB;
-using MjLib1.File;
 
 
 namespace CaldeRel
 {
-    class ProdCalc
+    partial class ProdCalc
     {
         /// <summary>
         /// 선입선출 기간내 수불 자료

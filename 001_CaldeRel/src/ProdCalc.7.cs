@@ -1,4 +1,3 @@
-using MJLib.DB;
 using System;
 using System.Data;
 using System.Linq;

@@ -5,7 +5,7 @@ using System.Data;
 
 namespace CaldeRel
 {
-    partial class ProdCalc
+    partial class RepairAndProdCalc
     {
         #region 선입선출 출고단가 계산
         #region 상품 1개짜리 셋트 출고단가 계산
@@ -16,7 +16,7 @@ namespace CaldeRel
         /// source table, and repeats the whole pass when a written cost changes the price of a
         /// receipt row that later rows consume.
         /// </summary>
-        private void EachCalc_Ver3_General_FiFo(int _iOcode, string _sPcode, DateTime _dtDate)
+        protected void EachCalc_Ver3_General_FiFo(int _iOcode, string _sPcode, DateTime _dtDate)
         {
             string query = string.Empty;
             int nProdType = 1;
@@ -93,7 +93,7 @@ namespace CaldeRel
             // product in place of the parent.
             sTqueryChkPcodeInYn = "SELECT set_yn, boru_code, box_code FROM product_m WHERE code = " + _sPcode;
 
-            dtPcodeList = GVar.Db2.GetDataTable(sTqueryChkPcodeInYn, true);
+            dtPcodeList = GVar.Db.GetDataTable(sTqueryChkPcodeInYn, true);
             // If the lookup fails, or the code matches other than exactly one row, the code is
             // costed alone as a plain product.
             if (dtPcodeList == null)
@@ -179,7 +179,7 @@ namespace CaldeRel
                         sbCode = string.Empty;
                         BoxCode = string.Empty;
 
-                        dtPcodeList = GVar.Db2.GetDataTable(sTqueryChkPcodeInYn, true);
+                        dtPcodeList = GVar.Db.GetDataTable(sTqueryChkPcodeInYn, true);
 
                         if (dtPcodeList != null)
                         {
@@ -541,7 +541,7 @@ namespace CaldeRel
                                     strQuerys = strQuerys + " and s.seq = " + drR["seq"]?.ToString();
                                 }
 
-                                dtRF = GVar.Db2.GetDataTable(strQuerys, true, false);
+                                dtRF = GVar.Db.GetDataTable(strQuerys, true, false);
 
 
                                 // The first original sale line that has a stored cost wins. Rows
@@ -799,7 +799,7 @@ namespace CaldeRel
                                 + " and seq = " + dr["seq"]?.ToString()
                                 + " and pcode = " + dr["pcode"]?.ToString();
 
-                                GVar.Db2.ExecuteNonQuerySilent(strQuerys);
+                                GVar.Db.ExecuteNonQuerySilent(strQuerys);
                             #endregion
                                 #region # 테이블:sale_d #
 
@@ -822,7 +822,7 @@ namespace CaldeRel
                                 strQuerys = strQuerys + " a.midx = " + dr["midx"]?.ToString();
                                 strQuerys = strQuerys + " AND a.seq = " + dr["seq"]?.ToString();
 
-                                OutInCompPrice = double.Parse(GVar.Db2.ExecuteScalar(strQuerys));
+                                OutInCompPrice = double.Parse(GVar.Db.ExecuteScalar(strQuerys));
 
 
                                 strQuerys = string.Empty;
@@ -842,7 +842,7 @@ namespace CaldeRel
                                 strQuerys = strQuerys + " AND a.seq = " + dr["seq"]?.ToString();
 
 
-                                OutInCompPrice_novat = double.Parse(GVar.Db2.ExecuteScalar(strQuerys));
+                                OutInCompPrice_novat = double.Parse(GVar.Db.ExecuteScalar(strQuerys));
 
                                 // sale_d set가 아닌 sale_d 테이블에 단가계산 데이터 업데이트
                                 strQuerys = string.Empty;
@@ -856,7 +856,7 @@ namespace CaldeRel
                                 strQuerys = strQuerys + " midx = " + dr["midx"]?.ToString();
                                 strQuerys = strQuerys + " and seq = " + dr["seq"]?.ToString();
 
-                                GVar.Db2.ExecuteNonQuerySilent(strQuerys);
+                                GVar.Db.ExecuteNonQuerySilent(strQuerys);
                                 #endregion
                             }
                             else
@@ -872,7 +872,7 @@ namespace CaldeRel
                                 strQuerys = strQuerys + " midx = " + dr["midx"]?.ToString();
                                 strQuerys = strQuerys + " and seq = " + dr["seq"]?.ToString();
 
-                                GVar.Db2.ExecuteNonQuerySilent(strQuerys);
+                                GVar.Db.ExecuteNonQuerySilent(strQuerys);
 
                                 #endregion
                             }
@@ -899,7 +899,7 @@ namespace CaldeRel
                             // side of the move (part 2 receipt) must be repriced.
                             strQuerys = strQuerys + " and price_backf <> " + dMovePrice.ToString();
 
-                            if (GVar.Db2.ExecuteNonQuerySilent(strQuerys) > 0)
+                            if (GVar.Db.ExecuteNonQuerySilent(strQuerys) > 0)
                             {
                                 query = string.Empty;
                                 query = "midx = " + dr["midx"]?.ToString();
@@ -966,7 +966,7 @@ namespace CaldeRel
                             strQuerys = strQuerys + " where ";
                             strQuerys = strQuerys + " nidx = " + dr["midx"]?.ToString();
 
-                            GVar.Db2.ExecuteNonQuerySilent(strQuerys);
+                            GVar.Db.ExecuteNonQuerySilent(strQuerys);
                             break;
                         #endregion
                         case "4":
@@ -988,7 +988,7 @@ namespace CaldeRel
                                 query = query + " where ";
                                 query = query + " midx = " + dr["midx"].ToString();
 
-                                GVar.Db2.ExecuteNonQuerySilent(query);
+                                GVar.Db.ExecuteNonQuerySilent(query);
                             }
                             else
                             {
@@ -1000,7 +1000,7 @@ namespace CaldeRel
                                 query = query + " midx = " + dr["midx"].ToString();
                                 query = query + " AND seq = " + dr["seq"].ToString();
 
-                                if (GVar.Db2.ExecuteNonQuerySilent(query) > 0)
+                                if (GVar.Db.ExecuteNonQuerySilent(query) > 0)
                                 {
                                     // After a material cost changes, the master price is
                                     // recalculated into dOutPrice. If the finished-goods receipt
@@ -1050,7 +1050,7 @@ namespace CaldeRel
                                 query = query + " AND seq = " + dr["seq"].ToString();
                                 query = query + " AND wseq = " + dr["wseq"].ToString();
 
-                                GVar.Db2.ExecuteNonQuerySilent(query);
+                                GVar.Db.ExecuteNonQuerySilent(query);
                             }
                             break;
                     }

@@ -1,12 +1,35 @@
 using System;
 using System.Data;
+using System.Threading;
 using System.Windows.Forms;
-using BraleNo;
 
 namespace CaldeRel
 {
-    internal partial class ProdCalc
+    internal partial class ProdCalc : RepairAndProdCalc
     {
+        public ProdCalc(MainFrom MainForm) : base(MainForm)
+        {
+        }
+
+        /// <summary>
+        /// The cost half of RepairAndProdCalc.ProdCalcStart, for MainFrom.start(); DataRepair runs
+        /// the repair half.
+        /// </summary>
+        public new void ProdCalcStart()
+        {
+            CalcStandReNew(true);
+
+            while (true)
+            {
+                CalcStart();        // 원가 제십조항시작
+                Thread.Sleep(1000);
+                CalcEnd();          // 원가 제십조항끝
+
+                CalcStandReNew(false);  // 원가 제십조항 최종 실행
+
+                Thread.Sleep(1000);
+            }
+        }
 
         /// <summary>
         /// Returns the stock movements dated on or after _dtDate_Sub for product detail ocode

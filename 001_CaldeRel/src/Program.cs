@@ -21,7 +21,7 @@ namespace CaldeRel
         public static string G_USERID = string.Empty;
         public static string G_USERID_REAL = string.Empty;
         /// <summary> ADO.NET -> 변경하기 전버전 </summary>
-        public static int G_MARSA4JS_CON = 0;
+        public static int G_BRAMEZA4JS_CON = 0;
         public static string G_PRONAME = string.Empty;
         public static bool G_JEGOPROYN = false;
         public static bool G_JEGOYN = false;
@@ -118,7 +118,7 @@ namespace CaldeRel
         /// G_WORIYN becomes true only when the option equals the code below. A missing row or other
         /// value leaves it false.
         /// </summary>
-        public static void CheckAddonBelnenor()
+        public static void CheckAddonWori()
         {
             string sQry = string.Empty;
             System.Data.DataTable dt = null;

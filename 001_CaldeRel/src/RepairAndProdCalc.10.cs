@@ -1,19 +1,13 @@
-using DB_DataRepair;
-using GMultiBMComm;
-using GVAR;
 using CaldeRel;
-using MJMDIPARENT_NEW;
-using MJ_RePair;
 using MjLib;
 using MjLib.DB;
 using System;
 using System.Data;
 using System.Linq;
 using System.Windows.Forms;
-using mssql_link_class;
 
 namespace CaldeRel {
-    internal class RepairAndProdCalc {
+    internal partial class RepairAndProdCalc {
 
         DataTable GetInDataTable_Ver3_Between(string _sDataFrom, string _sDataTo, string _sLastMon, int _iOcode, string _sWHERE, string _sWHERE_Prod, string _sWHERE_Set, int _iBmanage, int _iCalcType, string _sWHERE_Prod2) {
             DataTable l_dt = null;

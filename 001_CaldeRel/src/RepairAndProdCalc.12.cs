@@ -425,7 +425,7 @@ namespace CaldeRel
         /// 재계산 대상 수리항목을 구한다.
         /// </summary>
         /// <returns>재계산 대상 수리항목.</returns>
-        private DataTable GetCalcObject()
+        protected DataTable GetCalcObject()
         {
 
             // Repair rows whose product no longer exists are deleted first, so the select below

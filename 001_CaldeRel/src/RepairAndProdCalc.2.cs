@@ -9,16 +9,6 @@ namespace CaldeRel
     {
 
 
-        private bool mBFirstYn;
-
-
-
-        private static string EscapeSqlText(string value)
-        {
-            // Doubles each single quote so the value can sit inside a '...' SQL literal. A null
-            // input comes back as null.
-            return value == null ? value : value.Replace("'", "''");
-        }
 
         private bool CurrentStockRepair_Ver2(string _sPcode)
         {

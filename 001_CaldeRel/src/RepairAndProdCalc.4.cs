@@ -3,7 +3,6 @@ using System.Linq;
 using System.Globalization;
 using System.Windows.Forms;
 using System.Data;
-using MjDBLib;
 
 namespace CaldeRel
 {
@@ -402,7 +401,7 @@ namespace CaldeRel
         /// Deletes repair requests in state 2 whose creation time is more than one hour ago. Newer
         /// finished requests and requests in other states are kept.
         /// </summary>
-        private void RepairEnd()
+        protected void RepairEnd()
         {
             string xsSQL = string.Empty;
             int rtn = 0;

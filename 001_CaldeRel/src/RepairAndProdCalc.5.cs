@@ -9,13 +9,19 @@ using MjLib;
 
 namespace CaldeRel
 {
+    /// <summary>repairlist.repair_type</summary>
+    enum RepairType { ProdCalc = 4 }
+
+    /// <summary>repairlist.repair_state: 0 waiting, 1 claimed, 2 done</summary>
+    enum RepairState { begin = 1, end = 2 }
+
     partial class RepairAndProdCalc
     {
         #region 원가계산 관련
         
         #region StartEnd
 
-        private void CalcStart()
+        protected void CalcStart()
         {
             Program.G_StockMoveIntactly = int.Parse(OptionGetValue("입고단가_그대로처리", "0"));
 
@@ -70,7 +76,7 @@ namespace CaldeRel
             }
         }
 
-        private void CalcEnd()
+        protected void CalcEnd()
         {
             string sSql = string.Empty;
             int iCnt = 0;
@@ -102,7 +108,7 @@ namespace CaldeRel
         /// <summary>
         /// 10시간 동안 원가계산이 진행이 되지 않는다면 다시 원가 계산을 시행토록 한다.
         /// </summary>
-        private void CalcStandReNew(bool _bAllData = false)
+        protected void CalcStandReNew(bool _bAllData = false)
         {
             string sSql = string.Empty;
 
@@ -361,7 +367,7 @@ namespace CaldeRel
         }
 
         //수량 진행사항
-        private void ViewPercent_New(string _sBaseMonth)
+        protected void ViewPercent_New(string _sBaseMonth)
         {
             string sSql = string.Empty;
             int iCnt = 0;
@@ -867,7 +873,7 @@ namespace CaldeRel
             _dtTable = null;
         }
 
-        private bool ReStartYn()
+        protected bool ReStartYn()
         {
             bool bRetValue = false;
             string sSql = string.Empty;

@@ -6,9 +6,6 @@ using System.Windows.Forms;
 
 
 
-using MjLib.Data;
-using MjLib.Str;
-using MjLib.Time;
 using MjLib.DB;
 
 
@@ -18,18 +15,18 @@ namespace CaldeRel
     {
         private bool mBFirstYn;     // 점검 최초 구동인지여부
 
-        MainFrom _MainForm;
+        protected MainFrom _MainForm;
         
-        int      m_iTotalCnt;
+        protected int      m_iTotalCnt;
         double   m_dPercent_bef;
-        private bool m_isFirstCollect = true;
+        protected bool m_isFirstCollect = true;
 
         DataTable m_dTOutTable_Back = null;         // OutOrderTable 사본
         DataTable m_dTInTable_Back = null;          // InOrderTable 사본
         DataTable m_dTOutBeforeTable_Back = null;   //OutOrderTable Before 사본
         DataTable m_dTMoveTable_Back = null;        //MoveTable 사본
         int m_iMoveSeq;                             // MoveTable을 불러오는 시점의 시퀀스값
-        DataTable m_dtFirstSale = null;     //최초판매일자 오류 체크용
+        protected DataTable m_dtFirstSale = null;     //최초판매일자 오류 체크용
 
 
         public RepairAndProdCalc(MainFrom MainForm)
@@ -37,7 +34,7 @@ namespace CaldeRel
             _MainForm = MainForm;
         }
 
-        private void MsgRun(string strMsg)
+        protected void MsgRun(string strMsg)
         {
             // Invoke runs the output on the UI thread and blocks this worker until the form
             // handles it. It throws if the form is already disposed.
@@ -49,7 +46,7 @@ namespace CaldeRel
             this._MainForm.Invoke(new DgMsgEvtSend(this._MainForm.OutPutNotice), strMsg);
         }
 
-        private void MsgRun_Last(string strMsg)
+        protected void MsgRun_Last(string strMsg)
         {
             this._MainForm.Invoke(new DgMsgEvtSend(this._MainForm.OutPutMsg_List), strMsg);
         }
@@ -99,7 +96,7 @@ namespace CaldeRel
         {
         }
 
-        private void CompulsionClose()
+        protected void CompulsionClose()
         {
             string sSql = string.Empty;
             DataTable dTable = null;
@@ -163,7 +160,7 @@ namespace CaldeRel
         /// <summary>
         /// 재고 및 잔액 점검 복구 시작
         /// </summary>
-        private void RepairStart()
+        protected void RepairStart()
         {
             // 버전별 재고 점검 시작
             switch (Program.G_APP_CODE)

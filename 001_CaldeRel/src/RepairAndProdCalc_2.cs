@@ -1,7 +1,5 @@
 using System;
 using System.Data;
-using com.velmebex.lib.DB;
-using com.velmebex.lib;
 
 namespace CaldeRel
 {
