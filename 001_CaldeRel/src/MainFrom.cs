@@ -86,6 +86,10 @@ namespace CaldeRel
             string text = string.Empty;
             try
             {
+                if ((GVar.Db3 == null) && !Program.OpenMainDb3())
+                {
+                    return;
+                }
                 text = "UPDATE `options` SET `optvalue`='0' WHERE  `optname`='실시간점검1회성'";
                 GVar.Db3.ExecuteNonQuerySilent(text);
                 text = "delete from calcmonthlist_temp";

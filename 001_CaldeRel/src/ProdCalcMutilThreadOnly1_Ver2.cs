@@ -283,7 +283,7 @@ namespace CaldeRel
                     }
 
                     // Runs for every row, returns included, so each pass rewrites all costs.
-                    UpdateCostToDB_Ver2(dRow, d_cost, d_cost_NoVat, d_out_qnt_save, bExistData, inMapByMSPAll, inbackMap, ref iReCheck);
+                    UpdateCostToDB_Ver2(dRow, d_cost, d_cost_NoVat, d_out_qnt_save, bExistData, inMapByCP, inbackMap, ref iReCheck);
                 }
 
                 // Stops when the pass cap is spent or when no consumed receipt changed price in
@@ -387,7 +387,8 @@ namespace CaldeRel
                         parentCode = "-1";
                     }
 
-                    sql = "SELECT a.price, a.qnt";
+                    // makelist_d keeps one price, so it stands for the no-VAT cost too.
+                    sql = "SELECT a.price, a.price AS price_novat, a.qnt";
                     sql += " FROM makelist_d AS a";
                     sql += " WHERE";
                     sql += " a.code = " + parentCode;
@@ -396,7 +397,7 @@ namespace CaldeRel
                 else
                 {
                     // 일반 품목인 경우
-                    sql = " SELECT a.cost_back as price, a.qnt";
+                    sql = " SELECT a.cost_back as price, a.cost_back_novat as price_novat, a.qnt";
                     sql += " FROM sale AS a";
                     sql += " WHERE";
                     sql += " a.code = '" + SqlText(srow["code"]?.ToString()) + "'";
@@ -410,11 +411,11 @@ namespace CaldeRel
 
                 double sOutQnt = (double)origin.Rows[0]["qnt"];
                 double o_cost = (double)origin.Rows[0]["price"];
-                double sOutCostNoVat = (double)origin.Rows[0]["price"];
+                double sOutCostNoVat = (double)origin.Rows[0]["price_novat"];
 
                 // Example: a total of 1000 for qnt 3 gives a unit price of 333.33.
                 lastPrice = Math.Round(o_cost / sOutQnt, 2);
-                lastPriceNoVat = Math.Round((double)origin.Rows[0]["price"] / sOutQnt, 2);
+                lastPriceNoVat = Math.Round(sOutCostNoVat / sOutQnt, 2);
 
                 // A full return reverses the exact original total (-1000 in the example). A
                 // partial return of 2 uses the rounded unit price and gives -666.66.

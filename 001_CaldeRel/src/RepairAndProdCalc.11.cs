@@ -291,10 +291,11 @@ namespace CaldeRel
             else sSql += " s.dealdate >= #" + _dtDate_Sub.ToString("yyyy-MM-dd") + "#";
             sSql += " AND s.qty <> 0";
             // Here the filter is written against the sale columns ocode and scode. stock_move
-            // keeps these in ocode_o and scode_o. There is no d alias, so the product filter is
+            // keeps these in ocode_o and scode_o. There is no d alias, so the product filters are
             // moved onto s.pcode.
             sSql2 = _sWHERE.Replace("s.ocode", "s.ocode_o");
             sSql2 = sSql2.Replace("s.scode", "s.scode_o");
+            sSql2 = sSql2.Replace("d.pcode", "s.pcode");
             sSql += sSql2;
             sSql2 = _sWHERE_Prod.Replace("d.pcode", "s.pcode");
             sSql += sSql2;
@@ -311,8 +312,7 @@ namespace CaldeRel
             // Only negative adjustments are cleared, because only they take stock out and carry an
             // issue cost.
             sSql += " AND s.qty < 0";
-            sSql2 = _sWHERE.Replace("s.ocode", "s.ocode_o");
-            sSql2 = sSql2.Replace("s.scode", "s.scode_o");
+            sSql2 = _sWHERE.Replace("d.pcode", "s.pcode");
             sSql += sSql2;
             sSql2 = _sWHERE_Prod.Replace("d.pcode", "s.pcode");
             sSql += sSql2;

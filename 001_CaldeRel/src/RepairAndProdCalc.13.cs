@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Threading;
 
 namespace CaldeRel
 {
@@ -91,6 +92,155 @@ namespace CaldeRel
             sQry += _sWHERE_Prod;
 
             GVar.Db.ExecuteNonQuerySilent(sQry);
+        }
+
+        /// <summary>
+        /// Range form of SetOutTableCostInit: resets cost_back and cost_back_novat to zero for the
+        /// set-product sales dealt between _dtSDate_Sub and _dtEDate_Sub (both included), the rows
+        /// whose components GetOutDataTable_Ver2_New reads and the worker adds back onto. The
+        /// product_d row is matched on the sale's own ocode, which _sWHERE fixes to one office.
+        /// </summary>
+        private void SetCostInit_Ver2_New(DateTime _dtSDate_Sub, DateTime _dtEDate_Sub, string _sWHERE, string _sWHERE_Prod)
+        {
+            string sQry = string.Empty;
+
+            sQry += " UPDATE (((sale AS s ";
+            sQry += " INNER JOIN product_m AS p ON (s.pcode = p.code and p.bmanage = 2))";
+            sQry += " INNER JOIN product_d AS d ON (p.code = d.pcode AND d.ocode = s.ocode))";
+            sQry += " INNER JOIN prodset AS t on s.pcode = t.pcode )";
+            sQry += " SET s.cost_back = 0 ";
+            sQry += " , s.cost_back_novat = 0 ";
+            if (Program.G_DBKIND == "MYSQL")
+            {
+                sQry += " WHERE s.dealdate between '" + _dtSDate_Sub.ToString("yyyy-MM-dd") + "' AND '" + _dtEDate_Sub.ToString("yyyy-MM-dd") + "'";
+            }
+            else
+            {
+                sQry += " WHERE s.dealdate between #" + _dtSDate_Sub.ToString("yyyy-MM-dd") + "# AND #" + _dtEDate_Sub.ToString("yyyy-MM-dd") + "#";
+            }
+            sQry += " AND s.qnt <> 0";
+            sQry += " AND s.gatype <> 2";
+            sQry += _sWHERE;
+            sQry += _sWHERE_Prod;
+
+            GVar.Db.ExecuteNonQuerySilent(sQry);
+        }
+
+        /// <summary>
+        /// ■ 상품별 원가계산 (선입선출 Ver2) : the per-item form of CalcBody_Ver2_New. Recomputes the
+        /// first-in-first-out cost of product _sPcode at office _iOcode for every outflow from
+        /// _dtDate on, with one ProdCalcMutilThreadOnly1_Ver2 worker, and waits for it.
+        /// </summary>
+        private void ProdCalc_FiFo_Ver2(int _iOcode, string _sPcode, DateTime _dtDate)
+        {
+            string sSql = string.Empty;
+            string sCalcDateSt = string.Empty;
+            string sCalcMonthEt = string.Empty;
+            string sCalcDateEd = string.Empty;
+            string sBeginMonth = string.Empty;
+            DataTable dtOut = null;
+            DataTable dtIn = null;
+            DataTable dtBeg = null;
+            DataTable dtResult = null;
+            int iSetYn = 1;
+
+            string sWhereAdd1 = string.Empty;
+            string sWhereAdd2 = string.Empty;
+            string sWhereAdd3 = string.Empty;
+
+            // Opening stock month: receipts are read from its first day, outflows before _dtDate
+            // are summed from that day to the day before _dtDate.
+            sBeginMonth = GetLastBeginMonth_Ver2(_dtDate);
+
+            if (sBeginMonth != "0000-00")
+            {
+                sCalcDateSt = sBeginMonth.Replace("-", "");
+                sCalcMonthEt = sBeginMonth + "-01";
+            }
+            else
+            {
+                sCalcDateSt = "000000";
+
+                if (Program.G_DBKIND == "MYSQL")
+                {
+                    sCalcMonthEt = "0000-00-00";
+                }
+                else
+                {
+                    sCalcMonthEt = "0000-01-01";
+                }
+            }
+
+            sCalcDateEd = _dtDate.AddDays(-1).Date.ToString("yyyy-MM-dd");
+
+            // Set flag: 2 for a set product (bmanage = 2), otherwise 1.
+            if (Program.G_DBKIND == "MYSQL")
+            {
+                sSql = "SELECT CASE bmanage WHEN 2 THEN 2 ELSE 1 END as SetYn FROM product_m WHERE code = '" + _sPcode + "'";
+            }
+            else
+            {
+                sSql = "SELECT IIF(bmanage = 2 , 2, 1) as SetYn FROM product_m WHERE code = '" + _sPcode + "'";
+            }
+
+            dtResult = GVar.Db.GetDataTable(sSql, true, true);
+
+            if (dtResult != null && dtResult.Rows.Count == 1)
+            {
+                iSetYn = int.Parse(dtResult.Rows[0]["SetYn"].ToString());
+            }
+
+            sWhereAdd1 = " AND s.ocode = " + _iOcode.ToString();
+            sWhereAdd1 += " AND s.pcode <> '000000'";
+
+            sWhereAdd2 = " AND s.pcode = '" + _sPcode + "'";
+
+            if (iSetYn == 2)
+            {
+                sSql = "SELECT pscode FROM prodset WHERE pcode = '" + _sPcode + "'";
+                dtResult = GVar.Db.GetDataTable(sSql, true, true);
+
+                string sSubPcode;
+                if (dtResult != null && dtResult.Rows.Count > 0)
+                {
+                    List<string> _lstOut = new List<string>();
+
+                    foreach (DataRow rowOut1 in dtResult.Rows)
+                    {
+                        _lstOut.Add("'" + rowOut1["pscode"].ToString() + "'");
+                    }
+                    sSubPcode = string.Join(",", _lstOut);
+                }
+                else
+                {
+                    sSubPcode = "'-1'";
+                }
+
+                sWhereAdd3 = " AND s.pcode IN (" + sSubPcode + ")";
+            }
+
+            SetOutTableCostInit(_iOcode, _dtDate, sWhereAdd1, sWhereAdd2, sWhereAdd3);
+
+            //////////////////////////////출고, 기초재고출고
+            if (Program.G_USERID_REAL == "customer0001")
+            {
+                dtOut = GetOutDataTable_Ver2_cosmic(_iOcode, _dtDate, sWhereAdd1, sWhereAdd2, sWhereAdd3, iSetYn);
+                dtBeg = GetOutBeforeDataTable_Ver2_cosmic(sCalcMonthEt, sCalcDateEd, sCalcDateSt, _iOcode, sWhereAdd1, sWhereAdd2, sWhereAdd3, iSetYn);
+            }
+            else
+            {
+                dtOut = GetOutDataTable_Ver2(_iOcode, _dtDate, sWhereAdd1, sWhereAdd2, sWhereAdd3, iSetYn);
+                dtBeg = GetOutBeforeDataTable_Ver2(sCalcMonthEt, sCalcDateEd, sCalcDateSt, _iOcode, sWhereAdd1, sWhereAdd2, sWhereAdd3, iSetYn);
+            }
+
+            //////////////////////////////입고
+            dtIn = GetInDataTable_Ver2(sCalcMonthEt, sCalcDateEd, sCalcDateSt, _iOcode, sWhereAdd1, sWhereAdd2, sWhereAdd3, iSetYn);
+
+            ManualResetEvent doneEvent = new ManualResetEvent(false);
+            ProdCalcMutilThreadOnly1_Ver2 olgData = new ProdCalcMutilThreadOnly1_Ver2(doneEvent, dtOut, dtIn, dtBeg, _MainForm, 0, _iOcode);
+            ThreadPool.QueueUserWorkItem(olgData.ThreadPoolCallback, (object)(0));
+
+            doneEvent.WaitOne();
         }
 
         /// <summary>

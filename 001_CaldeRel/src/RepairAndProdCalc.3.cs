@@ -317,23 +317,11 @@ namespace CaldeRel
         }
 
         /// <summary>
-        /// Turns a six-digit yyyymm into "yyyy-MM". For example, 202403 gives "2024-03". An empty
-        /// value or "0" gives "0000-00", which callers treat as having no begin month.
+        /// The last begin month as of today, "yyyy-MM"; "0000-00" when there is none.
         /// </summary>
-        private static string GetLastBeginMonth_Ver3()
+        private string GetLastBeginMonth_Ver3()
         {
-            string _sQuery = string.Empty;
-
-            if (_sQuery == string.Empty || _sQuery == "0")
-            {
-                _sQuery = "0000-00";
-            }
-            else
-            {
-                _sQuery = _sQuery.Insert(4, "-");
-            }
-
-            return _sQuery;
+            return GetLastBeginMonth_Ver3(DateTime.Today);
         }
 
         /// <summary>
@@ -745,7 +733,7 @@ namespace CaldeRel
                     {
                         if (CaldeRel.Program.G_sLastMon != "0000-00")
                         {
-                            sTable += string.Format(" AND d.dealdate >= #{0:yyyy-MM-dd}#", CaldeRel.Program.G_sDateForm);
+                            sTable += string.Format(" AND m.dealdate >= #{0:yyyy-MM-dd}#", CaldeRel.Program.G_sDateForm);
                         }
                     }
 
@@ -774,7 +762,7 @@ namespace CaldeRel
                     {
                         if (CaldeRel.Program.G_sLastMon != "0000-00")
                         {
-                            sTable += string.Format(" AND d.dealdate >= #{0:yyyy-MM-dd}#", CaldeRel.Program.G_sDateForm);
+                            sTable += string.Format(" AND m.dealdate >= #{0:yyyy-MM-dd}#", CaldeRel.Program.G_sDateForm);
                         }
                     }
 

@@ -438,6 +438,7 @@ namespace CaldeRel
             // scode_o, so the s.ocode and s.scode filters written for sale_m are renamed here.
             sTemp = _sWHERE.Replace("s.ocode", "s.ocode_o");
             sTemp = sTemp.Replace("s.scode", "s.scode_o");
+            sTemp = sTemp.Replace("d.pcode", "s.pcode");
             sSql += sTemp;
             // The second filter passed in is the sales-type clause written against sale_d as d. It
             // is rewritten to the stock_move product column, because this statement has no d
@@ -472,8 +473,7 @@ namespace CaldeRel
             // Only negative-quantity edits are cleared here, while the other tables clear every
             // nonzero quantity.
             sSql += " AND s.qty < 0";
-            sTemp = _sWHERE.Replace("s.ocode", "s.ocode_o");
-            sTemp = sTemp.Replace("s.scode", "s.scode_o");
+            sTemp = _sWHERE.Replace("d.pcode", "s.pcode");
             sSql += sTemp;
             sTemp = _sWHERE_Prod.Replace("d.pcode", "s.pcode");
             sSql += sTemp;

@@ -67,28 +67,25 @@ namespace CaldeRel
 
             while (true)
             {
-                // The repair cycle runs only while this option is 1. The loop never ends by
-                // itself; only MainStop ends it.
-                if (OptionGetValue("실시간점검1회성", "0") == "1")
-                {
-                    // 강제종료
-                    CompulsionClose();
+                // The cycle runs every time round; the loop never ends by itself, only MainStop
+                // ends it.
+                // 강제종료
+                CompulsionClose();
 
-                    RepairStart();      // 데이터복구시작
-                    Thread.Sleep(1000);
-                    RepairEnd();        // 데이터복구끝
-                    Thread.Sleep(2000);
+                RepairStart();      // 데이터복구시작
+                Thread.Sleep(1000);
+                RepairEnd();        // 데이터복구끝
+                Thread.Sleep(2000);
 
-                    CalcStart();        // 원가 제십조항시작
-                    Thread.Sleep(1000);
-                    CalcEnd();          // 원가 제십조항끝
+                CalcStart();        // 원가 제십조항시작
+                Thread.Sleep(1000);
+                CalcEnd();          // 원가 제십조항끝
 
-                    // Rebuilds the stand data after each cycle; the first call with true runs once
-                    // before the loop.
-                    CalcStandReNew(false);  // 원가 제십조항 최종 실행
+                // Rebuilds the stand data after each cycle; the first call with true runs once
+                // before the loop.
+                CalcStandReNew(false);  // 원가 제십조항 최종 실행
 
-                    Thread.Sleep(1000);
-                }
+                Thread.Sleep(1000);
             }
         }
 
@@ -790,11 +787,11 @@ namespace CaldeRel
         {
             string sLastMon = string.Empty;
             int iToday;
-            DateTime dtTemp = DateTime.MinValue;
+            DateTime dtTemp = DateTime.Today;
 
             iToday = int.Parse(dtTemp.ToString("yyyyMM"));
                 
-            string.Format("SELECT MAX(yyyymm) FROM cust_base WHERE yyyymm <= {0}", iToday);
+            sLastMon = GVar.Db.ExecuteScalar(string.Format("SELECT MAX(yyyymm) FROM cust_base WHERE yyyymm <= {0}", iToday), true);
 
             // An empty or "0" result becomes the "0000-00" sentinel. Otherwise a dash goes after
             // the year, so YYYYMM becomes YYYY-MM.

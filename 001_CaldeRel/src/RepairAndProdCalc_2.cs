@@ -917,6 +917,7 @@ namespace CaldeRel
             // compare with yyyymm.
             int iInputMon = int.Parse(_dtDate.ToString("yyyyMM"));
             string sSQL = string.Format("SELECT MAX(yyyymm) FROM cust_base WHERE yyyymm <= {0}", iInputMon);
+            sLastBeginMon = GVar.Db.ExecuteScalar(sSQL, true);
             // An empty value or "0" maps to "0000-00". Otherwise, "201405" becomes "2014-05"
             // through Insert(4, "-").
             if (sLastBeginMon == string.Empty || sLastBeginMon == "0") { sLastBeginMon = "0000-00"; }

@@ -104,7 +104,7 @@ namespace RegistPDAL
                 {
                     if (m_Rapi.DeviceFileExists(strDevicePath[i]) == true)
                     {
-                        strPath = strDevicePath[i].Replace(@"\MJPDAL.exe", "");
+                        strPath = strDevicePath[i].Replace(@"\TORLAREX.exe", "");
 
                         break;
                     }

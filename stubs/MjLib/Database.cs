@@ -100,6 +100,7 @@ namespace MjLib.DB
             }
         }
 
+        /// <summary>A command whose ? placeholders take values in order.</summary>
         protected static DbCommand Command(DbConnection conn, string sql, params object[] values)
         {
             DbCommand cmd = conn.CreateCommand();
@@ -107,7 +108,6 @@ namespace MjLib.DB
             for (int i = 0; i < values.Length; i++)
             {
                 DbParameter p = cmd.CreateParameter();
-                p.ParameterName = "@p" + i;
                 p.Value = values[i];
                 cmd.Parameters.Add(p);
             }
@@ -172,11 +172,16 @@ namespace MjLib.DB
             });
         }
 
-        public int ExecuteNonQuerySilent(string sql)
+        /// <summary>values fill the ? placeholders of sql in order.</summary>
+        public int ExecuteNonQuerySilent(string sql, params object[] values)
         {
             try
             {
-                return ExecuteNonQuery(sql);
+                return Run(conn =>
+                {
+                    using (DbCommand cmd = Command(conn, sql, values))
+                        return cmd.ExecuteNonQuery();
+                });
             }
             catch (Exception)
             {

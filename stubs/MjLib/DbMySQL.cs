@@ -33,7 +33,7 @@ namespace MjLib.DB
             {
                 return Run(conn =>
                 {
-                    using (DbCommand cmd = Command(conn, "SELECT COUNT(*) FROM information_schema.PROCESSLIST WHERE USER = @p0", UserId))
+                    using (DbCommand cmd = Command(conn, "SELECT COUNT(*) FROM information_schema.PROCESSLIST WHERE USER = ?", UserId))
                         return Convert.ToInt32(cmd.ExecuteScalar());
                 });
             }
@@ -51,7 +51,7 @@ namespace MjLib.DB
                 Run(conn =>
                 {
                     List<long> ids = new List<long>();
-                    using (DbCommand cmd = Command(conn, "SELECT ID FROM information_schema.PROCESSLIST WHERE USER = @p0 AND COMMAND = 'Sleep' AND ID <> CONNECTION_ID()", UserId))
+                    using (DbCommand cmd = Command(conn, "SELECT ID FROM information_schema.PROCESSLIST WHERE USER = ? AND COMMAND = 'Sleep' AND ID <> CONNECTION_ID()", UserId))
                     using (DbDataReader reader = cmd.ExecuteReader())
                     {
                         while (reader.Read())
