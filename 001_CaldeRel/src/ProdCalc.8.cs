@@ -1099,5 +1099,275 @@ namespace CaldeRel
 
         #endregion
 
+        #region 이동평균 출고단가 계산
+
+        /// <summary>
+        /// Recomputes moving-average outgoing costs (the *_backa columns) for one product code at
+        /// one site (_iOcode) from _dtDate on. The product kind and the filters are those of
+        /// EachCalc_Ver3_General_FiFo; the costing is that of the moving-average worker
+        /// (ProdCalcMutilThreadOnly1_Ver3.ProdCalc_MoveAvg_Ver3), run on this class's ledger fields
+        /// through GetBeforeMovePrice_New: a single pass, with no repricing of receipts.
+        /// </summary>
+        protected void EachCalc_Ver3_General_MoveAvg(int _iOcode, string _sPcode, DateTime _dtDate)
+        {
+            string query = string.Empty;
+            int nProdType = 1;
+            string sbCode = string.Empty;
+            string BoxCode = string.Empty;
+            string strPcodeInQuery = string.Empty;
+
+            DataTable dtPcodeList = null;
+            DataTable dtOut = null;
+
+            m_dTOutTable_Back = null;
+            m_dTInTable_Back = null;
+            m_dTOutBeforeTable_Back = null;
+            m_dTMoveTable_Back = null;
+            m_iMoveSeq = 0;
+
+            // 이전 매입마감월 (ex. 이전 마감월이 2010-11로 표시)
+            string LastMonth = GetLastBeginMonth_Ver3(_dtDate);
+            string dLastMonth = "0";
+            string dLastDate = (Program.G_DBKIND == "MYSQL") ? "0000-00-00" : "0000-01-01";
+            if (LastMonth != "0000-00")
+            {
+                dLastMonth = LastMonth.Replace("-", "");
+                dLastDate = LastMonth + "-01";
+            }
+
+            // 출고 내역 셋팅 시작 비교일자-1
+            string DCompDate = _dtDate.AddDays(-1).ToString("yyyy-MM-dd");
+
+            // Product kind as in EachCalc_Ver3_General_FiFo: set_yn 0 is a single product with its
+            // boru and box codes, set_yn 1 a set (its children and their boru/box codes), any other
+            // value a parent whose one child, if it has exactly one, is costed in its place.
+            dtPcodeList = GVar.Db.GetDataTable("SELECT set_yn, boru_code, box_code FROM product_m WHERE code = ?", _sPcode);
+            if (dtPcodeList != null && dtPcodeList.Rows.Count == 1)
+            {
+                int nSetYn = int.Parse(dtPcodeList.Rows[0]["set_yn"].ToString());
+                if (nSetYn == 0)
+                {
+                    sbCode = dtPcodeList.Rows[0]["boru_code"].ToString();
+                    BoxCode = dtPcodeList.Rows[0]["box_code"].ToString();
+                }
+                else if (nSetYn == 1)
+                {
+                    nProdType = 2;
+
+                    string sChild = "SELECT a.child_pcode FROM product_set AS a WHERE a.parent_pcode = " + _sPcode + " GROUP BY a.child_pcode";
+                    string sBoru = (Program.G_DBKIND == "MYSQL") ? " IFNULL(a.boru_code, 0)" : " IIF(ISNULL(a.boru_code), 0, a.boru_code)";
+                    string sBox = (Program.G_DBKIND == "MYSQL") ? " IFNULL(a.box_code, 0)" : " IIF(ISNULL(a.box_code), 0, a.box_code)";
+
+                    strPcodeInQuery = " SELECT a.child_pcode FROM (" + sChild;
+                    strPcodeInQuery = strPcodeInQuery + " UNION ALL SELECT" + sBoru + " AS child_pcode FROM product_m AS a";
+                    strPcodeInQuery = strPcodeInQuery + " INNER JOIN (" + sChild + ") AS b ON a.code = b.child_pcode";
+                    strPcodeInQuery = strPcodeInQuery + " UNION ALL SELECT" + sBox + " AS child_pcode FROM product_m AS a";
+                    strPcodeInQuery = strPcodeInQuery + " INNER JOIN (" + sChild + ") AS b ON a.code = b.child_pcode) AS a";
+                    strPcodeInQuery = strPcodeInQuery + " GROUP BY a.child_pcode";
+                }
+                else
+                {
+                    nProdType = 2;
+
+                    query = "SELECT a.code, a.boru_code, a.box_code FROM product_m AS a";
+                    query = query + " INNER JOIN(SELECT a.child_pcode FROM product_set AS a WHERE a.parent_pcode = ? ) AS b ON a.code = b.child_pcode";
+
+                    dtPcodeList = GVar.Db.GetDataTable(query, _sPcode);
+                    if (dtPcodeList != null && dtPcodeList.Rows.Count == 1)
+                    {
+                        nProdType = 1;
+                        _sPcode = dtPcodeList.Rows[0]["code"].ToString();
+                        sbCode = dtPcodeList.Rows[0]["boru_code"].ToString();
+                        BoxCode = dtPcodeList.Rows[0]["box_code"].ToString();
+                    }
+                }
+            }
+
+            // 쿼리문 셋팅 (pcode 1 is always excluded)
+            string strQuery = " AND s.ocode = " + _iOcode.ToString() + " AND d.pcode <> 1";
+            string strPcodeIn = string.Empty;
+            string sb_boru_query = string.Empty;
+            string strQuery3020Part = string.Empty;
+
+            if (strPcodeInQuery == string.Empty)
+            {
+                // The product's own code, OR'd with its boru and box codes when it has them.
+                string sOrParent = string.Empty;
+                string sOrPcode = string.Empty;
+                foreach (string sCode in new string[] { sbCode, BoxCode })
+                {
+                    if (sCode == string.Empty) continue;
+                    sOrParent = sOrParent + " OR a.parent_pcode = " + sCode;
+                    sOrPcode = sOrPcode + " OR d.pcode = " + sCode;
+                }
+                sb_boru_query = " AND d.pcode in (SELECT a.child_pcode FROM product_set AS a WHERE";
+                sb_boru_query = sb_boru_query + ((sOrParent == string.Empty) ? " a.parent_pcode = " + _sPcode : "(a.parent_pcode = " + _sPcode + sOrParent + ")");
+                sb_boru_query = sb_boru_query + " GROUP BY a.child_pcode)";
+                strPcodeIn = (sOrPcode == string.Empty) ? " AND d.pcode = " + _sPcode : " AND (d.pcode = " + _sPcode + sOrPcode + ")";
+            }
+            else
+            {
+                // In set mode the parent's own rows are included along with every child.
+                sb_boru_query = " AND d.pcode in (" + strPcodeInQuery + " )";
+                strPcodeIn = " AND (d.pcode in (" + strPcodeInQuery + ") OR d.pcode = " + _sPcode + ")";
+            }
+
+            if (nProdType == 2)
+            {
+                strQuery3020Part = " AND d.pcode in ( select child_pcode from product_set as pset where pset.parent_pcode = " + _sPcode + ")";
+            }
+
+            // 해당상품 단가계산 테이블 초기화 (calc type 1: the *_backa columns)
+            SetCostInit_Each_Ver3(_dtDate, strQuery, strPcodeIn, 1);
+
+            // 출고 내역 가져오기
+            dtOut = GetOutDataTable_Ver3_Each(_iOcode, _dtDate.ToString("yyyy-MM-dd"), strQuery, strPcodeIn, strQuery3020Part, nProdType, sb_boru_query);
+            if (dtOut == null)
+            {
+                return;
+            }
+            m_dTOutTable_Back = dtOut.Copy();
+
+            // 입고 내역 가져오기 (calc type 1: moves and production come in at price_backa, returns at cost_amt_backa)
+            m_dTInTable_Back = GetInDataTable_Ver3_Between(dLastDate, _dtDate.ToString("yyyy-MM-dd"), dLastMonth, _iOcode, strQuery, strPcodeIn, strQuery3020Part, nProdType, 1, sb_boru_query);
+            if (m_dTInTable_Back == null)
+            {
+                return;
+            }
+
+            // 마감일부터 출고일 전일까지의 출고 내역 (one row per outflow, replayed into the ledger below)
+            m_dTOutBeforeTable_Back = GetOutDataTable_Ver3_Between(_iOcode, dLastDate, DCompDate, strQuery, strPcodeIn, strQuery3020Part, nProdType, sb_boru_query);
+
+            #region # Move Table 셋팅 (W3 SetMovePriceColumns) #
+            // The ledger holds one snapshot per event (stock quantity, stock value, average, with
+            // and without VAT); the highest seq of a pcode/scode is its current state.
+            m_dTMoveTable_Back = new DataTable();
+            m_dTMoveTable_Back.Columns.Add("seq", typeof(int));
+            m_dTMoveTable_Back.Columns.Add("dealdate", typeof(string));
+            m_dTMoveTable_Back.Columns.Add("pcode", typeof(int));
+            m_dTMoveTable_Back.Columns.Add("scode", typeof(int));
+            m_dTMoveTable_Back.Columns.Add("qty", typeof(double));
+            m_dTMoveTable_Back.Columns.Add("jegoprice", typeof(double));
+            m_dTMoveTable_Back.Columns.Add("avgprice", typeof(double));
+            m_dTMoveTable_Back.Columns.Add("jegoprice_novat", typeof(double));
+            m_dTMoveTable_Back.Columns.Add("avgprice_novat", typeof(double));
+
+            // calctype 1 marks a receipt already folded into the ledger. Only the receipts' flag is
+            // read (by GetBeforeMovePrice_New); the two outflow tables get it as the worker does.
+            foreach (DataTable dtBack in new DataTable[] { m_dTOutTable_Back, m_dTInTable_Back, m_dTOutBeforeTable_Back })
+            {
+                if (dtBack == null) continue;
+
+                DataColumn dColumn = new DataColumn("calctype", typeof(int));
+                dColumn.DefaultValue = 0;
+                dtBack.Columns.Add(dColumn);
+            }
+            #endregion
+
+            double dTemp = 0.0;         // 출고량
+            double dPriceData = 0.0;    // 출고원가 (GetBeforeMovePrice_New returns the total, not a unit price)
+            double dPriceDataVat = 0.0;
+            double dSumPrice = 0.0;
+            double dSumPriceVat = 0.0;
+
+            // 출고일 이전 출고 반영: the earlier outflows only move the ledger; their costs are dropped.
+            if (m_dTOutBeforeTable_Back != null)
+            {
+                foreach (DataRow dr in m_dTOutBeforeTable_Back.Rows)
+                {
+                    GetBeforeMovePrice_New((int)dr["pcode"], (int)dr["scode"],
+                        Convert.ToDateTime(dr["dealdate"].ToString()).ToString("yyyy-MM-dd"),
+                        (double)dr["qty"], out dPriceData, out dPriceDataVat);
+                }
+            }
+
+            #region # 출고원가 계산 #
+            // Each outflow first folds every receipt up to its date into the ledger, then takes its
+            // quantity out at the current average. Only the stock on hand is costed: the part of an
+            // issue beyond it gets no cost, and with no stock (or no receipt) the cost is 0.
+            foreach (DataRow dr in dtOut.Rows)
+            {
+                dTemp = (double)dr["qty"];
+
+                GetBeforeMovePrice_New((int)dr["pcode"], (int)dr["scode"],
+                    Convert.ToDateTime(dr["dealdate"].ToString()).ToString("yyyy-MM-dd"),
+                    dTemp, out dPriceData, out dPriceDataVat);
+
+                switch (dr["maintype"].ToString())
+                {
+                    case "1":   //매출
+                        if (dr["pcode"].ToString() != dr["setcode"].ToString())
+                        {
+                            // Set component: its cost goes to sale_d_set, and the sale_d line is
+                            // set to the sum of all its components.
+                            GVar.Db.ExecuteNonQuerySilent(" update sale_d_set set cost_amt_backa = ?, cost_amt_backa_novat = ?, data_updated = data_updated"
+                                + " where midx = ? and seq = ? and pcode = ?", dPriceData, dPriceDataVat, dr["midx"], dr["seq"], dr["pcode"]);
+
+                            if (Program.G_DBKIND == "MYSQL")
+                            {
+                                query = " SELECT IFNULL(SUM(a.cost_amt_backa),0), IFNULL(SUM(a.cost_amt_backa_novat),0)";
+                            }
+                            else
+                            {
+                                query = " SELECT IIF(ISNULL(SUM(a.cost_amt_backa)), 0, SUM(a.cost_amt_backa)), IIF(ISNULL(SUM(a.cost_amt_backa_novat)), 0, SUM(a.cost_amt_backa_novat))";
+                            }
+                            query = query + " FROM sale_d_set AS a WHERE a.midx = ? AND a.seq = ?";
+
+                            DataTable dtSum = GVar.Db.GetDataTable(query, dr["midx"], dr["seq"]);
+                            dSumPrice = Convert.ToDouble(dtSum.Rows[0][0]);
+                            dSumPriceVat = Convert.ToDouble(dtSum.Rows[0][1]);
+                        }
+                        else
+                        {
+                            dSumPrice = dPriceData;
+                            dSumPriceVat = dPriceDataVat;
+                        }
+
+                        GVar.Db.ExecuteNonQuerySilent(" update sale_d set cost_amt_backa = ?, cost_amt_backa_novat = ?, data_updated = data_updated where midx = ? and seq = ?",
+                            dSumPrice, dSumPriceVat, dr["midx"], dr["seq"]);
+                        break;
+                    case "2":   //이동
+                        // Moves, adjustments, production and order work store a unit price rounded
+                        // to a whole unit.
+                        GVar.Db.ExecuteNonQuerySilent(" update stock_move set price_backa = ?, price_backa_novat = ?, data_updated = data_updated where nidx = ? and price_backa <> ?",
+                            Math.Round(dPriceData / dTemp, 0), Math.Round(dPriceDataVat / dTemp, 0), dr["midx"], Math.Round(dPriceData / dTemp, 0));
+                        break;
+                    case "3":   //수정
+                        GVar.Db.ExecuteNonQuerySilent(" update stock_edit set price_backa = ?, price_backa_novat = ? where nidx = ?",
+                            Math.Round(dPriceData / dTemp, 0), Math.Round(dPriceDataVat / dTemp, 0), dr["midx"]);
+                        break;
+                    case "4":   //본생산
+                        if (!Program.G_JEGO3YN || !Program.G_bCalcMake)
+                        {
+                            break;
+                        }
+
+                        // seq 0 is the production master line; any other seq is a consumed
+                        // material line, after which the master's unit cost is rebuilt.
+                        if (dr["seq"].ToString() == "0")
+                        {
+                            GVar.Db.ExecuteNonQuerySilent(" update makelist_m set price_backa = ?, price_backa_novat = ? where midx = ?",
+                                Math.Round(dPriceData / dTemp, 0), Math.Round(dPriceDataVat / dTemp, 0), dr["midx"]);
+                        }
+                        else if (GVar.Db.ExecuteNonQuerySilent(" update makelist_d set price_backa = ?, price_backa_novat = ?, data_updated = data_updated where midx = ? AND seq = ?",
+                            Math.Round(dPriceData / dTemp, 0), Math.Round(dPriceDataVat / dTemp, 0), dr["midx"], dr["seq"]) > 0)
+                        {
+                            UpdateMastPrice_A(dr["midx"].ToString());
+                        }
+                        break;
+                    case "6":   //위오더
+                        if (Program.G_WORIYN)
+                        {
+                            GVar.Db.ExecuteNonQuerySilent(" update makeord_wori_w set price_backa = ?, price_backa_novat = ?, data_updated = data_updated where midx = ? AND seq = ? AND wseq = ?",
+                                Math.Round(dPriceData / dTemp, 0), Math.Round(dPriceDataVat / dTemp, 0), dr["midx"], dr["seq"], dr["wseq"]);
+                        }
+                        break;
+                }
+            }
+            #endregion
+        }
+
+        #endregion
+
     }
 }

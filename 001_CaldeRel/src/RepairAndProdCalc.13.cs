@@ -110,20 +110,13 @@ namespace CaldeRel
             sQry += " INNER JOIN prodset AS t on s.pcode = t.pcode )";
             sQry += " SET s.cost_back = 0 ";
             sQry += " , s.cost_back_novat = 0 ";
-            if (Program.G_DBKIND == "MYSQL")
-            {
-                sQry += " WHERE s.dealdate between '" + _dtSDate_Sub.ToString("yyyy-MM-dd") + "' AND '" + _dtEDate_Sub.ToString("yyyy-MM-dd") + "'";
-            }
-            else
-            {
-                sQry += " WHERE s.dealdate between #" + _dtSDate_Sub.ToString("yyyy-MM-dd") + "# AND #" + _dtEDate_Sub.ToString("yyyy-MM-dd") + "#";
-            }
+            sQry += " WHERE s.dealdate between ? AND ?";
             sQry += " AND s.qnt <> 0";
             sQry += " AND s.gatype <> 2";
             sQry += _sWHERE;
             sQry += _sWHERE_Prod;
 
-            GVar.Db.ExecuteNonQuerySilent(sQry);
+            GVar.Db.ExecuteNonQuerySilent(sQry, _dtSDate_Sub.Date, _dtEDate_Sub.Date);
         }
 
         /// <summary>
@@ -176,14 +169,14 @@ namespace CaldeRel
             // Set flag: 2 for a set product (bmanage = 2), otherwise 1.
             if (Program.G_DBKIND == "MYSQL")
             {
-                sSql = "SELECT CASE bmanage WHEN 2 THEN 2 ELSE 1 END as SetYn FROM product_m WHERE code = '" + _sPcode + "'";
+                sSql = "SELECT CASE bmanage WHEN 2 THEN 2 ELSE 1 END as SetYn FROM product_m WHERE code = ?";
             }
             else
             {
-                sSql = "SELECT IIF(bmanage = 2 , 2, 1) as SetYn FROM product_m WHERE code = '" + _sPcode + "'";
+                sSql = "SELECT IIF(bmanage = 2 , 2, 1) as SetYn FROM product_m WHERE code = ?";
             }
 
-            dtResult = GVar.Db.GetDataTable(sSql, true, true);
+            dtResult = GVar.Db.GetDataTable(sSql, _sPcode);
 
             if (dtResult != null && dtResult.Rows.Count == 1)
             {
@@ -197,8 +190,8 @@ namespace CaldeRel
 
             if (iSetYn == 2)
             {
-                sSql = "SELECT pscode FROM prodset WHERE pcode = '" + _sPcode + "'";
-                dtResult = GVar.Db.GetDataTable(sSql, true, true);
+                sSql = "SELECT pscode FROM prodset WHERE pcode = ?";
+                dtResult = GVar.Db.GetDataTable(sSql, _sPcode);
 
                 string sSubPcode;
                 if (dtResult != null && dtResult.Rows.Count > 0)

@@ -20,9 +20,8 @@ namespace CaldeRel
             string sScode = string.Empty;
             string sMsg = string.Empty;
 
-            // This filter is written with the "p." alias. Later queries reuse it as is, strip the
-            // alias with Replace("p.", ""), or swap it to "d." for makelist_d. Any new table alias
-            // starting with "p." would be rewritten too.
+            // This filter is written with the "p." alias. Later queries reuse it as is, point it at
+            // product_m's code for the inserts, or swap it to "d." for makelist_d.
             sWhere = " AND p.pcode = '" + EscapeSqlText(_sPcode) + "'";
             //=======================================================
 
@@ -41,7 +40,7 @@ namespace CaldeRel
                     sql += " FROM (office_store AS os, product_m AS p)";
                     sql += " LEFT JOIN invn_real AS r ON (r.ocode = os.ocode AND r.pcode = p.code AND r.scode = os.scode)";
                     sql += " WHERE r.code is null";
-                    sql += sWhere.Replace("p.", "");
+                    sql += sWhere.Replace("p.pcode", "p.code");
                     if (GVar.Db.ExecuteNonQuerySilent(sql) < 0 )
                     {
                         return false;
@@ -79,7 +78,7 @@ namespace CaldeRel
                             sql += " FROM product_m AS p";
                             sql += " LEFT JOIN invn_real AS r ON (r.pcode = p.code AND r.ocode = " + R["ocode"].ToString() + " AND r.scode = " + R["scode"].ToString() + ")";
                             sql += " WHERE r.code is null";
-                            sql += sWhere.Replace("p.", "");
+                            sql += sWhere.Replace("p.pcode", "p.code");
                             if (GVar.Db.ExecuteNonQuerySilent(sql) < 0)
                             {
                                 return false;

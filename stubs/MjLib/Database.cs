@@ -126,11 +126,17 @@ namespace MjLib.DB
 
         public DataTable GetDataTable(string sql, bool silent, bool log)
         {
+            return GetDataTable(sql, new object[0]);
+        }
+
+        /// <summary>values fill the ? placeholders of sql in order.</summary>
+        public DataTable GetDataTable(string sql, params object[] values)
+        {
             try
             {
                 return Run(conn =>
                 {
-                    using (DbCommand cmd = Command(conn, sql))
+                    using (DbCommand cmd = Command(conn, sql, values))
                     using (DbDataReader reader = cmd.ExecuteReader())
                         return Fill(reader);
                 });
