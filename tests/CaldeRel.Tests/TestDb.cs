@@ -41,6 +41,39 @@ namespace CaldeRel.Tests
                 throw new InvalidOperationException("cannot open " + database);
         }
 
+        static MainFrom s_form;
+
+        /// <summary>The status window the worker reports to, its handle made on the test thread.</summary>
+        public static MainFrom Form()
+        {
+            if (s_form == null)
+            {
+                s_form = new MainFrom();
+                s_form.CreateControl();
+                IntPtr handle = s_form.Handle;
+            }
+            return s_form;
+        }
+
+        /// <summary>Calls a private method (of the worker, the form or Program).</summary>
+        public static object Call(object target, string method, params object[] args)
+        {
+            Type type = target as Type ?? target.GetType();
+            for (; type != null; type = type.BaseType)
+            {
+                foreach (var m in type.GetMethods(System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public
+                    | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.DeclaredOnly))
+                {
+                    if (m.Name == method && m.GetParameters().Length == args.Length)
+                    {
+                        try { return m.Invoke(target is Type ? null : target, args); }
+                        catch (System.Reflection.TargetInvocationException e) { throw e.InnerException; }
+                    }
+                }
+            }
+            throw new MissingMethodException(method);
+        }
+
         public static void Exec(string sql)
         {
             GVar.Db.ExecuteNonQuery(sql);
