@@ -49,6 +49,10 @@ namespace CaldeRel.Tests
             if (s_form == null)
             {
                 s_form = new MainFrom();
+                // Load is the program's start-up (it opens its own connection and starts the
+                // worker); the tests do that part themselves.
+                var load = typeof(MainFrom).GetMethod("MainFrom_Load", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+                s_form.Load -= (EventHandler)Delegate.CreateDelegate(typeof(EventHandler), s_form, load);
                 s_form.CreateControl();
                 IntPtr handle = s_form.Handle;
             }
@@ -72,6 +76,11 @@ namespace CaldeRel.Tests
                 }
             }
             throw new MissingMethodException(method);
+        }
+
+        public static object Field(object target, string name)
+        {
+            return target.GetType().GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(target);
         }
 
         public static void Exec(string sql)
