@@ -349,6 +349,10 @@ namespace CaldeRel
 
             MsgRun_Last("실시간 점검중");
 
+            // 직전 기초월을 구한다: the stock check reads it, and no earlier step of this cycle need have set it.
+            Program.G_sLastMon = GetLastBeginMonth_Ver2();
+            Program.G_sDateForm = Program.G_sLastMon != "0000-00" ? Program.G_sLastMon + "-01" : "0000-00-00";
+
             DataTable dTable = null;
             string sSql = string.Empty;
             int iTotalCnt = 0, i = 0;
