@@ -1,5 +1,3 @@
-using System.Threading;
-
 namespace CaldeRel
 {
     /// <summary>
@@ -16,13 +14,7 @@ namespace CaldeRel
         {
             while (true)
             {
-                // 강제종료
-                CompulsionClose();
-
-                RepairStart();      // 데이터복구시작
-                Thread.Sleep(1000);
-                RepairEnd();        // 데이터복구끝
-                Thread.Sleep(2000);
+                RepairCycle();
             }
         }
     }

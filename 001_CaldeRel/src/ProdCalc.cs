@@ -1,6 +1,5 @@
 using System;
 using System.Data;
-using System.Threading;
 using System.Windows.Forms;
 
 namespace CaldeRel
@@ -21,13 +20,7 @@ namespace CaldeRel
 
             while (true)
             {
-                CalcStart();        // 원가 제십조항시작
-                Thread.Sleep(1000);
-                CalcEnd();          // 원가 제십조항끝
-
-                CalcStandReNew(false);  // 원가 제십조항 최종 실행
-
-                Thread.Sleep(1000);
+                CalcCycle();
             }
         }
 

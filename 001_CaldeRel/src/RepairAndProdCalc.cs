@@ -69,24 +69,39 @@ namespace CaldeRel
             {
                 // The cycle runs every time round; the loop never ends by itself, only MainStop
                 // ends it.
-                // 강제종료
-                CompulsionClose();
-
-                RepairStart();      // 데이터복구시작
-                Thread.Sleep(1000);
-                RepairEnd();        // 데이터복구끝
-                Thread.Sleep(2000);
-
-                CalcStart();        // 원가 제십조항시작
-                Thread.Sleep(1000);
-                CalcEnd();          // 원가 제십조항끝
-
-                // Rebuilds the stand data after each cycle; the first call with true runs once
-                // before the loop.
-                CalcStandReNew(false);  // 원가 제십조항 최종 실행
-
-                Thread.Sleep(1000);
+                RepairCycle();
+                CalcCycle();
             }
+        }
+
+        /// <summary>
+        /// The repair half of the cycle (DataRepair runs it alone).
+        /// </summary>
+        protected void RepairCycle()
+        {
+            // 강제종료
+            CompulsionClose();
+
+            RepairStart();      // 데이터복구시작
+            Thread.Sleep(1000);
+            RepairEnd();        // 데이터복구끝
+            Thread.Sleep(2000);
+        }
+
+        /// <summary>
+        /// The cost half of the cycle (ProdCalc runs it alone).
+        /// </summary>
+        protected void CalcCycle()
+        {
+            CalcStart();        // 원가 제십조항시작
+            Thread.Sleep(1000);
+            CalcEnd();          // 원가 제십조항끝
+
+            // Rebuilds the stand data after each cycle; the first call with true runs once
+            // before the loop.
+            CalcStandReNew(false);  // 원가 제십조항 최종 실행
+
+            Thread.Sleep(1000);
         }
 
         private void SetVatYn()
