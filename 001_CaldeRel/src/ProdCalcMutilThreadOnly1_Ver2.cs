@@ -643,7 +643,9 @@ namespace CaldeRel
                 return null;
             }
 
-            if (dt.Rows.Count == 0)
+            // MAX gives one NULL row when no earlier sale matches: that is no origin either, so the
+            // same-day lookup runs.
+            if (dt.Rows.Count == 0 || dt.Rows[0]["code"] == DBNull.Value)
             {
                 return null;
             }
