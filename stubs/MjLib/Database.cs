@@ -41,11 +41,11 @@ namespace MjLib.DB
         public bool OpenDB(string server, string database, string user, string password, bool useExtra, string extra)
         {
             UserId = user;
-            m_connString = BuildConnectionString(server, database, user, password);
-            if (useExtra && !string.IsNullOrEmpty(extra))
-                m_connString = m_connString.TrimEnd(';') + ";" + extra.Trim(';');
             try
             {
+                m_connString = BuildConnectionString(server, database, user, password);
+                if (useExtra && !string.IsNullOrEmpty(extra))
+                    m_connString = m_connString.TrimEnd(';') + ";" + extra.Trim(';');
                 DbConnection conn = CreateConnection(m_connString);
                 conn.Open();
                 lock (m_lock)
