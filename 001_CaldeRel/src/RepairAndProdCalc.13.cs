@@ -126,91 +126,16 @@ namespace CaldeRel
         /// </summary>
         private void ProdCalc_FiFo_Ver2(int _iOcode, string _sPcode, DateTime _dtDate)
         {
-            string sSql = string.Empty;
-            string sCalcDateSt = string.Empty;
-            string sCalcMonthEt = string.Empty;
-            string sCalcDateEd = string.Empty;
-            string sBeginMonth = string.Empty;
+            string sCalcDateSt, sCalcMonthEt, sCalcDateEd;
+            string sWhereAdd1, sWhereAdd2, sWhereAdd3;
             DataTable dtOut = null;
             DataTable dtIn = null;
             DataTable dtBeg = null;
-            DataTable dtResult = null;
-            int iSetYn = 1;
-
-            string sWhereAdd1 = string.Empty;
-            string sWhereAdd2 = string.Empty;
-            string sWhereAdd3 = string.Empty;
 
             // Opening stock month: receipts are read from its first day, outflows before _dtDate
             // are summed from that day to the day before _dtDate.
-            sBeginMonth = GetLastBeginMonth_Ver2(_dtDate);
-
-            if (sBeginMonth != "0000-00")
-            {
-                sCalcDateSt = sBeginMonth.Replace("-", "");
-                sCalcMonthEt = sBeginMonth + "-01";
-            }
-            else
-            {
-                sCalcDateSt = "000000";
-
-                if (Program.G_DBKIND == "MYSQL")
-                {
-                    sCalcMonthEt = "0000-00-00";
-                }
-                else
-                {
-                    sCalcMonthEt = "0000-01-01";
-                }
-            }
-
-            sCalcDateEd = _dtDate.AddDays(-1).Date.ToString("yyyy-MM-dd");
-
-            // Set flag: 2 for a set product (bmanage = 2), otherwise 1.
-            if (Program.G_DBKIND == "MYSQL")
-            {
-                sSql = "SELECT CASE bmanage WHEN 2 THEN 2 ELSE 1 END as SetYn FROM product_m WHERE code = ?";
-            }
-            else
-            {
-                sSql = "SELECT IIF(bmanage = 2 , 2, 1) as SetYn FROM product_m WHERE code = ?";
-            }
-
-            dtResult = GVar.Db.GetDataTable(sSql, _sPcode);
-
-            if (dtResult != null && dtResult.Rows.Count == 1)
-            {
-                iSetYn = int.Parse(dtResult.Rows[0]["SetYn"].ToString());
-            }
-
-            sWhereAdd1 = " AND s.ocode = " + _iOcode.ToString();
-            sWhereAdd1 += " AND s.pcode <> '000000'";
-
-            sWhereAdd2 = " AND s.pcode = '" + _sPcode + "'";
-
-            if (iSetYn == 2)
-            {
-                sSql = "SELECT pscode FROM prodset WHERE pcode = ?";
-                dtResult = GVar.Db.GetDataTable(sSql, _sPcode);
-
-                string sSubPcode;
-                if (dtResult != null && dtResult.Rows.Count > 0)
-                {
-                    List<string> _lstOut = new List<string>();
-
-                    foreach (DataRow rowOut1 in dtResult.Rows)
-                    {
-                        _lstOut.Add("'" + rowOut1["pscode"].ToString() + "'");
-                    }
-                    sSubPcode = string.Join(",", _lstOut);
-                }
-                else
-                {
-                    sSubPcode = "'-1'";
-                }
-
-                sWhereAdd3 = " AND s.pcode IN (" + sSubPcode + ")";
-            }
+            GetCalcDates_Ver2(_dtDate, out sCalcDateSt, out sCalcMonthEt, out sCalcDateEd);
+            int iSetYn = SetWhere_Ver2(_sPcode, _iOcode, out sWhereAdd1, out sWhereAdd2, out sWhereAdd3);
 
             SetOutTableCostInit(_iOcode, _dtDate, sWhereAdd1, sWhereAdd2, sWhereAdd3);
 

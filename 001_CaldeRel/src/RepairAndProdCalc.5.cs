@@ -634,25 +634,77 @@ namespace CaldeRel
         {
             int i = 0;
 
-            string sCalcDateSt = string.Empty;
-            string sCalcMonthEt = string.Empty;
-            string sCalcDateEd = string.Empty;
-            string sBeginMonth = string.Empty;
+            string sCalcDateSt, sCalcMonthEt, sCalcDateEd;
             string sPcode = string.Empty;
             int iocode = 0;
             DataTable dtOut = null;
             DataTable dtIn = null;
             DataTable dtBeg = null;
-            DataTable dtResult = null;
             int iSetYn = 0;
 
-            string sWhereAdd1 = string.Empty;
-            string sWhereAdd2 = string.Empty;
-            string sWhereAdd3 = string.Empty;
+            string sWhereAdd1, sWhereAdd2, sWhereAdd3;
 
-            sBeginMonth = GetLastBeginMonth_Ver2(_dtSDate);
+            GetCalcDates_Ver2(_dtSDate, out sCalcDateSt, out sCalcMonthEt, out sCalcDateEd);
 
-            sCalcDateSt = string.Empty;
+
+            ManualResetEvent[] doneEvents;
+            ProdCalcMutilThreadOnly1_Ver2[] oDataLogic;
+            ProdCalcMutilThreadOnly1_Ver2 olgData;
+
+            int itmax = 1;
+
+            doneEvents = new ManualResetEvent[itmax];
+            oDataLogic = new ProdCalcMutilThreadOnly1_Ver2[itmax];
+
+            dtOut = null;
+            dtIn = null;
+            dtBeg = null;
+
+            DataRow dtpRow = _nMRow;
+            sPcode = dtpRow["pcode"].ToString();
+            iocode = int.Parse(dtpRow["ocode"].ToString());
+
+            iSetYn = SetWhere_Ver2(sPcode, iocode, out sWhereAdd1, out sWhereAdd2, out sWhereAdd3);
+
+            SetCostInit_Ver2_New(_dtSDate, _dtEDate, sWhereAdd1, sWhereAdd2);
+
+            //////////////////////////////출고
+            dtOut = GetOutDataTable_Ver2_New(iocode, _dtSDate, _dtEDate, sWhereAdd1, sWhereAdd2, sWhereAdd3, iSetYn);
+
+            //////////////////////////////입고
+            dtIn = GetInDataTable_Ver2(sCalcMonthEt, sCalcDateEd, sCalcDateSt, iocode, sWhereAdd1, sWhereAdd2, sWhereAdd3, iSetYn);
+
+            //////////////////////////////기초재고출고
+            if (Program.G_USERID_REAL == "customer0001")
+            {
+                dtBeg = GetOutBeforeDataTable_Ver2_cosmic(sCalcMonthEt, sCalcDateEd, sCalcDateSt, iocode, sWhereAdd1, sWhereAdd2, sWhereAdd3, iSetYn);
+            }
+            else
+            {
+                dtBeg = GetOutBeforeDataTable_Ver2(sCalcMonthEt, sCalcDateEd, sCalcDateSt, iocode, sWhereAdd1, sWhereAdd2, sWhereAdd3, iSetYn);
+            }
+
+
+            doneEvents[i] = new ManualResetEvent(false);
+            olgData = new ProdCalcMutilThreadOnly1_Ver2(doneEvents[i], dtOut, dtIn, dtBeg, _MainForm, i, iocode);
+            oDataLogic[i] = olgData;
+            ThreadPool.QueueUserWorkItem(olgData.ThreadPoolCallback, (object)(i));
+
+            ManualResetEvent.WaitAll(doneEvents);
+
+            IntCalcList_Temp_V2(_nMRow["pcode"].ToString(), int.Parse(_nMRow["ocode"].ToString()), _sBaseMonth);
+
+            ViewPercent_New(_sBaseMonth);
+        }
+
+        /// <summary>
+        /// The dates a Ver2 calculation from _dtSDate reads: the opening stock month (yyyyMM) and its
+        /// first day, from which receipts are read, and the day before _dtSDate, up to which earlier
+        /// outflows are summed.
+        /// </summary>
+        private void GetCalcDates_Ver2(DateTime _dtSDate, out string sCalcDateSt, out string sCalcMonthEt, out string sCalcDateEd)
+        {
+            string sBeginMonth = GetLastBeginMonth_Ver2(_dtSDate);
 
             if (sBeginMonth != "0000-00")
             {
@@ -673,30 +725,20 @@ namespace CaldeRel
                 }
             }
 
-
-            ManualResetEvent[] doneEvents;
-            ProdCalcMutilThreadOnly1_Ver2[] oDataLogic;
-            ProdCalcMutilThreadOnly1_Ver2 olgData;
-
             DateTime dtTemp = _dtSDate.AddDays(-1);
             dtTemp = dtTemp.Date;
             sCalcDateEd = dtTemp.ToString("yyyy-MM-dd");
+        }
 
-            int itmax = 1;
-
-            doneEvents = new ManualResetEvent[itmax];
-            oDataLogic = new ProdCalcMutilThreadOnly1_Ver2[itmax];
-
-            dtOut = null;
-            dtIn = null;
-            dtBeg = null;
-            dtResult = null;
-
-            DataRow dtpRow = _nMRow;
-            sPcode = dtpRow["pcode"].ToString();
-            iocode = int.Parse(dtpRow["ocode"].ToString());
-
+        /// <summary>
+        /// The set flag (2 for a set product, otherwise 1) and the filters of product sPcode at office
+        /// iocode that the Ver2 table builders take: office, product, and a set's parts.
+        /// </summary>
+        private int SetWhere_Ver2(string sPcode, int iocode, out string sWhereAdd1, out string sWhereAdd2, out string sWhereAdd3)
+        {
             string sSql = string.Empty;
+            DataTable dtResult = null;
+            int iSetYn = 0;
 
             if (Program.G_DBKIND == "MYSQL")
             {
@@ -722,8 +764,6 @@ namespace CaldeRel
                 iSetYn = 1;
             }
 
-            sWhereAdd1 = string.Empty;
-            sWhereAdd2 = string.Empty;
             sWhereAdd3 = string.Empty;
 
             sWhereAdd1 = " AND s.ocode = " + iocode.ToString();
@@ -757,35 +797,7 @@ namespace CaldeRel
                 sWhereAdd3 = " AND s.pcode IN (" + sSubPcode + ")";
             }
 
-            SetCostInit_Ver2_New(_dtSDate, _dtEDate, sWhereAdd1, sWhereAdd2);
-
-            //////////////////////////////출고
-            dtOut = GetOutDataTable_Ver2_New(iocode, _dtSDate, _dtEDate, sWhereAdd1, sWhereAdd2, sWhereAdd3, iSetYn);
-
-            //////////////////////////////입고
-            dtIn = GetInDataTable_Ver2(sCalcMonthEt, sCalcDateEd, sCalcDateSt, iocode, sWhereAdd1, sWhereAdd2, sWhereAdd3, iSetYn);
-
-            //////////////////////////////기초재고출고
-            if (Program.G_USERID_REAL == "customer0001")
-            {
-                dtBeg = GetOutBeforeDataTable_Ver2_cosmic(sCalcMonthEt, sCalcDateEd, sCalcDateSt, iocode, sWhereAdd1, sWhereAdd2, sWhereAdd3, iSetYn);
-            }
-            else
-            {
-                dtBeg = GetOutBeforeDataTable_Ver2(sCalcMonthEt, sCalcDateEd, sCalcDateSt, iocode, sWhereAdd1, sWhereAdd2, sWhereAdd3, iSetYn);
-            }
-
-
-            doneEvents[i] = new ManualResetEvent(false);
-            olgData = new ProdCalcMutilThreadOnly1_Ver2(doneEvents[i], dtOut, dtIn, dtBeg, _MainForm, i, iocode);
-            oDataLogic[i] = olgData;
-            ThreadPool.QueueUserWorkItem(olgData.ThreadPoolCallback, (object)(i));
-
-            ManualResetEvent.WaitAll(doneEvents);
-
-            IntCalcList_Temp_V2(_nMRow["pcode"].ToString(), int.Parse(_nMRow["ocode"].ToString()), _sBaseMonth);
-
-            ViewPercent_New(_sBaseMonth);
+            return iSetYn;
         }
 
         private void IntCalcList_Temp_V2(string _sPcode, int _iOcode, string _sBaseMonth)
