@@ -24,17 +24,12 @@ namespace CaldeRel
             int nRecLimit = 10;
             int nRowPoint = 0;
 
-            string sbCode = string.Empty;
-            string BoxCode = string.Empty;
-
             double dOutPrice = 0;
             double dOutPriceVat = 0;
 
             bool bBoru3120Put = false;
 
             int nReTryCount = -1;
-
-            DataTable dtPcodeList = null;
 
             DataTable dtOut = null;
             DataTable dtIn = null;
@@ -48,267 +43,13 @@ namespace CaldeRel
             Program.g_bCostBuypriceYn = Convert.ToBoolean(OptionGetValue("입고단가0원기본매입가로선입선출계산", "False"));
 
 
-            // 이전 매입마감월 (ex. 이전 마감월이 2010-11로 표시)
-            string LastMonth = GetLastBeginMonth_Ver3(_dtDate);
-
-            string dLastMonth = string.Empty;
-            string dLastDate = string.Empty;
-
-
-            // 이전 매입마감월로 변경
-            if (LastMonth != "0000-00")
-            {
-                dLastMonth = LastMonth.Replace("-", "");
-                dLastDate = LastMonth + "-01";
-            }
-            else
-            {
-                dLastMonth = "0";
-                if (Program.G_DBKIND == "MYSQL")
-                {
-                    dLastDate = "0000-00-00";
-                }
-                else
-                {
-                    dLastDate = "0000-01-01";
-                }
-            }
-
-            // 출고 내역 셋팅 시작 비교일자-1
-            DateTime tempDate = _dtDate.AddDays(-1);
-            tempDate = tempDate.Date;
-            string DCompDate = tempDate.ToString("yyyy-MM-dd");
-
-
-
-
-
-            //11.17 상품이 속으로 들어있는지 확인
-            string strPcodeInQuery = string.Empty;
-            string sTqueryChkPcodeInYn = string.Empty;
-
-            // set_yn 0 is a single product, which can also pull in its boru_code and box_code
-            // products. set_yn 1 is a set: all its children and their boru/box codes are costed.
-            // Any other value looks up the child list, and a single child is costed as a plain
-            // product in place of the parent.
-            sTqueryChkPcodeInYn = "SELECT set_yn, boru_code, box_code FROM product_m WHERE code = " + _sPcode;
-
-            dtPcodeList = GVar.Db.GetDataTable(sTqueryChkPcodeInYn, true);
-            // If the lookup fails, or the code matches other than exactly one row, the code is
-            // costed alone as a plain product.
-            if (dtPcodeList == null)
-            {
-                nProdType = 1;
-                sbCode = string.Empty;
-                BoxCode = string.Empty;
-            }
-            else
-            {
-                if (dtPcodeList.Rows.Count == 1)
-                {
-                    if (int.Parse(dtPcodeList.Rows[0]["set_yn"].ToString()) == 0)
-                    {
-                        nProdType = 1;
-                        sbCode = dtPcodeList.Rows[0]["boru_code"].ToString();
-                        BoxCode = dtPcodeList.Rows[0]["box_code"].ToString();
-
-
-                    }
-                    else if (int.Parse(dtPcodeList.Rows[0]["set_yn"].ToString()) == 1)
-                    {
-                        nProdType = 2;
-                        sbCode = string.Empty;
-                        BoxCode = string.Empty;
-
-
-
-                        #region # 쿼리 셋팅#
-                        strPcodeInQuery = " SELECT a.child_pcode FROM";
-                        strPcodeInQuery = strPcodeInQuery + " (SELECT a.child_pcode";
-                        strPcodeInQuery = strPcodeInQuery + " FROM product_set AS a";
-                        strPcodeInQuery = strPcodeInQuery + " WHERE a.parent_pcode = " + _sPcode;
-                        strPcodeInQuery = strPcodeInQuery + " GROUP BY a.child_pcode";
-                        strPcodeInQuery = strPcodeInQuery + " UNION all";
-                        strPcodeInQuery = strPcodeInQuery + " SELECT ";
-                        if (Program.G_DBKIND == "MYSQL")
-                        {
-                            strPcodeInQuery = strPcodeInQuery + " IFNULL(a.boru_code, 0) AS child_pcode ";
-                        }
-                        else
-                        {
-                            strPcodeInQuery = strPcodeInQuery + " IIF(ISNULL(a.boru_code), 0, a.boru_code) as child_pcode ";
-                        }
-                        strPcodeInQuery = strPcodeInQuery + " from product_m AS a";
-                        strPcodeInQuery = strPcodeInQuery + " INNER JOIN";
-                        strPcodeInQuery = strPcodeInQuery + " (SELECT a.child_pcode";
-                        strPcodeInQuery = strPcodeInQuery + " FROM product_set AS a";
-                        strPcodeInQuery = strPcodeInQuery + " WHERE a.parent_pcode = " + _sPcode;
-                        strPcodeInQuery = strPcodeInQuery + " GROUP BY a.child_pcode) AS b ON a.code = b.child_pcode";
-                        strPcodeInQuery = strPcodeInQuery + " UNION ALL";
-                        strPcodeInQuery = strPcodeInQuery + " SELECT ";
-
-                        if (Program.G_DBKIND == "MYSQL")
-                        {
-                            strPcodeInQuery = strPcodeInQuery + " IFNULL(a.box_code ,0)  AS child_pcode ";
-                        }
-                        else
-                        {
-                            strPcodeInQuery = strPcodeInQuery + " IIF(ISNULL(a.box_code), 0, a.box_code) as child_pcode ";
-                        }
-                        strPcodeInQuery = strPcodeInQuery + " from product_m AS a";
-                        strPcodeInQuery = strPcodeInQuery + " INNER JOIN";
-                        strPcodeInQuery = strPcodeInQuery + " (SELECT a.child_pcode";
-                        strPcodeInQuery = strPcodeInQuery + " FROM product_set AS a";
-                        strPcodeInQuery = strPcodeInQuery + " WHERE a.parent_pcode = " + _sPcode;
-                        strPcodeInQuery = strPcodeInQuery + " GROUP BY a.child_pcode) AS b ON a.code = b.child_pcode) AS a";
-                        strPcodeInQuery = strPcodeInQuery + " GROUP BY a.child_pcode";
-                        #endregion # 쿼리 셋팅#
-                    }
-                    else
-                    {
-                        dtPcodeList = null;
-
-                        nProdType = 2;
-
-                        sTqueryChkPcodeInYn = "SELECT a.code, a.boru_code, a.box_code FROM product_m AS a";
-                        sTqueryChkPcodeInYn = sTqueryChkPcodeInYn + " INNER JOIN(SELECT a.child_pcode FROM product_set AS a";
-                        sTqueryChkPcodeInYn = sTqueryChkPcodeInYn + " WHERE";
-                        sTqueryChkPcodeInYn = sTqueryChkPcodeInYn + " a.parent_pcode = " + _sPcode;
-                        sTqueryChkPcodeInYn = sTqueryChkPcodeInYn + " ) AS b ON a.code = b.child_pcode";
-
-                        sbCode = string.Empty;
-                        BoxCode = string.Empty;
-
-                        dtPcodeList = GVar.Db.GetDataTable(sTqueryChkPcodeInYn, true);
-
-                        if (dtPcodeList != null)
-                        {
-                            if (dtPcodeList.Rows.Count == 1)
-                            {
-                                nProdType = 1;
-                                // _sPcode is replaced here, so every later query works on the one
-                                // child, not on the parent code.
-                                _sPcode = dtPcodeList.Rows[0]["code"].ToString();
-                                sbCode = dtPcodeList.Rows[0]["boru_code"].ToString();
-                                BoxCode = dtPcodeList.Rows[0]["box_code"].ToString();
-                            }
-                        }
-                    }
-                }
-                else
-                {
-                    nProdType = 1;
-                    sbCode = string.Empty;
-                    BoxCode = string.Empty;
-                }
-            }
-
-
-            string strQuery = string.Empty;
+            string dLastMonth, dLastDate, DCompDate;
+            string strQuery, strPcodeIn, strQuery3020Part, sb_boru_query;
             string strQuerys = string.Empty;
-            string sTquery1021Part = string.Empty;
-            string strQuery3020Part = string.Empty;
-            string strPcodeIn = string.Empty;
+            DateTime tempDate;
+            SetEachCalc_Ver3(_iOcode, ref _sPcode, _dtDate, out nProdType, out dLastMonth, out dLastDate, out DCompDate,
+                out strQuery, out strPcodeIn, out strQuery3020Part, out sb_boru_query);
             #endregion
-
-
-
-            string sb_boru_query = string.Empty;
-
-            // sb_boru_query limits rows to the set children. For a plain product, the parent codes
-            // also include its boru and box codes.
-            if (strPcodeInQuery == string.Empty)
-            {
-                sb_boru_query = " AND d.pcode in (SELECT a.child_pcode";
-                sb_boru_query = sb_boru_query + " FROM product_set AS a";
-                sb_boru_query = sb_boru_query + " WHERE";
-                if (sbCode == string.Empty && BoxCode == string.Empty)
-                {
-                    sb_boru_query = sb_boru_query + " a.parent_pcode = " + _sPcode;
-                }
-                else if (sbCode != string.Empty && BoxCode == string.Empty)
-                {
-                    sb_boru_query = sb_boru_query + "(a.parent_pcode = " + _sPcode;
-                    sb_boru_query = sb_boru_query + " OR a.parent_pcode = " + sbCode;
-                    sb_boru_query = sb_boru_query + ")";
-                }
-                else if (sbCode == string.Empty && BoxCode != string.Empty)
-                {
-                    sb_boru_query = sb_boru_query + "(a.parent_pcode = " + _sPcode;
-                    sb_boru_query = sb_boru_query + " OR a.parent_pcode = " + BoxCode;
-                    sb_boru_query = sb_boru_query + ")";
-                }
-                else if (sbCode != string.Empty && BoxCode != string.Empty)
-                {
-                    sb_boru_query = sb_boru_query + "(a.parent_pcode = " + _sPcode;
-                    sb_boru_query = sb_boru_query + " OR a.parent_pcode = " + sbCode;
-                    sb_boru_query = sb_boru_query + " OR a.parent_pcode = " + BoxCode;
-                    sb_boru_query = sb_boru_query + ")";
-                }
-
-                sb_boru_query = sb_boru_query + " GROUP BY a.child_pcode)";
-            }
-            else
-            {
-                sb_boru_query = " AND d.pcode in (";
-                sb_boru_query = sb_boru_query + strPcodeInQuery;
-                sb_boru_query = sb_boru_query + " )";
-            }
-
-
-
-
-
-
-            // 쿼리문 셋팅
-            strQuery = " AND s.ocode = " + _iOcode.ToString();
-            // pcode 1 is always excluded from the calculation.
-            strQuery = strQuery + " AND d.pcode <> 1";
-
-            strPcodeIn = string.Empty;
-
-            if (strPcodeInQuery == string.Empty)
-            {
-                if (sbCode == string.Empty && BoxCode == string.Empty)
-                {
-                    strPcodeIn = " AND d.pcode = " + _sPcode;
-                }
-                else if (sbCode != string.Empty && BoxCode == string.Empty)
-                {
-                    strPcodeIn = " AND (d.pcode = " + _sPcode;
-                    strPcodeIn = strPcodeIn + " OR d.pcode = " + sbCode;
-                    strPcodeIn = strPcodeIn + ")";
-                }
-                else if (sbCode == string.Empty && BoxCode != string.Empty)
-                {
-                    strPcodeIn = " AND (d.pcode = " + _sPcode;
-                    strPcodeIn = strPcodeIn + " OR d.pcode = " + BoxCode;
-                    strPcodeIn = strPcodeIn + ")";
-                }
-                else if (sbCode != string.Empty && BoxCode != string.Empty)
-                {
-                    strPcodeIn = " AND (d.pcode = " + _sPcode;
-                    strPcodeIn = strPcodeIn + " OR d.pcode = " + sbCode;
-                    strPcodeIn = strPcodeIn + " OR d.pcode = " + BoxCode;
-                    strPcodeIn = strPcodeIn + ")";
-                }
-            }
-            else
-            {
-                // In set mode the parent's own rows are included along with every child.
-                strPcodeIn = " AND (d.pcode in (";
-                strPcodeIn = strPcodeIn + strPcodeInQuery;
-                strPcodeIn = strPcodeIn + ")";
-                strPcodeIn = strPcodeIn + " OR d.pcode = " + _sPcode;
-                strPcodeIn = strPcodeIn + ")";
-            }
-
-            if (nProdType == 2)
-            {
-                strQuery3020Part = " AND d.pcode in ( select child_pcode from product_set as pset";
-                strQuery3020Part = strQuery3020Part + " where pset.parent_pcode = " + _sPcode;
-                strQuery3020Part = strQuery3020Part + ")";
-            }
 
             // 해당상품 단가계산 테이블 초기화
             SetCostInit_Each_Ver3(_dtDate, strQuery, strPcodeIn, 0);
@@ -1099,6 +840,279 @@ namespace CaldeRel
 
         #endregion
 
+        /// <summary>
+        /// What an each-product Ver3 calculation of _sPcode at office _iOcode from _dtDate reads:
+        /// the closing month and its first day, the day before _dtDate, the product kind (1 single,
+        /// 2 set) and the filters of the table builders. A parent with exactly one child is
+        /// costed as that child, so _sPcode becomes the child's code.
+        /// </summary>
+        private void SetEachCalc_Ver3(int _iOcode, ref string _sPcode, DateTime _dtDate, out int nProdType,
+            out string dLastMonth, out string dLastDate, out string DCompDate,
+            out string strQuery, out string strPcodeIn, out string strQuery3020Part, out string sb_boru_query)
+        {
+            nProdType = 1;
+            string sbCode = string.Empty;
+            string BoxCode = string.Empty;
+            DataTable dtPcodeList = null;
+
+            // 이전 매입마감월 (ex. 이전 마감월이 2010-11로 표시)
+            string LastMonth = GetLastBeginMonth_Ver3(_dtDate);
+
+
+
+            // 이전 매입마감월로 변경
+            if (LastMonth != "0000-00")
+            {
+                dLastMonth = LastMonth.Replace("-", "");
+                dLastDate = LastMonth + "-01";
+            }
+            else
+            {
+                dLastMonth = "0";
+                if (Program.G_DBKIND == "MYSQL")
+                {
+                    dLastDate = "0000-00-00";
+                }
+                else
+                {
+                    dLastDate = "0000-01-01";
+                }
+            }
+
+            // 출고 내역 셋팅 시작 비교일자-1
+            DateTime tempDate = _dtDate.AddDays(-1);
+            tempDate = tempDate.Date;
+            DCompDate = tempDate.ToString("yyyy-MM-dd");
+
+
+
+
+
+            //11.17 상품이 속으로 들어있는지 확인
+            string strPcodeInQuery = string.Empty;
+            string sTqueryChkPcodeInYn = string.Empty;
+
+            // set_yn 0 is a single product, which can also pull in its boru_code and box_code
+            // products. set_yn 1 is a set: all its children and their boru/box codes are costed.
+            // Any other value looks up the child list, and a single child is costed as a plain
+            // product in place of the parent.
+            sTqueryChkPcodeInYn = "SELECT set_yn, boru_code, box_code FROM product_m WHERE code = " + _sPcode;
+
+            dtPcodeList = GVar.Db.GetDataTable(sTqueryChkPcodeInYn, true);
+            // If the lookup fails, or the code matches other than exactly one row, the code is
+            // costed alone as a plain product.
+            if (dtPcodeList == null)
+            {
+                nProdType = 1;
+                sbCode = string.Empty;
+                BoxCode = string.Empty;
+            }
+            else
+            {
+                if (dtPcodeList.Rows.Count == 1)
+                {
+                    if (int.Parse(dtPcodeList.Rows[0]["set_yn"].ToString()) == 0)
+                    {
+                        nProdType = 1;
+                        sbCode = dtPcodeList.Rows[0]["boru_code"].ToString();
+                        BoxCode = dtPcodeList.Rows[0]["box_code"].ToString();
+
+
+                    }
+                    else if (int.Parse(dtPcodeList.Rows[0]["set_yn"].ToString()) == 1)
+                    {
+                        nProdType = 2;
+                        sbCode = string.Empty;
+                        BoxCode = string.Empty;
+
+
+
+                        #region # 쿼리 셋팅#
+                        strPcodeInQuery = " SELECT a.child_pcode FROM";
+                        strPcodeInQuery = strPcodeInQuery + " (SELECT a.child_pcode";
+                        strPcodeInQuery = strPcodeInQuery + " FROM product_set AS a";
+                        strPcodeInQuery = strPcodeInQuery + " WHERE a.parent_pcode = " + _sPcode;
+                        strPcodeInQuery = strPcodeInQuery + " GROUP BY a.child_pcode";
+                        strPcodeInQuery = strPcodeInQuery + " UNION all";
+                        strPcodeInQuery = strPcodeInQuery + " SELECT ";
+                        if (Program.G_DBKIND == "MYSQL")
+                        {
+                            strPcodeInQuery = strPcodeInQuery + " IFNULL(a.boru_code, 0) AS child_pcode ";
+                        }
+                        else
+                        {
+                            strPcodeInQuery = strPcodeInQuery + " IIF(ISNULL(a.boru_code), 0, a.boru_code) as child_pcode ";
+                        }
+                        strPcodeInQuery = strPcodeInQuery + " from product_m AS a";
+                        strPcodeInQuery = strPcodeInQuery + " INNER JOIN";
+                        strPcodeInQuery = strPcodeInQuery + " (SELECT a.child_pcode";
+                        strPcodeInQuery = strPcodeInQuery + " FROM product_set AS a";
+                        strPcodeInQuery = strPcodeInQuery + " WHERE a.parent_pcode = " + _sPcode;
+                        strPcodeInQuery = strPcodeInQuery + " GROUP BY a.child_pcode) AS b ON a.code = b.child_pcode";
+                        strPcodeInQuery = strPcodeInQuery + " UNION ALL";
+                        strPcodeInQuery = strPcodeInQuery + " SELECT ";
+
+                        if (Program.G_DBKIND == "MYSQL")
+                        {
+                            strPcodeInQuery = strPcodeInQuery + " IFNULL(a.box_code ,0)  AS child_pcode ";
+                        }
+                        else
+                        {
+                            strPcodeInQuery = strPcodeInQuery + " IIF(ISNULL(a.box_code), 0, a.box_code) as child_pcode ";
+                        }
+                        strPcodeInQuery = strPcodeInQuery + " from product_m AS a";
+                        strPcodeInQuery = strPcodeInQuery + " INNER JOIN";
+                        strPcodeInQuery = strPcodeInQuery + " (SELECT a.child_pcode";
+                        strPcodeInQuery = strPcodeInQuery + " FROM product_set AS a";
+                        strPcodeInQuery = strPcodeInQuery + " WHERE a.parent_pcode = " + _sPcode;
+                        strPcodeInQuery = strPcodeInQuery + " GROUP BY a.child_pcode) AS b ON a.code = b.child_pcode) AS a";
+                        strPcodeInQuery = strPcodeInQuery + " GROUP BY a.child_pcode";
+                        #endregion # 쿼리 셋팅#
+                    }
+                    else
+                    {
+                        dtPcodeList = null;
+
+                        nProdType = 2;
+
+                        sTqueryChkPcodeInYn = "SELECT a.code, a.boru_code, a.box_code FROM product_m AS a";
+                        sTqueryChkPcodeInYn = sTqueryChkPcodeInYn + " INNER JOIN(SELECT a.child_pcode FROM product_set AS a";
+                        sTqueryChkPcodeInYn = sTqueryChkPcodeInYn + " WHERE";
+                        sTqueryChkPcodeInYn = sTqueryChkPcodeInYn + " a.parent_pcode = " + _sPcode;
+                        sTqueryChkPcodeInYn = sTqueryChkPcodeInYn + " ) AS b ON a.code = b.child_pcode";
+
+                        sbCode = string.Empty;
+                        BoxCode = string.Empty;
+
+                        dtPcodeList = GVar.Db.GetDataTable(sTqueryChkPcodeInYn, true);
+
+                        if (dtPcodeList != null)
+                        {
+                            if (dtPcodeList.Rows.Count == 1)
+                            {
+                                nProdType = 1;
+                                // _sPcode is replaced here, so every later query works on the one
+                                // child, not on the parent code.
+                                _sPcode = dtPcodeList.Rows[0]["code"].ToString();
+                                sbCode = dtPcodeList.Rows[0]["boru_code"].ToString();
+                                BoxCode = dtPcodeList.Rows[0]["box_code"].ToString();
+                            }
+                        }
+                    }
+                }
+                else
+                {
+                    nProdType = 1;
+                    sbCode = string.Empty;
+                    BoxCode = string.Empty;
+                }
+            }
+
+
+            strQuery = string.Empty;
+            strQuery3020Part = string.Empty;
+            strPcodeIn = string.Empty;
+
+
+
+            sb_boru_query = string.Empty;
+
+            // sb_boru_query limits rows to the set children. For a plain product, the parent codes
+            // also include its boru and box codes.
+            if (strPcodeInQuery == string.Empty)
+            {
+                sb_boru_query = " AND d.pcode in (SELECT a.child_pcode";
+                sb_boru_query = sb_boru_query + " FROM product_set AS a";
+                sb_boru_query = sb_boru_query + " WHERE";
+                if (sbCode == string.Empty && BoxCode == string.Empty)
+                {
+                    sb_boru_query = sb_boru_query + " a.parent_pcode = " + _sPcode;
+                }
+                else if (sbCode != string.Empty && BoxCode == string.Empty)
+                {
+                    sb_boru_query = sb_boru_query + "(a.parent_pcode = " + _sPcode;
+                    sb_boru_query = sb_boru_query + " OR a.parent_pcode = " + sbCode;
+                    sb_boru_query = sb_boru_query + ")";
+                }
+                else if (sbCode == string.Empty && BoxCode != string.Empty)
+                {
+                    sb_boru_query = sb_boru_query + "(a.parent_pcode = " + _sPcode;
+                    sb_boru_query = sb_boru_query + " OR a.parent_pcode = " + BoxCode;
+                    sb_boru_query = sb_boru_query + ")";
+                }
+                else if (sbCode != string.Empty && BoxCode != string.Empty)
+                {
+                    sb_boru_query = sb_boru_query + "(a.parent_pcode = " + _sPcode;
+                    sb_boru_query = sb_boru_query + " OR a.parent_pcode = " + sbCode;
+                    sb_boru_query = sb_boru_query + " OR a.parent_pcode = " + BoxCode;
+                    sb_boru_query = sb_boru_query + ")";
+                }
+
+                sb_boru_query = sb_boru_query + " GROUP BY a.child_pcode)";
+            }
+            else
+            {
+                sb_boru_query = " AND d.pcode in (";
+                sb_boru_query = sb_boru_query + strPcodeInQuery;
+                sb_boru_query = sb_boru_query + " )";
+            }
+
+
+
+
+
+
+            // 쿼리문 셋팅
+            strQuery = " AND s.ocode = " + _iOcode.ToString();
+            // pcode 1 is always excluded from the calculation.
+            strQuery = strQuery + " AND d.pcode <> 1";
+
+            strPcodeIn = string.Empty;
+
+            if (strPcodeInQuery == string.Empty)
+            {
+                if (sbCode == string.Empty && BoxCode == string.Empty)
+                {
+                    strPcodeIn = " AND d.pcode = " + _sPcode;
+                }
+                else if (sbCode != string.Empty && BoxCode == string.Empty)
+                {
+                    strPcodeIn = " AND (d.pcode = " + _sPcode;
+                    strPcodeIn = strPcodeIn + " OR d.pcode = " + sbCode;
+                    strPcodeIn = strPcodeIn + ")";
+                }
+                else if (sbCode == string.Empty && BoxCode != string.Empty)
+                {
+                    strPcodeIn = " AND (d.pcode = " + _sPcode;
+                    strPcodeIn = strPcodeIn + " OR d.pcode = " + BoxCode;
+                    strPcodeIn = strPcodeIn + ")";
+                }
+                else if (sbCode != string.Empty && BoxCode != string.Empty)
+                {
+                    strPcodeIn = " AND (d.pcode = " + _sPcode;
+                    strPcodeIn = strPcodeIn + " OR d.pcode = " + sbCode;
+                    strPcodeIn = strPcodeIn + " OR d.pcode = " + BoxCode;
+                    strPcodeIn = strPcodeIn + ")";
+                }
+            }
+            else
+            {
+                // In set mode the parent's own rows are included along with every child.
+                strPcodeIn = " AND (d.pcode in (";
+                strPcodeIn = strPcodeIn + strPcodeInQuery;
+                strPcodeIn = strPcodeIn + ")";
+                strPcodeIn = strPcodeIn + " OR d.pcode = " + _sPcode;
+                strPcodeIn = strPcodeIn + ")";
+            }
+
+            if (nProdType == 2)
+            {
+                strQuery3020Part = " AND d.pcode in ( select child_pcode from product_set as pset";
+                strQuery3020Part = strQuery3020Part + " where pset.parent_pcode = " + _sPcode;
+                strQuery3020Part = strQuery3020Part + ")";
+            }
+        }
+
         #region 이동평균 출고단가 계산
 
         /// <summary>
@@ -1111,12 +1125,7 @@ namespace CaldeRel
         protected void EachCalc_Ver3_General_MoveAvg(int _iOcode, string _sPcode, DateTime _dtDate)
         {
             string query = string.Empty;
-            int nProdType = 1;
-            string sbCode = string.Empty;
-            string BoxCode = string.Empty;
-            string strPcodeInQuery = string.Empty;
-
-            DataTable dtPcodeList = null;
+            int nProdType;
             DataTable dtOut = null;
 
             m_dTOutTable_Back = null;
@@ -1125,97 +1134,11 @@ namespace CaldeRel
             m_dTMoveTable_Back = null;
             m_iMoveSeq = 0;
 
-            // 이전 매입마감월 (ex. 이전 마감월이 2010-11로 표시)
-            string LastMonth = GetLastBeginMonth_Ver3(_dtDate);
-            string dLastMonth = "0";
-            string dLastDate = (Program.G_DBKIND == "MYSQL") ? "0000-00-00" : "0000-01-01";
-            if (LastMonth != "0000-00")
-            {
-                dLastMonth = LastMonth.Replace("-", "");
-                dLastDate = LastMonth + "-01";
-            }
-
-            // 출고 내역 셋팅 시작 비교일자-1
-            string DCompDate = _dtDate.AddDays(-1).ToString("yyyy-MM-dd");
-
-            // Product kind as in EachCalc_Ver3_General_FiFo: set_yn 0 is a single product with its
-            // boru and box codes, set_yn 1 a set (its children and their boru/box codes), any other
-            // value a parent whose one child, if it has exactly one, is costed in its place.
-            dtPcodeList = GVar.Db.GetDataTable("SELECT set_yn, boru_code, box_code FROM product_m WHERE code = ?", _sPcode);
-            if (dtPcodeList != null && dtPcodeList.Rows.Count == 1)
-            {
-                int nSetYn = int.Parse(dtPcodeList.Rows[0]["set_yn"].ToString());
-                if (nSetYn == 0)
-                {
-                    sbCode = dtPcodeList.Rows[0]["boru_code"].ToString();
-                    BoxCode = dtPcodeList.Rows[0]["box_code"].ToString();
-                }
-                else if (nSetYn == 1)
-                {
-                    nProdType = 2;
-
-                    string sChild = "SELECT a.child_pcode FROM product_set AS a WHERE a.parent_pcode = " + _sPcode + " GROUP BY a.child_pcode";
-                    string sBoru = (Program.G_DBKIND == "MYSQL") ? " IFNULL(a.boru_code, 0)" : " IIF(ISNULL(a.boru_code), 0, a.boru_code)";
-                    string sBox = (Program.G_DBKIND == "MYSQL") ? " IFNULL(a.box_code, 0)" : " IIF(ISNULL(a.box_code), 0, a.box_code)";
-
-                    strPcodeInQuery = " SELECT a.child_pcode FROM (" + sChild;
-                    strPcodeInQuery = strPcodeInQuery + " UNION ALL SELECT" + sBoru + " AS child_pcode FROM product_m AS a";
-                    strPcodeInQuery = strPcodeInQuery + " INNER JOIN (" + sChild + ") AS b ON a.code = b.child_pcode";
-                    strPcodeInQuery = strPcodeInQuery + " UNION ALL SELECT" + sBox + " AS child_pcode FROM product_m AS a";
-                    strPcodeInQuery = strPcodeInQuery + " INNER JOIN (" + sChild + ") AS b ON a.code = b.child_pcode) AS a";
-                    strPcodeInQuery = strPcodeInQuery + " GROUP BY a.child_pcode";
-                }
-                else
-                {
-                    nProdType = 2;
-
-                    query = "SELECT a.code, a.boru_code, a.box_code FROM product_m AS a";
-                    query = query + " INNER JOIN(SELECT a.child_pcode FROM product_set AS a WHERE a.parent_pcode = ? ) AS b ON a.code = b.child_pcode";
-
-                    dtPcodeList = GVar.Db.GetDataTable(query, _sPcode);
-                    if (dtPcodeList != null && dtPcodeList.Rows.Count == 1)
-                    {
-                        nProdType = 1;
-                        _sPcode = dtPcodeList.Rows[0]["code"].ToString();
-                        sbCode = dtPcodeList.Rows[0]["boru_code"].ToString();
-                        BoxCode = dtPcodeList.Rows[0]["box_code"].ToString();
-                    }
-                }
-            }
-
-            // 쿼리문 셋팅 (pcode 1 is always excluded)
-            string strQuery = " AND s.ocode = " + _iOcode.ToString() + " AND d.pcode <> 1";
-            string strPcodeIn = string.Empty;
-            string sb_boru_query = string.Empty;
-            string strQuery3020Part = string.Empty;
-
-            if (strPcodeInQuery == string.Empty)
-            {
-                // The product's own code, OR'd with its boru and box codes when it has them.
-                string sOrParent = string.Empty;
-                string sOrPcode = string.Empty;
-                foreach (string sCode in new string[] { sbCode, BoxCode })
-                {
-                    if (sCode == string.Empty) continue;
-                    sOrParent = sOrParent + " OR a.parent_pcode = " + sCode;
-                    sOrPcode = sOrPcode + " OR d.pcode = " + sCode;
-                }
-                sb_boru_query = " AND d.pcode in (SELECT a.child_pcode FROM product_set AS a WHERE";
-                sb_boru_query = sb_boru_query + ((sOrParent == string.Empty) ? " a.parent_pcode = " + _sPcode : "(a.parent_pcode = " + _sPcode + sOrParent + ")");
-                sb_boru_query = sb_boru_query + " GROUP BY a.child_pcode)";
-                strPcodeIn = (sOrPcode == string.Empty) ? " AND d.pcode = " + _sPcode : " AND (d.pcode = " + _sPcode + sOrPcode + ")";
-            }
-            else
-            {
-                // In set mode the parent's own rows are included along with every child.
-                sb_boru_query = " AND d.pcode in (" + strPcodeInQuery + " )";
-                strPcodeIn = " AND (d.pcode in (" + strPcodeInQuery + ") OR d.pcode = " + _sPcode + ")";
-            }
-
-            if (nProdType == 2)
-            {
-                strQuery3020Part = " AND d.pcode in ( select child_pcode from product_set as pset where pset.parent_pcode = " + _sPcode + ")";
-            }
+            // Closing month, product kind and filters as for first-in-first-out.
+            string dLastMonth, dLastDate, DCompDate;
+            string strQuery, strPcodeIn, strQuery3020Part, sb_boru_query;
+            SetEachCalc_Ver3(_iOcode, ref _sPcode, _dtDate, out nProdType, out dLastMonth, out dLastDate, out DCompDate,
+                out strQuery, out strPcodeIn, out strQuery3020Part, out sb_boru_query);
 
             // 해당상품 단가계산 테이블 초기화 (calc type 1: the *_backa columns)
             SetCostInit_Each_Ver3(_dtDate, strQuery, strPcodeIn, 1);
