@@ -401,7 +401,6 @@ namespace CaldeRel
                     // Both sides are compared as doubles. A write happens only when they differ.
                     if (ConvertToDouble(R["qnt"].ToString()) != ConvertToDouble(dValue.ToString()))
                     {
-                        object[] values = new object[0];
                         if (GVar.Db.GetRowCount("invn_real", string.Format("pcode = '{0}' AND ocode = {1} AND scode = {2}", R["pcode"].ToString(), R["ocode"].ToString(), R["scode"].ToString()), true) > 0)
                         {
                             sql = " UPDATE invn_real";
@@ -411,13 +410,7 @@ namespace CaldeRel
                             sql += " AND ocode = " + R["ocode"].ToString();
                             sql += " AND scode = " + R["scode"].ToString();
                         }
-                        else
-                        {
-                            // No row yet: it is inserted, as CurrentStockRepair_Ver3 does for stock_current.
-                            sql = " INSERT INTO invn_real (pcode, ocode, scode, qnt, lastmodify) VALUES (?, ?, ?, ?, ?)";
-                            values = new object[] { sPcode, R["ocode"], R["scode"], dValue, DateTime.Now };
-                        }
-                        if (GVar.Db.ExecuteNonQuerySilent(sql, values) < 0)
+                        if (GVar.Db.ExecuteNonQuerySilent(sql) < 0)
                         {
                             return false;
                         }
