@@ -169,11 +169,11 @@ namespace MjLib.DB
             return dt;
         }
 
-        public int ExecuteNonQuery(string sql)
+        public int ExecuteNonQuery(string sql, params object[] values)
         {
             return Run(conn =>
             {
-                using (DbCommand cmd = Command(conn, sql))
+                using (DbCommand cmd = Command(conn, sql, values))
                     return cmd.ExecuteNonQuery();
             });
         }
@@ -183,11 +183,7 @@ namespace MjLib.DB
         {
             try
             {
-                return Run(conn =>
-                {
-                    using (DbCommand cmd = Command(conn, sql, values))
-                        return cmd.ExecuteNonQuery();
-                });
+                return ExecuteNonQuery(sql, values);
             }
             catch (Exception)
             {
