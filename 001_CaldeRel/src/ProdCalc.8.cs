@@ -1120,7 +1120,7 @@ namespace CaldeRel
         /// one site (_iOcode) from _dtDate on. The product kind and the filters are those of
         /// EachCalc_Ver3_General_FiFo; the costing is that of the moving-average worker
         /// (ProdCalcMutilThreadOnly1_Ver3.ProdCalc_MoveAvg_Ver3), run on this class's ledger fields
-        /// through GetBeforeMovePrice_New: a single pass, with no repricing of receipts.
+        /// through GetBeforeMovePrice_New: a single pass, in which a move prices its receiving side.
         /// </summary>
         protected void EachCalc_Ver3_General_MoveAvg(int _iOcode, string _sPcode, DateTime _dtDate)
         {
@@ -1254,6 +1254,13 @@ namespace CaldeRel
                         // to a whole unit.
                         GVar.Db.ExecuteNonQuerySilent(" update stock_move set price_backa = ?, price_backa_novat = ?, data_updated = data_updated where nidx = ? and price_backa <> ?",
                             Math.Round(dPriceData / dTemp, 0), Math.Round(dPriceDataVat / dTemp, 0), dr["midx"], Math.Round(dPriceData / dTemp, 0));
+                        // The move's receiving side (part 2) is folded into the other store's
+                        // average at this price.
+                        foreach (DataRow drIn in m_dTInTable_Back.Select("midx = " + dr["midx"]?.ToString() + " and part = 2"))
+                        {
+                            drIn["price"] = Math.Round(dPriceData / dTemp, 0);
+                            drIn["price_novat"] = Math.Round(dPriceDataVat / dTemp, 0);
+                        }
                         break;
                     case "3":   //수정
                         GVar.Db.ExecuteNonQuerySilent(" update stock_edit set price_backa = ?, price_backa_novat = ? where nidx = ?",

@@ -1263,6 +1263,13 @@ namespace CaldeRel
                         // Rows already holding this price are not touched.
                         Query = Query + " and price_backa <> " + Math.Round(dCurPrice / dTempAmt, 0).ToString();
                         GVar.Db.ExecuteNonQuerySilent(Query);
+                        // The move's receiving side (part 2) is folded into the other store's
+                        // average at this price.
+                        foreach (DataRow dRowIn in m_dTInTable_Back.Select("midx = " + dRowCs["midx"]?.ToString() + " and part = 2"))
+                        {
+                            dRowIn["price"] = Math.Round(dCurPrice / dTempAmt, 0);
+                            dRowIn["price_novat"] = Math.Round(dCurPrice_Novat / dTempAmt, 0);
+                        }
                         break;
                     case "3":   //수정
                         Query = string.Empty;

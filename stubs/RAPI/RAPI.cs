@@ -46,6 +46,8 @@ namespace OpenNETCF.Desktop.Communication
         public void CreateProcess(string devicePath)
         {
             string path = MapPath(devicePath);
+            // A file on a device runs without an execute bit, so one copied here is made runnable.
+            Process.Start("chmod", "+x \"" + path + "\"").WaitForExit();
             ProcessStartInfo psi = new ProcessStartInfo(path);
             psi.UseShellExecute = false;
             psi.WorkingDirectory = Path.GetDirectoryName(path);

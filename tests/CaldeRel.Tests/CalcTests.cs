@@ -112,11 +112,13 @@ namespace CaldeRel.Tests
                 "INSERT INTO buy_d (midx, seq, pcode, scode, qty, tot_amt, vat) VALUES (1, 1, 101, 1, 10, 11000, 1000), (2, 1, 101, 1, 5, 6600, 500),"
                     + " (3, 1, 101, 1, 2, 3200, 200), (4, 1, 102, 1, 10, 3300, 300)",
                 "INSERT INTO sale_m (midx, dealdate, ccode, ocode) VALUES (1, '2024-01-07', 7, 1), (2, '2024-01-12', 7, 1), (3, '2024-02-03', 7, 1),"
-                    + " (4, '2024-02-05', 7, 1), (5, '2024-02-10', 7, 1), (6, '2024-02-08', 7, 1), (7, '2024-02-12', 8, 1)",
+                    + " (4, '2024-02-05', 7, 1), (5, '2024-02-10', 7, 1), (6, '2024-02-08', 7, 1), (7, '2024-02-12', 8, 1),"
+                    + " (8, '2024-01-15', 8, 1)",
                 "INSERT INTO sale_d (midx, seq, pcode, scode, qty, origin_midx, origin_seq) VALUES (1, 1, 101, 1, 4, 0, 0), (2, 1, 101, 1, 3, 0, 0),"
-                    + " (3, 1, 101, 1, 6, 0, 0), (4, 1, 101, 1, -2, 3, 1), (5, 1, 101, 1, 5, 0, 0), (6, 1, 200, 1, 1, 0, 0), (7, 1, 101, 2, 1, 0, 0)",
+                    + " (3, 1, 101, 1, 6, 0, 0), (4, 1, 101, 1, -2, 3, 1), (5, 1, 101, 1, 5, 0, 0), (6, 1, 200, 1, 1, 0, 0), (7, 1, 101, 2, 1, 0, 0),"
+                    + " (8, 1, 102, 2, 1, 0, 0)",
                 "INSERT INTO sale_d_set (midx, seq, pcode, qty) VALUES (6, 1, 101, 2), (6, 1, 102, 1)",
-                "INSERT INTO stock_move (dealdate, pcode, ocode_o, scode_o, ocode_i, scode_i, qty) VALUES ('2024-01-11', 101, 1, 1, 1, 2, 1)",
+                "INSERT INTO stock_move (dealdate, pcode, ocode_o, scode_o, ocode_i, scode_i, qty) VALUES ('2024-01-11', 101, 1, 1, 1, 2, 1), ('2024-01-12', 102, 1, 1, 1, 2, 1)",
                 "INSERT INTO stock_edit (dealdate, pcode, ocode, scode, qty) VALUES ('2024-01-13', 101, 1, 1, -1)");
             const string costs = "SELECT cost_amt_backf, cost_amt_backf_novat, cost_amt_backa, cost_amt_backa_novat FROM sale_d ORDER BY midx";
 
@@ -135,11 +137,12 @@ namespace CaldeRel.Tests
                 + "8000 7500 3200 3000; "                // s5 after the set took the return: L4 2 x 1600 + 3 beyond at 1600;
                                                          // moving average: only the 2 on hand (L4)
                 + "2896.66 2666.66 330 300; "            // the set: its 2 A drew the returned units (2 x 1283.33), B 330
-                + "1100 1000 1200 1100",                 // s7 at store 2: the moved unit
+                + "1100 1000 1200 1100; "                // s7 at store 2: the moved unit
+                + "330 300 330 300",                     // s8: B moved to store 2 on 01-12, sold there in the same month
                 Rows(costs));
             Assert.Equal("2566.66 2366.66 0 0; 330 300 330 300",
                 Rows("SELECT cost_amt_backf, cost_amt_backf_novat, cost_amt_backa, cost_amt_backa_novat FROM sale_d_set ORDER BY pcode"));
-            Assert.Equal("1100 1000 1200 1100", Rows("SELECT price_backf, price_backf_novat, price_backa, price_backa_novat FROM stock_move"));
+            Assert.Equal("1100 1000 1200 1100; 330 300 330 300", Rows("SELECT price_backf, price_backf_novat, price_backa, price_backa_novat FROM stock_move ORDER BY pcode"));
 
             // L1 corrected to 1188 (1088); request for 101 from 01-12: 101 alone, then the set 200
             // with all its parts. Moving average: 6 left after s1 at 7128 (6528), with L2 on 01-11
@@ -154,9 +157,10 @@ namespace CaldeRel.Tests
                 + "-2596 -2396 0 0; "                    // 2 x 7788 / 6
                 + "8000 7500 3200 3000; "
                 + "2926 2696 330 300; "                  // 2 x 1298 + 330
-                + "1100 1000 1200 1100",                 // the moved unit keeps m1's cost
+                + "1100 1000 1200 1100; "                // the moved unit keeps m1's cost
+                + "330 300 330 300",                     // s8: B's move is recosted with the set
                 Rows(costs));
-            Assert.Equal("1100 1000 1200 1100", Rows("SELECT price_backf, price_backf_novat, price_backa, price_backa_novat FROM stock_move"));
+            Assert.Equal("1100 1000 1200 1100; 330 300 330 300", Rows("SELECT price_backf, price_backf_novat, price_backa, price_backa_novat FROM stock_move ORDER BY pcode"));
             Assert.Equal("1188 1088 1248 1148", Rows("SELECT price_backf, price_backf_novat, price_backa, price_backa_novat FROM stock_edit"));
 
             // With 자동원가계산_이동평균사용 at 0 a request recosts first-in-first-out only.
