@@ -35,6 +35,8 @@ namespace CaldeRel
         public LogFile2(string filepath)
         {
             this.filepath = filepath;
+            exceptionfilepath = Path.ChangeExtension(filepath, null) + "_Exception" + Path.GetExtension(filepath);
+            succpath = Path.ChangeExtension(filepath, null) + "_Succ" + Path.GetExtension(filepath);
         }
 
         public void WriteLine(string msg)

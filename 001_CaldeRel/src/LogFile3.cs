@@ -36,6 +36,8 @@ namespace CaldeRel
         public LogFile3(string filepath)
         {
             this.filepath = filepath;
+            exceptionfilepath = Path.ChangeExtension(filepath, null) + "_Exception" + Path.GetExtension(filepath);
+            succpath = Path.ChangeExtension(filepath, null) + "_Succ" + Path.GetExtension(filepath);
         }
 
         public void WriteLine(string msg)

@@ -37,7 +37,9 @@ namespace CaldeRel
         public MainFrom()
         {
             this.InitializeComponent();
-            this.Region = Region.FromHrgn(CreateRoundRectRgn(0, 0, base.Width, base.Height, 20, 20));
+            IntPtr hRgn = CreateRoundRectRgn(0, 0, base.Width, base.Height, 20, 20);
+            this.Region = Region.FromHrgn(hRgn);
+            this.Region.ReleaseHrgn(hRgn);
             this.Opacity = 0.0;
             base.ShowInTaskbar = false;
         }
@@ -62,14 +64,16 @@ namespace CaldeRel
                 }
                 text = text + " WHERE";
                 text = text + " repair_type = 4 AND repair_state = 0";
-                if (GVar.Db3.ExecuteNonQuerySilent(text) > 0)
+                if (GVar.Db3.ExecuteNonQuery(text) > 0)
                 {
                     MessageBox.Show("처리하였습니다.", "확인");
                 }
                 this.ViewWaitCount();
             }
-            catch (Exception)
+            catch (Exception exception)
             {
+                GVar.logGlobal.WriteLineExceptionError("[대기건처리오류]", exception.ToString());
+                MessageBox.Show(exception.Message, "오류");
             }
         }
 
@@ -91,18 +95,20 @@ namespace CaldeRel
                     return;
                 }
                 text = "UPDATE `options` SET `optvalue`='0' WHERE  `optname`='실시간점검1회성'";
-                GVar.Db3.ExecuteNonQuerySilent(text);
+                GVar.Db3.ExecuteNonQuery(text);
                 text = "delete from calcmonthlist_temp";
-                GVar.Db3.ExecuteNonQuerySilent(text);
+                GVar.Db3.ExecuteNonQuery(text);
                 text = "delete from calclist_temp";
-                GVar.Db3.ExecuteNonQuerySilent(text);
+                GVar.Db3.ExecuteNonQuery(text);
                 text = "UPDATE `options` SET `optvalue`='0' WHERE  `optname`='실시간이익계산1회성'";
-                GVar.Db3.ExecuteNonQuerySilent(text);
+                GVar.Db3.ExecuteNonQuery(text);
                 MessageBox.Show("처리하였습니다.", "확인");
                 this.btn_ReCalc.Visible = false;
             }
-            catch (Exception)
+            catch (Exception exception)
             {
+                GVar.logGlobal.WriteLineExceptionError("[재계산초기화오류]", exception.ToString());
+                MessageBox.Show(exception.Message, "오류");
             }
         }
 
@@ -175,6 +181,10 @@ namespace CaldeRel
                     base.Cursor = Cursors.Arrow;
                     return str3;
                 }
+            }
+            finally
+            {
+                client.Dispose();
             }
             base.Cursor = Cursors.Arrow;
             int index = str2.IndexOf(';');

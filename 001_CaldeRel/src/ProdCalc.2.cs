@@ -578,7 +578,7 @@ namespace CaldeRel
             _sql += "SELECT 1, t.pscode AS pcode, s.scode, SUM(t.qnt * s.qnt) AS sumqnt";
             _sql += " FROM ((sale AS s";
             _sql += " INNER JOIN product_m AS p on s.pcode = p.code)";
-            _sql += " INNER JOIN prodset AS t ON s.pcode = t.pscode)";
+            _sql += " INNER JOIN prodset AS t ON s.pcode = t.pcode)";
             if (Program.G_DBKIND == "MYSQL")
             {
                 _sql += " WHERE s.dealdate BETWEEN '" + _sDataFrom + "' AND '" + _sDataTo + "'";
@@ -606,7 +606,7 @@ namespace CaldeRel
 
             _sql += " FROM (invn_move AS s";
             _sql += " INNER JOIN product_m AS p ON s.pcode = p.code) ";
-            _sql += " INNER JOIN prodset AS t on s.pcode = t.pscode";
+            _sql += " INNER JOIN prodset AS t on s.pcode = t.pcode";
             if (Program.G_DBKIND == "MYSQL")
             {
                 _sql += " WHERE s.dealdate BETWEEN '" + _sDataFrom + "' AND '" + _sDataTo + "'";
@@ -620,6 +620,7 @@ namespace CaldeRel
             strWHERE_invn = strWHERE_invn.Replace("s.scode", "s.scode_o");
             _sql += strWHERE_invn;
             _sql += _sWHERE_Prod.Replace("s.pcode", "t.pcode");
+            _sql += " GROUP BY t.pscode, s.scode_o";
             _sql += " UNION ALL ";
 
             _sql += "SELECT 3, t.pscode AS pcode, s.scode,";
@@ -632,8 +633,8 @@ namespace CaldeRel
                 _sql += " IIF(ISNULL(SUM(t.qnt * s.qnt) * -1), 0, SUM(t.qnt * s.qnt) * -1) as sumqnt";
             }
 
-            _sql += " FROM invn_edit AS s";
-            _sql += " INNER JOIN prodset AS t on s.pcode = t.pscode";
+            _sql += " FROM (invn_edit AS s";
+            _sql += " INNER JOIN prodset AS t on s.pcode = t.pcode)";
             _sql += " INNER JOIN product_m AS p ON t.pcode = p.code";
             if (Program.G_DBKIND == "MYSQL")
             {
@@ -646,6 +647,7 @@ namespace CaldeRel
             _sql += " AND s.qnt < 0";
             _sql += _sWHERE;
             _sql += _sWHERE_Prod.Replace("s.pcode", "t.pcode");
+            _sql += " GROUP BY t.pscode, s.scode";
 
             _sql += " UNION ALL ";
 
@@ -658,9 +660,9 @@ namespace CaldeRel
             {
                 _sql += " IIF(ISNULL(SUM(d.qnt) * -1), 0, SUM(d.qnt) * -1) as sumqnt";
             }
-            _sql += " FROM makelist_m AS s";
-            _sql += " INNER JOIN makelist_d AS d ON s.code=d.code";
-            _sql += " INNER JOIN product_m AS p ON s.pcode=p.code";
+            _sql += " FROM ((makelist_m AS s";
+            _sql += " INNER JOIN makelist_d AS d ON s.code=d.code)";
+            _sql += " INNER JOIN product_m AS p ON s.pcode=p.code)";
             _sql += " INNER JOIN prodset AS t ON d.pcode = t.pscode";
             if (Program.G_DBKIND == "MYSQL")
             {
@@ -670,9 +672,10 @@ namespace CaldeRel
             {
                 _sql += " WHERE s.dealdate BETWEEN #" + _sDataFrom + "# AND #" + _sDataTo + "#";
             }
-            _sql += "AND s.maketype=3";    // 해체는 제외
+            _sql += " AND s.maketype=3";    // 해체는 제외
             _sql += _sWHERE;
             _sql += _sWHERE_Prod.Replace("s.pcode", "t.pcode");
+            _sql += " GROUP BY d.pcode, s.scode";
 
             // 정렬
             _sql += " ORDER BY pcode, 3, 1";
@@ -764,7 +767,7 @@ namespace CaldeRel
             if (dt == null)
                 return null;
 
-            if (dt.Rows.Count == 0)
+            if (dt.Rows.Count == 0 || dt.Rows[0]["code"] == DBNull.Value)
                 return null;
 
             return dt;
@@ -805,7 +808,7 @@ namespace CaldeRel
             if (dt == null)
                 return null;
 
-            if (dt.Rows.Count == 0)
+            if (dt.Rows.Count == 0 || dt.Rows[0]["code"] == DBNull.Value)
                 return null;
 
             return dt;

@@ -325,6 +325,7 @@ namespace CaldeRel
             // inside a worker that skips Set would hang this method.
             WaitHandle[] waitHandles = manualEvents;   
             WaitHandle.WaitAll(waitHandles);
+            foreach (ManualResetEvent manualEvent in manualEvents) manualEvent.Dispose();
 
             iLoofCnt = 0;
             for (; iLoofCnt < _dtTable.Rows.Count; iLoofCnt++)
@@ -530,6 +531,7 @@ namespace CaldeRel
             // filters are renamed to those columns.
             sSQL = _sWHERE.Replace("s.ocode", "s.ocode_o");
             sSQL = sSQL.Replace("s.scode", "s.scode_o");
+            sSQL = sSQL.Replace("d.pcode", "s.pcode");
             sTemp += sSQL;
             sSQL = _sWHERE_Prod.Replace("d.pcode", "s.pcode");
             sTemp += sSQL;
@@ -563,8 +565,7 @@ namespace CaldeRel
             // <> 0.
             sTemp += " AND s.qty < 0";
 
-            sSQL = _sWHERE.Replace("s.ocode", "s.ocode_o");
-            sSQL = sSQL.Replace("s.scode", "s.scode_o");
+            sSQL = _sWHERE.Replace("d.pcode", "s.pcode");
             sTemp += sSQL;
             sSQL = _sWHERE_Prod.Replace("d.pcode", "s.pcode");
             sTemp += sSQL;

@@ -124,7 +124,7 @@ namespace CaldeRel
       sql += " INNER JOIN buy_d AS d ON s.midx = d.midx)";
       sql += " INNER JOIN buy_d_set AS t ON (d.midx = t.midx AND d.seq = t.seq)) ";
       sql += " INNER JOIN product_m AS m ON (d.pcode = m.code AND m.set_yn = 2)) ";
-      sql += " INNER JOIN product_d AS p ON (m.code = p.pcode AND p.ocode = " + ocode + "))";
+      sql += " INNER JOIN product_d AS p ON (t.pcode = p.pcode AND p.ocode = " + ocode + "))";
       sql += "  WHERE " + dateRange;
       sql += " AND t.qty < 0 ";
       sql += _sWHERE;
@@ -184,9 +184,10 @@ namespace CaldeRel
       if (Program.G_JEGO3YN && Program.G_bCalcMake)
       {
         sql += " UNION ALL";
-        sql += " SELECT 4 AS maintype, s.pcode as pcode, s.scode as scode, (s.qty - s.badqty) * -1 as qty, s.midx as midx, s.dealdate, 0 as bprice, 0 as seq, IFNULL(s.ccode,0) as ccode, s.pcode as setcode, s.ocode, 0 as wseq";
+        sql += " SELECT 4 AS maintype, s.pcode as pcode, s.scode as scode, (s.qty - s.badqty) * -1 as qty, s.midx as midx, s.dealdate, pd.buyprice as bprice, 0 as seq, IFNULL(s.ccode,0) as ccode, s.pcode as setcode, s.ocode, 0 as wseq";
         sql += " FROM makelist_m AS s";
         sql += " INNER JOIN product_m AS p ON (s.pcode = p.code and p.set_yn = 0)";
+        sql += " INNER JOIN product_d as pd on (p.code = pd.pcode and pd.ocode = " + ocode + ")";
         sql += " WHERE";
         sql += " " + dateRange;
         sql += _sWHERE.Replace("d.pcode", "s.pcode");
@@ -194,7 +195,7 @@ namespace CaldeRel
         sql += " AND s.qty <> 0 ";
         sql += " AND s.makemode = 1";
         sql += " UNION ALL";
-        sql += " SELECT 4 AS maintype, d.pcode as pcode, d.scode as scode, d.qty as qty, s.midx as midx, s.dealdate, pd.buyprice as bprice, d.seq as seq, IFNULL(s.ccode,0) as ccode, d.pcode as setcode, s.ocode, 0 as wseq";
+        sql += " SELECT 4 AS maintype, d.pcode as pcode, d.scode as scode, d.qty as qty, s.midx as midx, s.dealdate, pd.buyprice as bprice, d.seq as seq, IFNULL(s.ccode,0) as ccode, d.pcode as setcode, d.ocode, 0 as wseq";
         sql += " FROM makelist_m AS s";
         sql += " INNER JOIN makelist_d AS d ON (s.midx = d.midx)";
         sql += " INNER JOIN product_m AS p ON (d.pcode = p.code and p.set_yn = 0)";
@@ -209,7 +210,7 @@ namespace CaldeRel
       if (Program.G_WORIYN)
       {
         sql += " UNION ALL";
-        sql += " SELECT 6 AS maintype, d.pcode as pcode, d.scode as scode, d.qty as qty, s.midx as midx, s.dealdate, pd.buyprice as bprice, d.seq as seq, IFNULL(s.ccode,0) as ccode, d.pcode as setcode, s.ocode, d.wseq as wseq";
+        sql += " SELECT 6 AS maintype, d.pcode as pcode, d.scode as scode, d.qty as qty, s.midx as midx, s.dealdate, pd.buyprice as bprice, d.seq as seq, IFNULL(s.ccode,0) as ccode, d.pcode as setcode, d.ocode, d.wseq as wseq";
         sql += " FROM sale_ord_m AS s";
         sql += " INNER JOIN makeord_wori_w AS d ON (s.midx = d.midx)";
         sql += " INNER JOIN product_m AS p ON (d.pcode = p.code and p.set_yn = 0)";

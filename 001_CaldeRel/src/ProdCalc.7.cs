@@ -19,7 +19,7 @@ namespace CaldeRel
             strWhere = " SELECT a.part, a.pcode, a.scode, a.sumqnt ";
             strWhere += " FROM ";
             strWhere += " ( ";
-            strWhere += " select 0 as part, pcode, scode, ";
+            strWhere += " select 0 as part, 0 as setyn, pcode, scode, ";
             if (Program.G_DBKIND == "MYSQL")
             {
                 strWhere += " ifnull(sum(qty) ,0) * -1 as sumqnt ";
@@ -45,7 +45,7 @@ namespace CaldeRel
 
 
             strWhere += " select";
-            strWhere += " 1 as part, d.pcode, d.scode, ";
+            strWhere += " 1 as part, 0 as setyn, d.pcode, d.scode, ";
             if (Program.G_DBKIND == "MYSQL")
             {
                 strWhere += " ifnull(sum(d.qty) ,0) as sumqnt";
@@ -78,7 +78,7 @@ namespace CaldeRel
 
             strWhere += " UNION ALL ";
 
-            strWhere += " SELECT 2 AS part, s.pcode, s.scode_o as scode, ";
+            strWhere += " SELECT 2 AS part, 0 AS setyn, s.pcode, s.scode_o as scode, ";
             if (Program.G_DBKIND == "MYSQL")
             {
                 strWhere += " IFNULL(sum(s.qty),0) as sumqnt ";
@@ -111,7 +111,7 @@ namespace CaldeRel
 
 
             strWhere += " UNION ALL ";
-            strWhere += " SELECT 3 AS part, s.pcode, s.scode as scode, ";
+            strWhere += " SELECT 3 AS part, 0 AS setyn, s.pcode, s.scode as scode, ";
             if (Program.G_DBKIND == "MYSQL")
             {
                 strWhere += " IFNULL(sum(s.qty * -1),0) as sumqnt";
@@ -143,7 +143,7 @@ namespace CaldeRel
             if (Program.G_JEGO3YN == true && Program.G_bCalcMake == true)
             {
                 strWhere += " UNION ALL";
-                strWhere += " SELECT 4 AS part, s.pcode as pcode, s.scode as scode,";
+                strWhere += " SELECT 4 AS part, 0 AS setyn, s.pcode as pcode, s.scode as scode,";
                 if (Program.G_DBKIND == "MYSQL")
                 {
                     strWhere += " IFNULL(SUM(s.qty - s.badqty) * -1,0) AS sumqnt ";
@@ -174,7 +174,7 @@ namespace CaldeRel
                 strWhere += " GROUP BY s.pcode, s.scode";
 
                 strWhere += " UNION ALL";
-                strWhere += " SELECT 4 AS part, d.pcode as pcode, d.scode as scode,";
+                strWhere += " SELECT 4 AS part, 0 AS setyn, d.pcode as pcode, d.scode as scode,";
                 if (Program.G_DBKIND == "MYSQL")
                 {
                     strWhere += " IFNULL(SUM(d.qty),0) AS sumqnt ";
@@ -209,7 +209,7 @@ namespace CaldeRel
             if (Program.G_WORIYN == true)
             {
                 strWhere += " UNION ALL";
-                strWhere += " SELECT 6 AS part, d.pcode as pcode, d.scode as scode,";
+                strWhere += " SELECT 6 AS part, 0 AS setyn, d.pcode as pcode, d.scode as scode,";
                 if (Program.G_DBKIND == "MYSQL")
                 {
                     strWhere += " IFNULL(SUM(d.qty),0) AS sumqnt ";
@@ -243,7 +243,7 @@ namespace CaldeRel
 
             strWhere += " UNION ALL ";
 
-            strWhere += " SELECT 5 AS part, d.pcode, d.scode, ";
+            strWhere += " SELECT 5 AS part, 0 AS setyn, d.pcode, d.scode, ";
             if (Program.G_DBKIND == "MYSQL")
             {
                 strWhere += " IFNULL(SUM(d.qty) * -1,0) AS sumqnt ";
@@ -273,7 +273,7 @@ namespace CaldeRel
 
             strWhere += " UNION ALL ";
 
-            strWhere += " SELECT 5 AS part, t.pcode, d.scode, ";
+            strWhere += " SELECT 5 AS part, 1 AS setyn, t.pcode, d.scode, ";
             if (Program.G_DBKIND == "MYSQL")
             {
                 strWhere += " IFNULL(SUM(t.qty) * -1,0) AS sumqnt ";
@@ -309,7 +309,7 @@ namespace CaldeRel
 
             strWhere += " UNION ALL";
             strWhere += " SELECT ";
-            strWhere += " 1 as part, t.pcode as pcode, d.scode, ";
+            strWhere += " 1 as part, 1 as setyn, t.pcode as pcode, d.scode, ";
             if (Program.G_DBKIND == "MYSQL")
             {
                 strWhere += " ifnull(sum(t.qty),0) as sumqnt ";
@@ -350,7 +350,7 @@ namespace CaldeRel
 
             strWhere += " UNION ALL ";
 
-            strWhere += " select 0 as part, pcode, scode, ";
+            strWhere += " select 0 as part, 0 as setyn, pcode, scode, ";
             if (Program.G_DBKIND == "MYSQL")
             {
                 strWhere += " ifnull(sum(qty) ,0) * -1 as sumqnt ";
@@ -373,7 +373,7 @@ namespace CaldeRel
 
             strWhere += " UNION ALL";
             strWhere += " select";
-            strWhere += " 1 as part, d.pcode, d.scode, ";
+            strWhere += " 1 as part, 0 as setyn, d.pcode, d.scode, ";
             if (Program.G_DBKIND == "MYSQL")
             {
                 strWhere += " ifnull(sum(d.qty) ,0) as sumqnt";
@@ -404,7 +404,7 @@ namespace CaldeRel
             strWhere += " group by d.pcode, d.scode";
             strWhere += " UNION ALL ";
 
-            strWhere += " SELECT 2 AS part, s.pcode, s.scode_o as scode, ";
+            strWhere += " SELECT 2 AS part, 0 AS setyn, s.pcode, s.scode_o as scode, ";
             if (Program.G_DBKIND == "MYSQL")
             {
                 strWhere += " IFNULL(sum(s.qty),0) as sumqnt ";
@@ -437,7 +437,7 @@ namespace CaldeRel
             
 
             strWhere += " UNION ALL ";
-            strWhere += " SELECT 3 AS part, s.pcode, s.scode as scode, ";
+            strWhere += " SELECT 3 AS part, 0 AS setyn, s.pcode, s.scode as scode, ";
 
             if (Program.G_DBKIND == "MYSQL")
             {
@@ -471,7 +471,7 @@ namespace CaldeRel
             {
                 strWhere += " UNION ALL";
 
-                strWhere += " SELECT 4 AS part, s.pcode as pcode, s.scode as scode,";
+                strWhere += " SELECT 4 AS part, 0 AS setyn, s.pcode as pcode, s.scode as scode,";
                 if (Program.G_DBKIND == "MYSQL")
                 {
                     strWhere += " IFNULL(SUM(s.qty - s.badqty) * -1,0) AS sumqnt ";
@@ -502,7 +502,7 @@ namespace CaldeRel
                 strWhere += " GROUP BY s.pcode, s.scode";
 
                 strWhere += " UNION ALL";
-                strWhere += " SELECT 4 AS part, d.pcode as pcode, d.scode as scode,";
+                strWhere += " SELECT 4 AS part, 0 AS setyn, d.pcode as pcode, d.scode as scode,";
                 if (Program.G_DBKIND == "MYSQL")
                 {
                     strWhere += " IFNULL(SUM(d.qty),0) AS sumqnt ";
@@ -539,7 +539,7 @@ namespace CaldeRel
             if (Program.G_WORIYN == true)
             {
                 strWhere += " UNION ALL";
-                strWhere += " SELECT 6 AS part, d.pcode as pcode, d.scode as scode,";
+                strWhere += " SELECT 6 AS part, 0 AS setyn, d.pcode as pcode, d.scode as scode,";
                 if (Program.G_DBKIND == "MYSQL")
                 {
                     strWhere += " IFNULL(SUM(d.qty),0) AS sumqnt ";
@@ -573,7 +573,7 @@ namespace CaldeRel
 
             strWhere += " UNION ALL ";
 
-            strWhere += " SELECT 5 AS part, d.pcode, d.scode, ";
+            strWhere += " SELECT 5 AS part, 0 AS setyn, d.pcode, d.scode, ";
             if (Program.G_DBKIND == "MYSQL")
             {
                 strWhere += " IFNULL(SUM(d.qty) * -1,0) AS sumqnt ";
@@ -603,7 +603,7 @@ namespace CaldeRel
 
             strWhere += " ) AS a";
 
-            strWhere += " GROUP BY a.part, a.pcode, a.scode, a.sumqnt ";
+            strWhere += " GROUP BY a.part, a.setyn, a.pcode, a.scode, a.sumqnt ";
             strWhere += " ORDER BY a.pcode, 3, 1";
             #endregion
             try

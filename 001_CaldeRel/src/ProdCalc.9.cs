@@ -173,20 +173,16 @@ namespace CaldeRel
                 DataRow Row = dTable.Rows[i];
 
 
-                //자기 자신이거나 어느 하나의 코드가 돌고 돌아서 처음 코드로 돌아오면 현재까지의 셈법을 리턴 = 거의 발생하지 않습니다.
+                //자기 자신이면 그 행은 건너뛰고 나머지 자재를 계속 합산합니다. = 거의 발생하지 않습니다.
                 if (Row["pscode"].ToString() == _sPcode)
                 {
-                    return dRetVal;
+                    continue;
                 }
 
-                // The level is incremented once per child row, not once per depth, so a part with
-                // many children reaches the limit of 20 sooner than its real depth; with 5
-                // children the fifth call already runs at level 6.
-                iThisLeVel++;
-
                 // Each child cost is multiplied by its bill quantity and summed; for children
-                // costing 100 and 40 with qnt 2 and 3 the result is 100*2 + 40*3 = 320.
-                dMult = GetCost(Row["pscode"].ToString(), _iOcode, iThisLeVel) * double.Parse(Row["qnt"].ToString());
+                // costing 100 and 40 with qnt 2 and 3 the result is 100*2 + 40*3 = 320. Each child
+                // is one level deeper; its siblings share that level.
+                dMult = GetCost(Row["pscode"].ToString(), _iOcode, iThisLeVel + 1) * double.Parse(Row["qnt"].ToString());
 
                 dRetVal = dRetVal + dMult;
 
@@ -262,11 +258,12 @@ namespace CaldeRel
             {
                 sSql = "UPDATE makelist_m AS a SET";
                 // The total material cost is divided by good output (qty minus badqty); 1000 over
-                // 12 made with 2 bad gives 100 per unit. When qty equals badqty the database does
-                // the division by zero.
+                // 12 made with 2 bad gives 100 per unit. With no good output (qty equals badqty)
+                // the price is left as it is and 0 is given back.
                 sSql = sSql + " a.price_backf = (" + double.Parse(sSum).ToString() + " / (a.qty - a.badqty))";
                 sSql += " WHERE";
                 sSql = sSql + " a.midx = " + _sMidx;
+                sSql += " AND a.qty <> a.badqty";
 
 
 
@@ -285,7 +282,7 @@ namespace CaldeRel
                     sTemp_qnt = "1";
                 }
 
-                _dTemp_jejo = double.Parse(sSum) / double.Parse(sTemp_qnt);
+                if (double.Parse(sTemp_qnt) != 0) _dTemp_jejo = double.Parse(sSum) / double.Parse(sTemp_qnt);
             }
 
 
@@ -303,6 +300,7 @@ namespace CaldeRel
                 sSql = sSql + " a.price_backf_novat = (" + double.Parse(sSum_NoVAT).ToString() + " / (a.qty - a.badqty))";
                 sSql += " WHERE";
                 sSql = sSql + " a.midx = " + _sMidx;
+                sSql += " AND a.qty <> a.badqty";
 
                 GVar.Db2.ExecuteNonQuerySilent(sSql);
 
@@ -316,7 +314,7 @@ namespace CaldeRel
                     sTemp_qnt_NoVAT = "1";
                 }
 
-                _dTemp_jejo_Novat = double.Parse(sSum_NoVAT) / double.Parse(sTemp_qnt_NoVAT);
+                if (double.Parse(sTemp_qnt_NoVAT) != 0) _dTemp_jejo_Novat = double.Parse(sSum_NoVAT) / double.Parse(sTemp_qnt_NoVAT);
 
             }
         }
@@ -342,6 +340,7 @@ namespace CaldeRel
                 sSql = sSql + " a.price_backa = (" + double.Parse(sSum).ToString() + " / (a.qty - a.badqty))";
                 sSql += " WHERE";
                 sSql = sSql + " a.midx = " + _sMidx;
+                sSql += " AND a.qty <> a.badqty";
 
 
                 GVar.Db2.ExecuteNonQuerySilent(sSql);
@@ -358,6 +357,7 @@ namespace CaldeRel
                 sSql = sSql + " a.price_backa_novat = (" + double.Parse(sSum_NoVAT).ToString() + " / (a.qty - a.badqty))";
                 sSql += " WHERE";
                 sSql = sSql + " a.midx = " + _sMidx;
+                sSql += " AND a.qty <> a.badqty";
 
                 GVar.Db2.ExecuteNonQuerySilent(sSql);
             }
@@ -400,7 +400,7 @@ namespace CaldeRel
 
             // Grouping by midx and data_created as well as pcode yields one row per sale record,
             // not one per product, despite the MIN.
-            sSql += " GROUP BY s.pcode, s.midx, s.data_created";
+            sSql += " GROUP BY s.pcode, s.midx, s.data_created, sm.dealdate";
             sSql += " ORDER BY s.data_created";
 
             dTable = GVar.Db2.GetDataTable(sSql, true, true);

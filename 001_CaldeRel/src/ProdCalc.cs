@@ -514,8 +514,8 @@ namespace CaldeRel
 
 
         /// <summary>
-        /// Variant of GetOutDataTable_Ver2. It reads production details of maketype 3 only, matches
-        /// set components through pscode, and sorts codes numerically. _iBmanage chooses which
+        /// Variant of GetOutDataTable_Ver2. It reads production details of maketype 3 only, expands
+        /// sets without a bmanage condition, and sorts codes numerically. _iBmanage chooses which
         /// alias the product filter applies to in the production branch.
         /// </summary>
         private DataTable GetOutDataTable_Ver2_cosmic(int _iOcode_Sub, DateTime _dtDate_Sub, string _sWHERE, string _sWHERE_Prod, string _sWHERE_Set, int _iBmanage)
@@ -674,10 +674,8 @@ namespace CaldeRel
             // marked as sets.
             sSql += " INNER JOIN product_m AS p ON s.pcode = p.code)";
             sSql += " INNER JOIN product_d AS d ON (p.code = d.pcode AND d.ocode = " + _iOcode_Sub.ToString() + "))";
-            // Here the set table is joined on its pscode column instead of pcode, and the product
-            // filter is applied to t.pcode. With this join, the sold product is matched as a
-            // component, and the row's pcode column is again t.pscode, the sold code itself.
-            sSql += " INNER JOIN prodset AS t on s.pcode = t.pscode";
+            // The product filter is applied to t.pcode, the sold set itself with this join.
+            sSql += " INNER JOIN prodset AS t on s.pcode = t.pcode";
             if (Program.G_DBKIND == "MYSQL")
             {
                 sSql += " WHERE s.dealdate >= '" + _dtDate_Sub.ToString("yyyy-MM-dd") + "'";
@@ -696,7 +694,7 @@ namespace CaldeRel
             sSql += " SELECT 2, t.pscode as pcode, s.scode_o AS scode, (t.qnt * s.qnt) as qnt, s.code, s.dealdate, 0 AS bprice, s.pcode as setcode, 0 as ccode";
             sSql += " FROM (invn_move AS s";
             sSql += " INNER JOIN product_m AS p ON s.pcode = p.code) ";
-            sSql += " INNER JOIN prodset AS t on s.pcode = t.pscode";
+            sSql += " INNER JOIN prodset AS t on s.pcode = t.pcode";
             if (Program.G_DBKIND == "MYSQL")
             {
                 sSql += " WHERE s.dealdate >= '" + _dtDate_Sub.ToString("yyyy-MM-dd") + "'";
@@ -714,10 +712,10 @@ namespace CaldeRel
 
             sSql += " UNION ALL ";
             sSql += " SELECT 3, t.pscode as pcode, s.scode, (t.qnt * s.qnt) * -1 AS qnt, s.code, s.dealdate, 0 AS bprice, s.pcode as setcode, 0 as ccode";
-            sSql += " FROM invn_edit AS s";
-            sSql += " INNER JOIN prodset AS t on s.pcode = t.pscode";
-            // product_m is joined through the set's t.pcode and not through the corrected product,
-            // and no bmanage condition is added in this branch.
+            sSql += " FROM (invn_edit AS s";
+            sSql += " INNER JOIN prodset AS t on s.pcode = t.pcode)";
+            // product_m is joined through the set's t.pcode, the corrected set itself, and no
+            // bmanage condition is added in this branch.
             sSql += " INNER JOIN product_m AS p ON t.pcode = p.code";
             if (Program.G_DBKIND == "MYSQL")
             {
@@ -732,9 +730,16 @@ namespace CaldeRel
             sSql += _sWHERE_Prod.Replace("s.pcode", "t.pcode");
 
             // The code column is cast to a signed number so that code 10 sorts after code 9 and
-            // not after code 1. CAST AS SIGNED is MySQL syntax, so this ordering is only accepted
-            // where that dialect is.
-            sSql += " ORDER BY pcode, scode, dealdate, 1, CAST(code AS SIGNED)";
+            // not after code 1. CAST AS SIGNED is MySQL syntax, so the other dialect sorts by code
+            // as GetOutDataTable_Ver2 does.
+            if (Program.G_DBKIND == "MYSQL")
+            {
+                sSql += " ORDER BY pcode, scode, dealdate, 1, CAST(code AS SIGNED)";
+            }
+            else
+            {
+                sSql += " ORDER BY pcode, scode, dealdate, 1, code";
+            }
 
             try
             {

@@ -23,6 +23,8 @@ namespace CaldeRel
         private System.Data.DataTable m_dTOutBeforeTable;
         private int m_iCnt;
         private int m_iOcode;
+        // Set sales whose cost_back this pass has written; a new pass starts them again.
+        private HashSet<string> m_SetCodesThisPass = new HashSet<string>();
 
         private System.Threading.ManualResetEvent _doneEvent;
 
@@ -116,6 +118,7 @@ namespace CaldeRel
                 // Each pass restarts from fresh copies of the snapshot, so the quantity deductions
                 // of the previous pass are undone.
                 dtReturn.Clear();
+                m_SetCodesThisPass.Clear();
                 m_dTInTable = null;
                 m_dTInTable = dtInTableTemp.Copy();
 
@@ -500,9 +503,10 @@ namespace CaldeRel
                             }
                         }
 
-                        // Rows whose pcode differs from setcode add to the existing cost_back, so
-                        // several component rows under one code add up. Plain rows overwrite it.
-                        if (dRow["pcode"].ToString() != dRow["setcode"].ToString())
+                        // Rows whose pcode differs from setcode add to the cost_back the first
+                        // component row of that code wrote in this pass, so several component rows
+                        // under one code add up once per pass. Plain rows overwrite it.
+                        if (dRow["pcode"].ToString() != dRow["setcode"].ToString() && !m_SetCodesThisPass.Add(dRow["code"].ToString()))
                         {
                             sqlString = string.Empty;
                             sqlString = " update sale set";
@@ -693,7 +697,8 @@ namespace CaldeRel
                 return null;
             }
 
-            if (dt.Rows.Count == 0)
+            // As above, MAX's one NULL row means no origin.
+            if (dt.Rows.Count == 0 || dt.Rows[0]["code"] == DBNull.Value)
             {
                 return null;
             }
@@ -745,18 +750,14 @@ namespace CaldeRel
             for (int i = 0; i < dt.Rows.Count; i++)
             {
                 var bRowMakelist = dt.Rows[i];
-                // A part listed as its own child ends the walk and returns what has been summed so
-                // far.
+                // A part listed as its own child is skipped; the other parts are still summed.
                 if (bRowMakelist["pscode"].ToString() == _sPcode)
                 {
-                    return cost;
+                    continue;
                 }
 
-                // The level rises for each sibling as well as each depth, so long sibling lists
-                // also move toward the cap.
-                iThisLeVel++;
-
-                temp = this.GetCost(bRowMakelist["pscode"].ToString(), _iOcode, iThisLeVel) * double.Parse(bRowMakelist["qnt"].ToString());
+                // Each child is one level deeper; its siblings share that level.
+                temp = this.GetCost(bRowMakelist["pscode"].ToString(), _iOcode, iThisLeVel + 1) * double.Parse(bRowMakelist["qnt"].ToString());
                 cost = cost + temp;
             }
 

@@ -1979,6 +1979,7 @@ namespace CaldeRel
                 sRQuery = sRQuery + " a.price_backf = (" + double.Parse(sTemp_jejo).ToString() + " / (a.qty - a.badqty))";
                 sRQuery += " WHERE";
                 sRQuery = sRQuery + " a.midx = " + _sMidx;
+                sRQuery += " AND a.qty <> a.badqty";
                 GVar.Db.ExecuteNonQuerySilent(sRQuery);
 
                 sRQuery = "SELECT a.qty - a.badqty AS qty FROM makelist_m AS a WHERE a.midx = " + _sMidx;
@@ -1987,7 +1988,7 @@ namespace CaldeRel
                 // component total.
                 if (sTemp_Cnt == "") { sTemp_Cnt = "1"; }
 
-                _dTemp_jejo = double.Parse(sTemp_jejo) / double.Parse(sTemp_Cnt);
+                if (double.Parse(sTemp_Cnt) != 0) _dTemp_jejo = double.Parse(sTemp_jejo) / double.Parse(sTemp_Cnt);
             }
 
             _dTemp_jejo_Novat = 0;
@@ -1999,13 +2000,14 @@ namespace CaldeRel
                 sRQuery = sRQuery + " a.price_backf_novat = (" + double.Parse(sTemp_jejo_Novat).ToString() + " / (a.qty - a.badqty))";
                 sRQuery += " WHERE";
                 sRQuery = sRQuery + " a.midx = " + _sMidx;
+                sRQuery += " AND a.qty <> a.badqty";
                 GVar.Db.ExecuteNonQuerySilent(sRQuery);
 
                 sRQuery = "SELECT a.qty - a.badqty AS qty FROM makelist_m AS a WHERE a.midx = " + _sMidx;
                 sTemp_Cnt_Novat = GVar.Db.ExecuteScalar(sRQuery, true);
                 if (sTemp_Cnt_Novat == "") { sTemp_Cnt_Novat = "1"; }
 
-                _dTemp_jejo_Novat = double.Parse(sTemp_jejo_Novat) / double.Parse(sTemp_Cnt_Novat);
+                if (double.Parse(sTemp_Cnt_Novat) != 0) _dTemp_jejo_Novat = double.Parse(sTemp_jejo_Novat) / double.Parse(sTemp_Cnt_Novat);
             }
         }
 
@@ -2029,6 +2031,7 @@ namespace CaldeRel
                 sRQuery = sRQuery + " a.price_backa = (" + double.Parse(sTemp_jejo).ToString() + " / (a.qty - a.badqty))";
                 sRQuery += " WHERE";
                 sRQuery = sRQuery + " a.midx = " + _sMidx;
+                sRQuery += " AND a.qty <> a.badqty";
                 GVar.Db.ExecuteNonQuerySilent(sRQuery);
             }
 
@@ -2040,6 +2043,7 @@ namespace CaldeRel
                 sRQuery = sRQuery + " a.price_backa_novat = (" + double.Parse(sTemp_jejo_Novat).ToString() + " / (a.qty - a.badqty))";
                 sRQuery += " WHERE";
                 sRQuery = sRQuery + " a.midx = " + _sMidx;
+                sRQuery += " AND a.qty <> a.badqty";
                 GVar.Db.ExecuteNonQuerySilent(sRQuery);
             }
         }

@@ -1689,6 +1689,7 @@ namespace CaldeRel
                 strSql = strSql + " a.price_backf = (" + double.Parse(strTemp).ToString() + " / (a.qty - a.badqty))";
                 strSql = strSql + " WHERE";
                 strSql = strSql + " a.midx = " + _sMidx;
+                strSql = strSql + " AND a.qty <> a.badqty";
                 GVar.Db2.ExecuteNonQuerySilent(strSql);
 
                 strSql = "SELECT a.qty - a.badqty AS qty FROM makelist_m AS a WHERE a.midx = " + _sMidx;
@@ -1699,7 +1700,7 @@ namespace CaldeRel
                     // total.
                     strTempQty = "1";
                 }
-                _dTemp_jejo = double.Parse(strTemp) / double.Parse(strTempQty);
+                if (double.Parse(strTempQty) != 0) _dTemp_jejo = double.Parse(strTemp) / double.Parse(strTempQty);
             }
 
             _dTemp_jejo_Novat = 0;
@@ -1712,6 +1713,7 @@ namespace CaldeRel
                 strSql = strSql + " a.price_backf_novat = (" + double.Parse(strTemp_NoVat).ToString() + " / (a.qty - a.badqty))";
                 strSql = strSql + " WHERE";
                 strSql = strSql + " a.midx = " + _sMidx;
+                strSql = strSql + " AND a.qty <> a.badqty";
                 GVar.Db2.ExecuteNonQuerySilent(strSql);
 
                 strSql = "SELECT a.qty - a.badqty AS qty FROM makelist_m AS a WHERE a.midx = " + _sMidx;
@@ -1720,7 +1722,7 @@ namespace CaldeRel
                 {
                     strTempQty_NoVat = "1";
                 }
-                _dTemp_jejo_Novat = double.Parse(strTemp_NoVat) / double.Parse(strTempQty_NoVat);
+                if (double.Parse(strTempQty_NoVat) != 0) _dTemp_jejo_Novat = double.Parse(strTemp_NoVat) / double.Parse(strTempQty_NoVat);
             }
         }
 
@@ -1743,6 +1745,7 @@ namespace CaldeRel
                 strSql = strSql + " a.price_backa = (" + double.Parse(strTemp).ToString() + " / (a.qty - a.badqty))";
                 strSql = strSql + " WHERE";
                 strSql = strSql + " a.midx = " + _sMidx;
+                strSql = strSql + " AND a.qty <> a.badqty";
                 GVar.Db2.ExecuteNonQuerySilent(strSql);
             }
 
@@ -1755,6 +1758,7 @@ namespace CaldeRel
                 strSql = strSql + " a.price_backa_novat = (" + double.Parse(strTemp_NoVat).ToString() + " / (a.qty - a.badqty))";
                 strSql = strSql + " WHERE";
                 strSql = strSql + " a.midx = " + _sMidx;
+                strSql = strSql + " AND a.qty <> a.badqty";
                 GVar.Db2.ExecuteNonQuerySilent(strSql);
             }
         }

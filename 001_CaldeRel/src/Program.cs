@@ -357,6 +357,10 @@ namespace CaldeRel
         public static void CloseMainDb_Total()
         {
             GVar.Db.CloseDB();
+            if (GVar.Db2 != null)
+                GVar.Db2.CloseDB();
+            if (GVar.Db3 != null)
+                GVar.Db3.CloseDB();
         }
 
         //재고마감전표 처리목록확인

@@ -156,7 +156,7 @@ namespace CaldeRel
             hStr += " INNER JOIN buy_d AS d ON s.midx = d.midx)";
             hStr += " INNER JOIN buy_d_set AS t ON (d.midx = t.midx AND d.seq = t.seq)) ";
             hStr += " INNER JOIN product_m AS m ON (d.pcode = m.code AND m.set_yn = 2)) ";
-            hStr += " INNER JOIN product_d AS p ON (m.code = p.pcode AND p.ocode = " + _iOcode_Sub.ToString() + "))";
+            hStr += " INNER JOIN product_d AS p ON (t.pcode = p.pcode AND p.ocode = " + _iOcode_Sub.ToString() + "))";
             if (Program.G_DBKIND == "MYSQL") hStr += " WHERE s.dealdate >= '" + _sDate + "'";
             else hStr += " WHERE s.dealdate >= #" + _sDate + "#";
             hStr += " AND t.qty < 0 ";
@@ -233,9 +233,10 @@ namespace CaldeRel
             {
                 hStr += " UNION ALL";
                 // 출고-생산 -- 폐과도 출고 처리
-                hStr += " SELECT 4 AS maintype, s.pcode as pcode, s.scode as scode, (s.qty - s.badqty) * -1 as qty, s.midx as midx, s.dealdate, 0 as bprice, 0 as seq, IFNULL(s.ccode,0) as ccode, s.pcode as setcode, s.ocode, 0 as wseq";
+                hStr += " SELECT 4 AS maintype, s.pcode as pcode, s.scode as scode, (s.qty - s.badqty) * -1 as qty, s.midx as midx, s.dealdate, pd.buyprice as bprice, 0 as seq, IFNULL(s.ccode,0) as ccode, s.pcode as setcode, s.ocode, 0 as wseq";
                 hStr += " FROM makelist_m AS s";
                 hStr += " INNER JOIN product_m as p on (s.pcode = p.code and p.set_yn = 0) ";
+                hStr += " INNER JOIN product_d as pd on (p.code = pd.pcode and pd.ocode = " + _iOcode_Sub.ToString() + ")";
                 hStr += " WHERE";
                 if (Program.G_DBKIND == "MYSQL") hStr += " s.dealdate >= '" + _sDate + "'";
                 else hStr += " s.dealdate >= #" + _sDate + "#";
@@ -403,8 +404,9 @@ namespace CaldeRel
                 {
                     dt = GVar.Db.GetDataTable(hStr, true, true);
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    GVar.logGlobal.WriteLineExceptionError("[반품 원출고 조회]", ex.ToString());
                     return null;
                 }
 
@@ -482,7 +484,7 @@ namespace CaldeRel
 
                         hStr = "SELECT COUNT(*) AS cnt FROM product_m AS a WHERE";
                         // For app codes 52 and 53 key_code is numeric and parsed as long; a value
-                        // that does not parse throws and ends the whole cleanup quietly.
+                        // that does not parse throws and ends the whole cleanup, logged below.
                         if (Program.G_APP_CODE == 52 || Program.G_APP_CODE == 53) hStr += " code = " + long.Parse(dr["key_code"].ToString()).ToString();
                         else hStr += " code = '" + dr["key_code"].ToString().Replace("'", "''") + "'";
 
@@ -498,7 +500,7 @@ namespace CaldeRel
                     }
                 }
             }
-            catch (Exception) { }
+            catch (Exception ex) { GVar.logGlobal.WriteLineExceptionError("[제품없는 원가계산 항목 삭제]", ex.ToString()); }
         }
 
         /// <summary>
@@ -620,16 +622,14 @@ namespace CaldeRel
             foreach (DataRow dr in dt.Rows)
             {
                 
-                // A row naming the product as its own part stops the loop and returns only the sum
-                // built so far.
-                if (dr["pscode"].ToString() == _sPcode) return returnValue;
+                // A row naming the product as its own part is skipped; the other parts are still
+                // summed.
+                if (dr["pscode"].ToString() == _sPcode) continue;
 
-                // The level grows with each sibling row as well as with depth, so a wide list
-                // reaches the limit before 20 levels.
-                iThisLeVel += 1; //레벨 증감
                 // Cost is the sum of part cost times quantity, e.g. parts costing 100 ×2 and 50 ×3
-                // give 350; a part with no bill of materials uses its base price.
-                dtemp = GetCost(dr["pscode"].ToString(), _iOcode, iThisLeVel) * double.Parse(dr["qnt"].ToString());
+                // give 350; a part with no bill of materials uses its base price. Each part is one
+                // level deeper; its siblings share that level.
+                dtemp = GetCost(dr["pscode"].ToString(), _iOcode, iThisLeVel + 1) * double.Parse(dr["qnt"].ToString());
                 
 
                 returnValue += dtemp;
@@ -689,11 +689,12 @@ namespace CaldeRel
             {
                 hStr = "UPDATE makelist_m AS a SET";
                 // The per-unit price is the summed extra cost split over good units, e.g. 1200
-                // over qty 10 and badqty 2 gives 150. When qty equals badqty this divides by zero
-                // in SQL.
+                // over qty 10 and badqty 2 gives 150. With no good units (qty equals badqty) the
+                // price is left as it is and 0 is given back.
                 hStr += " a.price_backf = (" + double.Parse(sbackf).ToString() + " / (a.qty - a.badqty))";
                 hStr += " WHERE";
                 hStr += " a.midx = " + _sMidx;
+                hStr += " AND a.qty <> a.badqty";
                 GVar.Db.ExecuteNonQuerySilent(hStr);
 
                 // 제조원가에 대입할 값을 구함
@@ -702,7 +703,7 @@ namespace CaldeRel
                 // With no quantity row the divisor falls back to 1, so the output value is the
                 // whole total.
                 if (sqty == "") sqty = "1";
-                _dTemp_jejo = double.Parse(sbackf) / double.Parse(sqty);
+                if (double.Parse(sqty) != 0) _dTemp_jejo = double.Parse(sbackf) / double.Parse(sqty);
             }
             // 생산 기준가 생성 - 부대입고 부과세제외
             _dTemp_jejo_Novat = 0;
@@ -715,6 +716,7 @@ namespace CaldeRel
                 hStr += " a.price_backf_novat = (" + double.Parse(sTemp).ToString() + " / (a.qty - a.badqty))";
                 hStr += " WHERE";
                 hStr += " a.midx = " + _sMidx;
+                hStr += " AND a.qty <> a.badqty";
                 GVar.Db.ExecuteNonQuerySilent(hStr);
 
                 // 제조원가에 대입할 값을 구함
@@ -722,7 +724,7 @@ namespace CaldeRel
                 sqty = GVar.Db.ExecuteScalar(hStr, true);
                 if (sqty == "") sqty = "1";
 
-                _dTemp_jejo_Novat = double.Parse(sTemp) / double.Parse(sqty);
+                if (double.Parse(sqty) != 0) _dTemp_jejo_Novat = double.Parse(sTemp) / double.Parse(sqty);
             }
         }
 
@@ -746,6 +748,7 @@ namespace CaldeRel
                 hStr += " a.price_backa = (" + double.Parse(sTemp).ToString() + " / (a.qty - a.badqty))";
                 hStr += " WHERE";
                 hStr += " a.midx = " + _sMidx;
+                hStr += " AND a.qty <> a.badqty";
                 GVar.Db.ExecuteNonQuerySilent(hStr);
             }
             // 가공 기준가 생성 - 자가가공비 부과세제외
@@ -759,6 +762,7 @@ namespace CaldeRel
                 hStr += " a.price_backa_novat = (" + double.Parse(sTemp2).ToString() + " / (a.qty - a.badqty))";
                 hStr += " WHERE";
                 hStr += " a.midx = " + _sMidx;
+                hStr += " AND a.qty <> a.badqty";
                 GVar.Db.ExecuteNonQuerySilent(hStr);
             }
         }

@@ -41,7 +41,7 @@ namespace CaldeRel
             sQry += " AND pd.ocode = " + _ocode + "";
             // Grouping includes s.midx and s.data_created, so one pcode can yield several rows
             // (one per sale header and timestamp), not one per product.
-            sQry += " GROUP BY s.pcode, s.midx, s.data_created";
+            sQry += " GROUP BY s.pcode, s.midx, s.data_created, sm.dealdate";
             sQry += " ORDER BY s.data_created";
             dtView = GVar.Db.GetDataTable(sQry, true, true);
 
@@ -159,6 +159,7 @@ namespace CaldeRel
             ThreadPool.QueueUserWorkItem(olgData.ThreadPoolCallback, (object)(0));
 
             doneEvent.WaitOne();
+            doneEvent.Dispose();
         }
 
         /// <summary>

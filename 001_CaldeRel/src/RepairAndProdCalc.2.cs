@@ -103,9 +103,9 @@ namespace CaldeRel
                 DataTable dtRealStock = GVar.Db.GetDataTable(sql, true, true);
                 if (dtRealStock == null)
                 {
-                    // A failed read here ends the method with success, so no repair is attempted
-                    // and no error is reported.
-                    return true;
+                    // A failed read here ends the method with failure, as a failed read of the
+                    // rebuilt figure below does.
+                    return false;
                 }
 
                 //======================================================

@@ -400,9 +400,8 @@ namespace CaldeRel
                 sTable += " ORDER BY pcode, ocode, scode";
 
                 DataTable dtTable1 = CaldeRel.GVar.Db.GetDataTable(sTable, true, true);
-                // If the stored rows cannot be read, the method reports success and nothing is
-                // touched. If the recalculation query fails, it returns false.
-                if (dtTable1 == null) return true;
+                // If the stored rows or the recalculation cannot be read, the method returns false.
+                if (dtTable1 == null) return false;
 
                 sTable = string.Empty;
                 // Signed quantities from every source are combined with UNION ALL. Additions to

@@ -289,7 +289,10 @@ namespace CaldeRel
                 }
 
             }
-            catch { }
+            catch (Exception ex)
+            {
+                GVar.logGlobal.WriteLineExceptionError("[포인트점검복구오류]", ex.ToString());
+            }
         }
 
         /// <summary>
@@ -773,7 +776,10 @@ namespace CaldeRel
                     }
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                GVar.logGlobal.WriteLineExceptionError("[포인트점검복구오류]", ex.ToString());
+            }
         }
 
         /// <summary>

@@ -691,6 +691,7 @@ namespace CaldeRel
             ThreadPool.QueueUserWorkItem(olgData.ThreadPoolCallback, (object)(i));
 
             ManualResetEvent.WaitAll(doneEvents);
+            doneEvents[i].Dispose();
 
             IntCalcList_Temp_V2(_nMRow["pcode"].ToString(), int.Parse(_nMRow["ocode"].ToString()), _sBaseMonth);
 

@@ -443,7 +443,7 @@ namespace CaldeRel
 
         /// <summary>
         /// Variant of GetOutDataTable_Ver2 with a different production and set rule. Consumption
-        /// takes only maketype 3, and prodset is joined on pscode instead of pcode. _iBmanage
+        /// takes only maketype 3, and the set branches take no bmanage condition. _iBmanage
         /// decides which column the product filter applies to for consumption.
         /// </summary>
         private DataTable GetOutDataTable_Ver2_cosmic(int _iOcode_Sub, DateTime _dtDate_Sub, string _sWHERE, string _sWHERE_Prod, string _sWHERE_Set, int _iBmanage)
@@ -570,11 +570,11 @@ namespace CaldeRel
             strSql += " UNION ALL ";
             strSql += " SELECT 1, t.pscode as pcode, s.scode, (t.qnt * s.qnt) as qnt, s.code, s.dealdate, d.buyprice AS bprice, s.pcode as setcode, s.ccode";
             strSql += " FROM ((sale AS s";
-            // No bmanage condition here, so any product whose code appears in prodset.pscode is
-            // expanded. The output pcode is still t.pscode, which is the same as s.pcode.
+            // No bmanage condition here, so any product whose code appears in prodset.pcode is
+            // expanded into its components t.pscode.
             strSql += " INNER JOIN product_m AS p ON s.pcode = p.code)";
             strSql += " INNER JOIN product_d AS d ON (p.code = d.pcode AND d.ocode = " + _iOcode_Sub.ToString() + "))";
-            strSql += " INNER JOIN prodset AS t on s.pcode = t.pscode";
+            strSql += " INNER JOIN prodset AS t on s.pcode = t.pcode";
             if (Program.G_DBKIND == "MYSQL")
                 strSql += " WHERE s.dealdate >= '" + _dtDate_Sub.ToString("yyyy-MM-dd") + "'";
             else
@@ -582,15 +582,14 @@ namespace CaldeRel
             strSql += " AND s.qnt <> 0";
             strSql += " AND s.gatype <> 2";
             strSql += _sWHERE;
-            // The product filter is moved to t.pcode, so rows are chosen by the related prodset
-            // product while pcode stays the one moved.
+            // The product filter is moved to t.pcode, the sold set, while pcode is the component.
             strSql += _sWHERE_Prod.Replace("s.pcode", "t.pcode");
 
             strSql += " UNION ALL ";
             strSql += " SELECT 2, t.pscode as pcode, s.scode_o AS scode, (t.qnt * s.qnt) as qnt, s.code, s.dealdate, 0 AS bprice, s.pcode as setcode, 0 as ccode";
             strSql += " FROM (invn_move AS s";
             strSql += " INNER JOIN product_m AS p ON s.pcode = p.code) ";
-            strSql += " INNER JOIN prodset AS t on s.pcode = t.pscode";
+            strSql += " INNER JOIN prodset AS t on s.pcode = t.pcode";
             if (Program.G_DBKIND == "MYSQL")
                 strSql += " WHERE s.dealdate >= '" + _dtDate_Sub.ToString("yyyy-MM-dd") + "'";
             else
@@ -603,10 +602,10 @@ namespace CaldeRel
 
             strSql += " UNION ALL ";
             strSql += " SELECT 3, t.pscode as pcode, s.scode, (t.qnt * s.qnt) * -1 AS qnt, s.code, s.dealdate, 0 AS bprice, s.pcode as setcode, 0 as ccode";
-            strSql += " FROM invn_edit AS s";
+            strSql += " FROM (invn_edit AS s";
             // This branch joins product_m through t.pcode instead of s.pcode, so only prodset rows
             // whose pcode is a known product are kept.
-            strSql += " INNER JOIN prodset AS t on s.pcode = t.pscode";
+            strSql += " INNER JOIN prodset AS t on s.pcode = t.pcode)";
             strSql += " INNER JOIN product_m AS p ON t.pcode = p.code";
             if (Program.G_DBKIND == "MYSQL")
                 strSql += " WHERE s.dealdate >= '" + _dtDate_Sub.ToString("yyyy-MM-dd") + "'";
@@ -618,8 +617,12 @@ namespace CaldeRel
             #endregion
 
             // code is cast to a number so that, for example, 10 sorts after 9 instead of before 2.
-            // The source tag still orders rows on the same day.
-            strSql += " ORDER BY pcode, scode, dealdate, 1, CAST(code AS SIGNED)";
+            // The source tag still orders rows on the same day. CAST AS SIGNED is MySQL only; the
+            // other dialect sorts by code as GetOutDataTable_Ver2 does.
+            if (Program.G_DBKIND == "MYSQL")
+                strSql += " ORDER BY pcode, scode, dealdate, 1, CAST(code AS SIGNED)";
+            else
+                strSql += " ORDER BY pcode, scode, dealdate, 1, code";
             #endregion end of 쿼리문 작성
 
 

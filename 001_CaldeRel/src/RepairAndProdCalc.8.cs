@@ -251,6 +251,7 @@ namespace CaldeRel
             // Wait for all threads in pool to calculate.
             WaitHandle[] waitHandles = doneEvents;
             WaitHandle.WaitAll(waitHandles);
+            doneEvents[nNum].Dispose();
 
             // The original row's pcode is recorded here, not sPCode. sPCode may have been replaced
             // by a single set child above.

@@ -191,7 +191,7 @@ namespace CaldeRel
             // Only products with set_yn = 2 are broken into components here. Plain items (set_yn =
             // 0) are handled by the branch above.
             sSql += " INNER JOIN product_m AS m ON (d.pcode = m.code AND m.set_yn = 2)) ";
-            sSql += " INNER JOIN product_d AS p ON (m.code = p.pcode AND p.ocode = " + _iOcode_Sub.ToString() + "))";
+            sSql += " INNER JOIN product_d AS p ON (t.pcode = p.pcode AND p.ocode = " + _iOcode_Sub.ToString() + "))";
             if (Program.G_DBKIND == "MYSQL") {
                 sSql += "  WHERE s.dealdate between '" + _sSDate_Sub + "' AND '" + _sEDate_Sub + "'";
             } else {
@@ -278,9 +278,10 @@ namespace CaldeRel
             //매출재고전환
             if (Program.G_JEGO3YN && Program.G_bCalcMake) {
                 sSql += " UNION ALL";
-                sSql += " SELECT 4 AS maintype, s.pcode as pcode, s.scode as scode, (s.qty - s.badqty) * -1 as qty, s.midx as midx, s.dealdate, 0 as bprice, 0 as seq, IFNULL(s.ccode,0) as ccode, s.pcode as setcode, s.ocode, 0 as wseq";
+                sSql += " SELECT 4 AS maintype, s.pcode as pcode, s.scode as scode, (s.qty - s.badqty) * -1 as qty, s.midx as midx, s.dealdate, pd.buyprice as bprice, 0 as seq, IFNULL(s.ccode,0) as ccode, s.pcode as setcode, s.ocode, 0 as wseq";
                 sSql += " FROM makelist_m AS s";
                 sSql += " INNER JOIN product_m AS p ON (s.pcode = p.code and p.set_yn = 0)";
+                sSql += " INNER JOIN product_d as pd on (p.code = pd.pcode and pd.ocode = " + _iOcode_Sub.ToString() + ")";
                 sSql += " WHERE";
                 if (Program.G_DBKIND == "MYSQL") {
                     sSql += " s.dealdate between '" + _sSDate_Sub + "' AND '" + _sEDate_Sub + "'";
@@ -298,7 +299,7 @@ namespace CaldeRel
                 sSql += " AND s.makemode = 1";
 
                 sSql += " UNION ALL";
-                sSql += " SELECT 4 AS maintype, d.pcode as pcode, d.scode as scode, d.qty as qty, s.midx as midx, s.dealdate, pd.buyprice as bprice, d.seq as seq, IFNULL(s.ccode,0) as ccode, d.pcode as setcode, s.ocode, 0 as wseq";
+                sSql += " SELECT 4 AS maintype, d.pcode as pcode, d.scode as scode, d.qty as qty, s.midx as midx, s.dealdate, pd.buyprice as bprice, d.seq as seq, IFNULL(s.ccode,0) as ccode, d.pcode as setcode, d.ocode, 0 as wseq";
                 sSql += " FROM makelist_m AS s";
                 sSql += " INNER JOIN makelist_d AS d ON (s.midx = d.midx)";
                 sSql += " INNER JOIN product_m AS p ON (d.pcode = p.code and p.set_yn = 0)";
@@ -321,7 +322,7 @@ namespace CaldeRel
             ////우리 일때
             if (Program.G_WORIYN) {
                 sSql += " UNION ALL";
-                sSql += " SELECT 6 AS maintype, d.pcode as pcode, d.scode as scode, d.qty as qty, s.midx as midx, s.dealdate, pd.buyprice as bprice, d.seq as seq, IFNULL(s.ccode,0) as ccode, d.pcode as setcode, s.ocode, d.wseq as wseq";
+                sSql += " SELECT 6 AS maintype, d.pcode as pcode, d.scode as scode, d.qty as qty, s.midx as midx, s.dealdate, pd.buyprice as bprice, d.seq as seq, IFNULL(s.ccode,0) as ccode, d.pcode as setcode, d.ocode, d.wseq as wseq";
                 sSql += " FROM sale_ord_m AS s";
                 sSql += " INNER JOIN makeord_wori_w AS d ON (s.midx = d.midx)";
                 sSql += " INNER JOIN product_m AS p ON (d.pcode = p.code and p.set_yn = 0)";

@@ -36,7 +36,7 @@ namespace CaldeRel
             sSQL = " SELECT a.part, a.pcode, a.scode, a.sumqnt ";
             sSQL += " FROM ";
             sSQL += " ( ";
-            sSQL += " select 0 as part, pcode, scode, ";
+            sSQL += " select 0 as part, 0 as setyn, pcode, scode, ";
             if (Program.G_DBKIND == "MYSQL")
             {
                 // Opening rows are taken only where qty < 0, and the sum is negated, so a
@@ -65,7 +65,7 @@ namespace CaldeRel
             sSQL += " UNION ALL";
             //판매(세트자동)
             sSQL += " select";
-            sSQL += " 1 as part, d.pcode, d.scode, ";
+            sSQL += " 1 as part, 0 as setyn, d.pcode, d.scode, ";
             if (Program.G_DBKIND == "MYSQL")
             {
                 sSQL += " ifnull(sum(d.qty) ,0) as sumqnt";
@@ -99,7 +99,7 @@ namespace CaldeRel
             sSQL += " group by d.pcode, d.scode";
             sSQL += " UNION ALL ";
             //판매수량변경
-            sSQL += " SELECT 2 AS part, s.pcode, s.scode_o as scode, ";
+            sSQL += " SELECT 2 AS part, 0 AS setyn, s.pcode, s.scode_o as scode, ";
             if (Program.G_DBKIND == "MYSQL")
             {
                 sSQL += " IFNULL(sum(s.qty),0) as sumqnt ";
@@ -128,7 +128,7 @@ namespace CaldeRel
             sSQL += " GROUP BY s.pcode, s.scode_o";
             sSQL += " UNION ALL ";
             //재고수정
-            sSQL += " SELECT 3 AS part, s.pcode, s.scode as scode, ";
+            sSQL += " SELECT 3 AS part, 0 AS setyn, s.pcode, s.scode as scode, ";
             if (Program.G_DBKIND == "MYSQL")
             {
                 // Only negative stock edits are taken, and they are negated so that a reduction
@@ -161,7 +161,7 @@ namespace CaldeRel
             {
                 sSQL += " UNION ALL";
                 //완성창고
-                sSQL += " SELECT 4 AS part, s.pcode as pcode, s.scode as scode,";
+                sSQL += " SELECT 4 AS part, 0 AS setyn, s.pcode as pcode, s.scode as scode,";
                 if (Program.G_DBKIND == "MYSQL")
                 {
                     // Finished goods with makemode 1 enter stock. Good quantity (qty minus badqty)
@@ -194,7 +194,7 @@ namespace CaldeRel
                 sSQL += " UNION ALL";
                 // Materials consumed by makemode 0 orders are counted as positive outgoing
                 // quantity, filtered by the detail row's office.
-                sSQL += " SELECT 4 AS part, d.pcode as pcode, d.scode as scode,";
+                sSQL += " SELECT 4 AS part, 0 AS setyn, d.pcode as pcode, d.scode as scode,";
                 if (Program.G_DBKIND == "MYSQL")
                 {
                     sSQL += " IFNULL(SUM(d.qty),0) AS sumqnt ";
@@ -228,7 +228,7 @@ namespace CaldeRel
             if (Program.G_WORIYN)
             {
                 sSQL += " UNION ALL";
-                sSQL += " SELECT 6 AS part, d.pcode as pcode, d.scode as scode,";
+                sSQL += " SELECT 6 AS part, 0 AS setyn, d.pcode as pcode, d.scode as scode,";
                 if (Program.G_DBKIND == "MYSQL")
                 {
                     sSQL += " IFNULL(SUM(d.qty),0) AS sumqnt ";
@@ -259,7 +259,7 @@ namespace CaldeRel
             }
             //구매반출
             sSQL += " UNION ALL ";
-            sSQL += " SELECT 5 AS part, d.pcode, d.scode, ";
+            sSQL += " SELECT 5 AS part, 0 AS setyn, d.pcode, d.scode, ";
             if (Program.G_DBKIND == "MYSQL")
             {
                 // Purchase returns are stored as negative buy_d quantities and are negated here. A
@@ -288,7 +288,7 @@ namespace CaldeRel
             sSQL += " UNION ALL ";
             // For products with set_yn = 2, the return is recorded per component in buy_d_set. The
             // component code comes from t, and the storage code comes from the parent line.
-            sSQL += " SELECT 5 AS part, t.pcode, d.scode, ";
+            sSQL += " SELECT 5 AS part, 1 AS setyn, t.pcode, d.scode, ";
             if (Program.G_DBKIND == "MYSQL")
             {
                 sSQL += " IFNULL(SUM(t.qty) * -1,0) AS sumqnt ";
@@ -325,7 +325,7 @@ namespace CaldeRel
             sSQL += " UNION ALL";
             //판매(세트)
             sSQL += " SELECT ";
-            sSQL += " 1 as part, t.pcode as pcode, d.scode, ";
+            sSQL += " 1 as part, 1 as setyn, t.pcode as pcode, d.scode, ";
             if (Program.G_DBKIND == "MYSQL")
             {
                 sSQL += " ifnull(sum(t.qty),0) as sumqnt ";
@@ -367,7 +367,7 @@ namespace CaldeRel
 
             sSQL += " UNION ALL ";
             //--출고이월출고
-            sSQL += " select 0 as part, pcode, scode, ";
+            sSQL += " select 0 as part, 0 as setyn, pcode, scode, ";
             if (Program.G_DBKIND == "MYSQL")
             {
                 sSQL += " ifnull(sum(qty) ,0) * -1 as sumqnt ";
@@ -389,7 +389,7 @@ namespace CaldeRel
             sSQL += " UNION ALL";
             //판매(세트자동)
             sSQL += " select";
-            sSQL += " 1 as part, d.pcode, d.scode, ";
+            sSQL += " 1 as part, 0 as setyn, d.pcode, d.scode, ";
             if (Program.G_DBKIND == "MYSQL")
             {
                 sSQL += " ifnull(sum(d.qty) ,0) as sumqnt";
@@ -418,7 +418,7 @@ namespace CaldeRel
             sSQL += " group by d.pcode, d.scode";
             sSQL += " UNION ALL ";
             //판매수량변경
-            sSQL += " SELECT 2 AS part, s.pcode, s.scode_o as scode, ";
+            sSQL += " SELECT 2 AS part, 0 AS setyn, s.pcode, s.scode_o as scode, ";
             if (Program.G_DBKIND == "MYSQL")
             {
                 sSQL += " IFNULL(sum(s.qty),0) as sumqnt ";
@@ -447,7 +447,7 @@ namespace CaldeRel
             sSQL += " GROUP BY s.pcode, s.scode_o";
             sSQL += " UNION ALL ";
             //재고수정
-            sSQL += " SELECT 3 AS part, s.pcode, s.scode as scode, ";
+            sSQL += " SELECT 3 AS part, 0 AS setyn, s.pcode, s.scode as scode, ";
             if (Program.G_DBKIND == "MYSQL")
             {
                 sSQL += " IFNULL(sum(s.qty * -1),0) as sumqnt";
@@ -478,7 +478,7 @@ namespace CaldeRel
             {
                 sSQL += " UNION ALL";
                 //완성창고
-                sSQL += " SELECT 4 AS part, s.pcode as pcode, s.scode as scode,";
+                sSQL += " SELECT 4 AS part, 0 AS setyn, s.pcode as pcode, s.scode as scode,";
                 if (Program.G_DBKIND == "MYSQL")
                 {
                     sSQL += " IFNULL(SUM(s.qty - s.badqty) * -1,0) AS sumqnt ";
@@ -509,7 +509,7 @@ namespace CaldeRel
                 sSQL += " GROUP BY s.pcode, s.scode";
                 //자재출고
                 sSQL += " UNION ALL";
-                sSQL += " SELECT 4 AS part, d.pcode as pcode, d.scode as scode,";
+                sSQL += " SELECT 4 AS part, 0 AS setyn, d.pcode as pcode, d.scode as scode,";
                 if (Program.G_DBKIND == "MYSQL")
                 {
                     sSQL += " IFNULL(SUM(d.qty),0) AS sumqnt ";
@@ -543,7 +543,7 @@ namespace CaldeRel
             if (Program.G_WORIYN)
             {
                 sSQL += " UNION ALL";
-                sSQL += " SELECT 6 AS part, d.pcode as pcode, d.scode as scode,";
+                sSQL += " SELECT 6 AS part, 0 AS setyn, d.pcode as pcode, d.scode as scode,";
                 if (Program.G_DBKIND == "MYSQL")
                 {
                     sSQL += " IFNULL(SUM(d.qty),0) AS sumqnt ";
@@ -574,7 +574,7 @@ namespace CaldeRel
             }
             //구매반출
             sSQL += " UNION ALL ";
-            sSQL += " SELECT 5 AS part, d.pcode, d.scode, ";
+            sSQL += " SELECT 5 AS part, 0 AS setyn, d.pcode, d.scode, ";
             if (Program.G_DBKIND == "MYSQL")
             {
                 sSQL += " IFNULL(SUM(d.qty) * -1,0) AS sumqnt ";
@@ -598,11 +598,12 @@ namespace CaldeRel
             sSQL += _sWHERE;
             sSQL += _sWHERE_Prod2;
             sSQL += " GROUP BY d.pcode, d.scode";
-            // The outer GROUP BY includes sumqnt, so identical rows collapse into one. This
-            // includes the same row coming from both the _sWHERE_Prod half and the _sWHERE_Prod2
-            // half. Rows whose quantities differ stay separate and are not added together.
+            // The outer GROUP BY includes sumqnt, so the same row coming from both the
+            // _sWHERE_Prod half and the _sWHERE_Prod2 half collapses into one. setyn keeps set
+            // component rows apart from plain rows of the same part and quantity. Rows whose
+            // quantities differ stay separate and are not added together.
             sSQL += " ) AS a";
-            sSQL += " GROUP BY a.part, a.pcode, a.scode, a.sumqnt ";
+            sSQL += " GROUP BY a.part, a.setyn, a.pcode, a.scode, a.sumqnt ";
             // The ordinals are positional: 3 is scode and 1 is part. Rows therefore come out
             // grouped by product, then storage code, then source. Reordering the SELECT list
             // changes this sort.

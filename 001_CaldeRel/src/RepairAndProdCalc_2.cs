@@ -773,7 +773,7 @@ namespace CaldeRel
             sSQL += " FROM ((sale AS s";
             // 세트상품은 COSMIC ONLY에서 출고용 만들어짐. - 기간매출건은 제외
             sSQL += " INNER JOIN product_m AS p on s.pcode = p.code)";
-            sSQL += " INNER JOIN prodset AS t ON s.pcode = t.pscode)";
+            sSQL += " INNER JOIN prodset AS t ON s.pcode = t.pcode)";
 
             if (Program.G_DBKIND == "MYSQL")
             {
@@ -805,7 +805,7 @@ namespace CaldeRel
 
             sSQL += " FROM (invn_move AS s";
             sSQL += " INNER JOIN product_m AS p ON s.pcode = p.code) ";
-            sSQL += " INNER JOIN prodset AS t on s.pcode = t.pscode";
+            sSQL += " INNER JOIN prodset AS t on s.pcode = t.pcode";
 
             if (Program.G_DBKIND == "MYSQL")
             {
@@ -822,6 +822,7 @@ namespace CaldeRel
             sReplace = sReplace.Replace("s.scode", "s.scode_o");
             sSQL += sReplace;
             sSQL += _sWHERE_Prod.Replace("s.pcode", "t.pcode");
+            sSQL += " GROUP BY t.pscode, s.scode_o";
             sSQL += " UNION ALL ";
             sSQL += "SELECT 3, t.pscode AS pcode, s.scode,";
 
@@ -834,8 +835,8 @@ namespace CaldeRel
                 sSQL += " IIF(ISNULL(SUM(t.qnt * s.qnt) * -1), 0, SUM(t.qnt * s.qnt) * -1) as sumqnt";
             }
 
-            sSQL += " FROM invn_edit AS s";
-            sSQL += " INNER JOIN prodset AS t on s.pcode = t.pscode";
+            sSQL += " FROM (invn_edit AS s";
+            sSQL += " INNER JOIN prodset AS t on s.pcode = t.pcode)";
             sSQL += " INNER JOIN product_m AS p ON t.pcode = p.code";
 
             if (Program.G_DBKIND == "MYSQL")
@@ -850,6 +851,7 @@ namespace CaldeRel
             sSQL += " AND s.qnt < 0";
             sSQL += _sWHERE;
             sSQL += _sWHERE_Prod.Replace("s.pcode", "t.pcode");
+            sSQL += " GROUP BY t.pscode, s.scode";
             sSQL += " UNION ALL ";
             sSQL += "SELECT 4, d.pcode, s.scode,";
 
@@ -862,9 +864,9 @@ namespace CaldeRel
                 sSQL += " IIF(ISNULL(SUM(d.qnt) * -1), 0, SUM(d.qnt) * -1) as sumqnt";
             }
 
-            sSQL += " FROM makelist_m AS s";
-            sSQL += " INNER JOIN makelist_d AS d ON s.code=d.code";
-            sSQL += " INNER JOIN product_m AS p ON s.pcode=p.code";
+            sSQL += " FROM ((makelist_m AS s";
+            sSQL += " INNER JOIN makelist_d AS d ON s.code=d.code)";
+            sSQL += " INNER JOIN product_m AS p ON s.pcode=p.code)";
             sSQL += " INNER JOIN prodset AS t ON d.pcode = t.pscode";
 
             if (Program.G_DBKIND == "MYSQL")
@@ -876,9 +878,10 @@ namespace CaldeRel
                 sSQL += " WHERE s.dealdate BETWEEN #" + _sDataFrom + "# AND #" + _sDataTo + "#";
             }
 
-            sSQL += "AND s.maketype=3";
+            sSQL += " AND s.maketype=3";
             sSQL += _sWHERE;
             sSQL += _sWHERE_Prod.Replace("s.pcode", "t.pcode");
+            sSQL += " GROUP BY d.pcode, s.scode";
 
             sSQL += " ORDER BY pcode, 3, 1";
 
@@ -962,14 +965,13 @@ namespace CaldeRel
                 return null;
             }
 
-            // MAX over no matching rows still returns one row whose value is NULL. Callers must
-            // check that value as well as the null result.
+            // MAX over no matching rows still returns one row whose value is NULL: no origin.
             if (dt == null)
             {
                 return null;
             }
 
-            if (dt.Rows.Count == 0)
+            if (dt.Rows.Count == 0 || dt.Rows[0]["code"] == DBNull.Value)
             {
                 return null;
             }
@@ -1017,7 +1019,7 @@ namespace CaldeRel
                 return null;
             }
 
-            if (dt.Rows.Count == 0)
+            if (dt.Rows.Count == 0 || dt.Rows[0]["code"] == DBNull.Value)
             {
                 return null;
             }

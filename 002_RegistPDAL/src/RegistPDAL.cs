@@ -175,8 +175,11 @@ namespace RegistPDAL
             try
             {
                 // 인터넷에서 장치정보 생성 프로그램 다운로드
-                WebClient client = new WebClient();
-                client.DownloadFile(new Uri("http://downloads.example/download/pda/CreateDeviceID.exe"), "CreateDeviceID.exe");
+                // Over HTTPS only: no published hash exists to check the program against.
+                using (WebClient client = new WebClient())
+                {
+                    client.DownloadFile(new Uri("https://downloads.example/download/pda/CreateDeviceID.exe"), "CreateDeviceID.exe");
+                }
 
                 // PDA 에 장치정보 생성 프로그램 복사
                 m_Rapi.CopyFileToDevice(Environment.CurrentDirectory + "\\CreateDeviceID.exe",
@@ -201,27 +204,32 @@ namespace RegistPDAL
                 return;
             }
 
-            if (!regPdal.DeviceConnect())
+            try
             {
-                return;
-            }
-
-            if (!regPdal.DeviceInfoToFile())
-            {
-                return;
-            }
-
-            regPdal.m_Rapi.CopyFileFromDevice(Environment.CurrentDirectory + "\\DeviceID.txt", regPdal.m_DevicePath + "\\DeviceID.txt", true);
-
-            File.AppendAllText(Environment.CurrentDirectory + "\\DeviceID.txt", "\r\n" + regPdal.m_DevicePath);
-
-            if (regPdal.m_Rapi != null)
-            {
-                if (regPdal.m_Rapi.Connected == true)
+                if (!regPdal.DeviceConnect())
                 {
-                    regPdal.m_Rapi.Disconnect();
+                    return;
                 }
-                regPdal.m_Rapi.Dispose();
+
+                if (!regPdal.DeviceInfoToFile())
+                {
+                    return;
+                }
+
+                regPdal.m_Rapi.CopyFileFromDevice(Environment.CurrentDirectory + "\\DeviceID.txt", regPdal.m_DevicePath + "\\DeviceID.txt", true);
+
+                File.AppendAllText(Environment.CurrentDirectory + "\\DeviceID.txt", "\r\n" + regPdal.m_DevicePath);
+            }
+            finally
+            {
+                if (regPdal.m_Rapi != null)
+                {
+                    if (regPdal.m_Rapi.Connected == true)
+                    {
+                        regPdal.m_Rapi.Disconnect();
+                    }
+                    regPdal.m_Rapi.Dispose();
+                }
             }
         }
 

@@ -172,6 +172,111 @@ namespace CaldeRel.Tests
             Assert.Equal("7700 7100 7488 6888", Rows(costs.Replace("ORDER BY midx", "WHERE midx = 3")));
         }
 
+        /// <summary>
+        /// J9 with sets: a set's cost is written once per pass, however many passes the worker
+        /// needs; a set's return with no earlier sale at all is priced at the set's buyprice.
+        /// </summary>
+        [Fact]
+        public void J9_Ver2_SetCostOncePerPass_SetReturnWithoutOrigin()
+        {
+            var w = Open(12, "calc_v2",
+                "INSERT INTO office VALUES (1)",
+                "INSERT INTO product_m (code, bmanage) VALUES ('A', 1), ('S', 2), ('B', 1), ('T', 2)",
+                "INSERT INTO product_d VALUES ('A', 1, 500), ('S', 1, 900), ('B', 1, 500), ('T', 1, 900)",
+                "INSERT INTO prodset VALUES ('S', 'A', 2), ('T', 'B', 2)",
+                "INSERT INTO buy (dealdate, pcode, ocode, scode, qnt, total, tax) VALUES ('2024-01-05', 'A', 1, 1, 2, 2200, 200), ('2024-01-05', 'B', 1, 1, 2, 2200, 200)",
+                "INSERT INTO sale (code, dealdate, ccode, pcode, ocode, scode, qnt) VALUES (1, '2024-01-07', 'C1', 'S', 1, 1, 2),"
+                    + " (2, '2024-01-10', 'C1', 'S', 1, 1, -1), (3, '2024-01-10', 'C1', 'T', 1, 1, -1)",
+                "INSERT INTO makelist_m (code, dealdate, pcode, bigo) VALUES (1, '2024-01-02', 'M', '')",
+                "INSERT INTO makelist_d (code, pcode, qnt, price) VALUES (1, 'B', 4, 2000)");
+
+            TestDb.Call(w, "CalcCycle");
+            Assert.Equal(
+                "4000 3800; "       // S: 4 A, the 2 bought (1100, no VAT 1000) and the 2 its return brings back at S's 900
+                + "-1800 -1800; "   // the return of S: from its sale 1, which has no production record: 2 x 900
+                + "-1800 -1800",    // T has no sale before its return, so no production record is its origin either
+                Rows("SELECT cost_back, cost_back_novat FROM sale ORDER BY code"));
+        }
+
+        /// <summary>
+        /// J9 for the account customer0001, whose passes read set sales through their parts:
+        /// set S = 2 C; C bought 01-05 10 @100 and 01-06 10 @200; S 3 sold 01-07, C 2 on 01-08, C 7 on 02-03.
+        /// </summary>
+        [Fact]
+        public void J9_Ver2_SetSalesThroughTheirParts_Customer0001()
+        {
+            var w = Open(12, "calc_v2c",
+                "INSERT INTO office VALUES (1)",
+                "INSERT INTO product_m (code, bmanage) VALUES ('C', 1), ('S', 2)",
+                "INSERT INTO product_d VALUES ('C', 1, 500), ('S', 1, 900)",
+                "INSERT INTO prodset VALUES ('S', 'C', 2)",
+                "INSERT INTO buy (dealdate, pcode, ocode, scode, qnt, total, tax) VALUES ('2024-01-05', 'C', 1, 1, 10, 1000, 0), ('2024-01-06', 'C', 1, 1, 10, 2000, 0)",
+                "INSERT INTO sale (code, dealdate, ccode, pcode, ocode, scode, qnt) VALUES (1, '2024-01-07', 'C1', 'S', 1, 1, 3),"
+                    + " (2, '2024-01-08', 'C1', 'C', 1, 1, 2), (3, '2024-02-03', 'C1', 'C', 1, 1, 7)");
+            Program.G_USERID_REAL = "customer0001";     // the account the program was started for
+
+            // S takes 6 @100 in its own pass; C's passes count C's own sales once: 2 and 7 @100.
+            TestDb.Call(w, "CalcCycle");
+            Assert.Equal("600; 200; 700", Rows("SELECT cost_back FROM sale ORDER BY code"));
+
+            TestDb.Exec(Request("C", "2024-01-08"));
+            TestDb.Call(w, "CalcCycle");
+            Assert.Equal("2", TestDb.Scalar("SELECT repair_state FROM repairlist"));
+            Assert.Equal("600; 200; 700", Rows("SELECT cost_back FROM sale ORDER BY code"));
+        }
+
+        /// <summary>
+        /// J10 with the production and order add-ons on: rows that reach the cost pass by two ways
+        /// are counted once, and rows from different sources are all counted. Each product below
+        /// stands alone; buys are 01-05 and 01-06 at 1100 (1000) and 1320 (1200) unless said.
+        /// </summary>
+        [Fact]
+        public void J10_Ver3_ProductionOrdersAndSetsCountedOnce()
+        {
+            var w = Open(53, "calc_v3",
+                "INSERT INTO offices VALUES (1), (2)",
+                "INSERT INTO options VALUES ('addon_제조관리옵션', '200611'), ('addon_belrodor(주문개발)', '223009')",
+                "INSERT INTO product_m (code, set_yn) VALUES (101, 0), (200, 1), (111, 0), (210, 1), (300, 0), (121, 0), (131, 0), (132, 0), (400, 2), (141, 0), (230, 1)",
+                "INSERT INTO product_d VALUES ('101', 1, 500), ('200', 1, 900), ('111', 1, 500), ('111', 2, 500), ('210', 1, 900), ('300', 1, 700),"
+                    + " ('300', 2, 700), ('121', 1, 500), ('131', 1, 500), ('132', 1, 300), ('141', 1, 50), ('230', 1, 0)",
+                "INSERT INTO product_set VALUES (200, 101), (210, 111), (400, 131), (400, 132), (230, 141)",
+                "INSERT INTO buy_m (midx, dealdate, ccode, ocode) VALUES (1, '2024-01-05', 9, 1), (2, '2024-01-06', 9, 1), (3, '2024-01-07', 9, 1), (4, '2024-01-15', 9, 1)",
+                "INSERT INTO buy_d (midx, seq, pcode, scode, qty, tot_amt, vat) VALUES (1, 1, 101, 1, 4, 4400, 400), (2, 1, 101, 1, 10, 13200, 1200),"
+                    + " (1, 2, 111, 1, 10, 11000, 1000), (2, 2, 111, 1, 10, 13200, 1200), (1, 3, 121, 1, 10, 11000, 1000),"
+                    + " (1, 4, 131, 1, 2, 2200, 200), (2, 3, 131, 1, 10, 13200, 1200), (1, 5, 132, 1, 5, 1650, 150), (3, 1, 400, 1, -1, -2530, -230),"
+                    + " (1, 6, 141, 1, 5, 500, 0), (4, 1, 141, 1, 10, 2000, 0)",
+                "INSERT INTO buy_d_set (midx, seq, pcode, qty) VALUES (3, 1, 131, -2), (3, 1, 132, -1)",
+                "INSERT INTO makelist_m (midx, dealdate, pcode, ocode, scode, makemode, qty, badqty) VALUES (1, '2024-01-10', 300, 2, 1, 0, 1, 0),"
+                    + " (2, '2024-01-10', 141, 1, 1, 1, 3, 0)",
+                "INSERT INTO makelist_d (midx, seq, pcode, ocode, scode, qty) VALUES (1, 1, 111, 1, 1, 5)",
+                "INSERT INTO sale_ord_m (midx, dealdate) VALUES (1, '2024-01-08')",
+                "INSERT INTO makeord_wori_w (midx, seq, wseq, pcode, ocode, scode, qty) VALUES (1, 1, 1, 121, 1, 1, 2)",
+                "INSERT INTO sale_m (midx, dealdate, ccode, ocode) VALUES (1, '2024-01-10', 7, 1), (2, '2024-01-11', 7, 1), (3, '2024-02-05', 7, 1),"
+                    + " (4, '2024-01-12', 7, 1), (5, '2024-01-15', 7, 1), (6, '2024-01-07', 7, 1), (7, '2024-01-10', 7, 1), (8, '2024-01-20', 7, 1), (9, '2024-01-25', 7, 1)",
+                "INSERT INTO sale_d (midx, seq, pcode, scode, qty) VALUES (1, 1, 101, 1, 3), (2, 1, 200, 1, 1), (3, 1, 101, 1, 1), (4, 1, 111, 1, 5),"
+                    + " (5, 1, 210, 1, 1), (6, 1, 121, 1, 4), (7, 1, 131, 1, 2), (8, 1, 141, 1, 10), (9, 1, 230, 1, 1)",
+                "INSERT INTO sale_d_set (midx, seq, pcode, qty) VALUES (2, 1, 101, 3), (5, 1, 111, 1), (9, 1, 141, 1)");
+            const string costs = "SELECT midx, cost_amt_backf, cost_amt_backf_novat FROM sale_d WHERE midx IN (3, 4, 6, 7, 8) ORDER BY midx";
+
+            TestDb.Call(w, "CalcCycle");
+            Assert.Equal(
+                "3 1320 1200; "     // 101 sold 3 alone and 3 in set 200 in January: both take L1 (4), so February's 1 is from L2
+                + "4 5500 5000; "   // 111: 5 go into 300 made at office 2 from office 1's stock, then the sale of 5 takes the rest of L1
+                + "6 4400 4000; "   // 121: the order work line (2) is counted too; the sale of 4 is from L1
+                + "7 2640 2400; "   // 131: set 400's buy return takes 2 of L1, so the sale of 2 is from L2
+                + "8 1200 1200",    // 141 (no VAT): 5 @100, 3 made on 01-10, then 2 of 01-15's @200 (set 230 takes one more on 01-25)
+                Rows(costs));
+            Assert.Equal("1100 1000", Rows("SELECT price_backf, price_backf_novat FROM makeord_wori_w"));
+
+            // Requests recost 141, then set 230 with 141, whose made row comes through both filters,
+            // and set 400 with its buy return.
+            TestDb.Exec(Request("141", "2024-01-01"));
+            TestDb.Exec(Request("400", "2024-01-01"));
+            TestDb.Call(w, "CalcCycle");
+            Assert.Equal("2", Rows("SELECT DISTINCT repair_state FROM repairlist"));
+            Assert.Equal("7 2640 2400; 8 1200 1200", Rows(costs.Replace("IN (3, 4, 6, 7, 8)", "IN (7, 8)")));
+        }
+
         [Fact]
         public void J11_FinishedRequestsDeleted_StuckOnesRequeued_RestartOption()
         {

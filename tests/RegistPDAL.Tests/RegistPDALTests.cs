@@ -1,7 +1,10 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace RegistPDAL.Tests
@@ -95,6 +98,35 @@ namespace RegistPDAL.Tests
                 Assert.Contains(message, output);
             }
             Assert.False(File.Exists(Path.Combine(m_Cwd, "DeviceID.txt")));
+        }
+
+        [Fact]
+        public void AsksForAMissingCreateDeviceIdOverHttps()
+        {
+            InstallTorlarex();
+            // The download goes through a proxy on this machine that only notes the request line.
+            TcpListener proxy = new TcpListener(IPAddress.Loopback, 0);
+            proxy.Start();
+            Task<string> request = Task.Run(() =>
+            {
+                using (TcpClient client = proxy.AcceptTcpClient())
+                {
+                    return new StreamReader(client.GetStream()).ReadLine();
+                }
+            });
+            IWebProxy oldProxy = WebRequest.DefaultWebProxy;
+            WebRequest.DefaultWebProxy = new WebProxy("127.0.0.1", ((IPEndPoint)proxy.LocalEndpoint).Port);
+            try
+            {
+                RunMain();
+            }
+            finally
+            {
+                WebRequest.DefaultWebProxy = oldProxy;
+                proxy.Stop();
+            }
+
+            Assert.StartsWith("CONNECT downloads.example:443 ", request.Result);
         }
     }
 }
