@@ -35,12 +35,10 @@ namespace RegistPDAL
         /// <returns>PDA단말기와 액티브싱크(ActiveSync)에 연결여부</returns>
         private bool DeviceConnect()
         {
-            bool isConnect = false;
-
             if (m_Rapi.DevicePresent == false)
             {
                 Console.WriteLine("PDA가 액티브싱크(ActiveSync)에 연결되어 있지 않습니다.\n\nActiveSync 연결 후 다시 시도해주세요.\n");
-                return isConnect;
+                return false;
             }
 
             try
@@ -51,12 +49,11 @@ namespace RegistPDAL
 
                     if (m_DevicePath == string.Empty)
                     {
-                        string strPath = string.Empty;
-                        strPath = GetDevicePath();
+                        string strPath = GetDevicePath();
 
                         if (strPath == string.Empty)
                         {
-                            return isConnect;
+                            return false;
                         }
 
                         // 프로그램 경로가 존재하는지 확인
@@ -76,7 +73,7 @@ namespace RegistPDAL
                 Console.WriteLine(err.Message);
             }
 
-            return isConnect = m_Rapi.Connected;
+            return m_Rapi.Connected;
         }
 
         /// <summary>
