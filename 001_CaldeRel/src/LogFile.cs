@@ -105,7 +105,7 @@ namespace CaldeRel
         /// Writes a header only when today's file does not exist yet. The first WriteLine creates
         /// the file, so the header appears once per file.
         /// </summary>
-        public void LogFileExits()
+        public void LogFileExists()
         {
             //파일 존재하는지? 체크하기
             if (!File.Exists(filepath))

@@ -103,7 +103,7 @@ namespace CaldeRel
         /// The header is written only if the day's file is missing; the first WriteLine creates it,
         /// so later calls skip the header.
         /// </summary>
-        public void LogFileExits()
+        public void LogFileExists()
         {
             //파일 존재하는지? 체크하기
             if (!File.Exists(filepath))

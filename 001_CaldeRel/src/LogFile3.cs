@@ -104,7 +104,7 @@ namespace CaldeRel
         /// The three header lines are written only when the file does not exist yet; the first of
         /// them creates it.
         /// </summary>
-        public void LogFileExits()
+        public void LogFileExists()
         {
             //파일 존재하는지? 체크하기
             if (!File.Exists(filepath))

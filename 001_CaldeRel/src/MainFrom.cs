@@ -124,9 +124,8 @@ namespace CaldeRel
 
         private void CheckAndUpdate()
         {
-            string lastVersion = string.Empty;
             this.lab_ver.Text = "Ver." + GVar.AppVer;
-            lastVersion = this.GetLastVersion();
+            string lastVersion = this.GetLastVersion();
             if (lastVersion != "")
             {
                 string executablePath;
@@ -140,7 +139,6 @@ namespace CaldeRel
                     directoryName = System.IO.Path.GetDirectoryName(executablePath);
                     fileName = System.IO.Path.GetFileName(executablePath);
                     path = System.IO.Path.Combine(directoryName, "HideUpdater.exe");
-                    url = string.Empty;
                     url = "http://downloads.example/download/" + fileName;
 
                     if (!System.IO.File.Exists(path))
@@ -165,36 +163,31 @@ namespace CaldeRel
         }
         private string GetLastVersion()
         {
-            string str = string.Empty;
-            string str2 = string.Empty;
-            string str3 = string.Empty;
-            str = "http://downloads.example/download/versions/CaldeRel.ver";
+            string versionUrl = "http://downloads.example/download/versions/CaldeRel.ver";
+            string versionText = string.Empty;
             base.Cursor = Cursors.WaitCursor;
             System.Net.WebClient client = new System.Net.WebClient();
             try
             {
-                str2 = client.DownloadString(str);
+                versionText = client.DownloadString(versionUrl);
             }
             catch (Exception)
             {
-                {
-                    base.Cursor = Cursors.Arrow;
-                    return str3;
-                }
+                base.Cursor = Cursors.Arrow;
+                return string.Empty;
             }
             finally
             {
                 client.Dispose();
             }
             base.Cursor = Cursors.Arrow;
-            int index = str2.IndexOf(';');
-            string str4 = string.Empty;
+            int index = versionText.IndexOf(';');
+            string lastVersion = string.Empty;
             if (index > 0)
             {
-                str4 = str2.Substring(0, index);
+                lastVersion = versionText.Substring(0, index);
             }
-            str3 = str4;
-            return str3;
+            return lastVersion;
         }
 
         private void InitializeComponent()
@@ -442,7 +435,7 @@ namespace CaldeRel
                 Program.CloseMainDb_Total();
                 Environment.Exit(0);
             }
-            Thread.Sleep(0xbb8);
+            Thread.Sleep(3000);
             if (!Program.RepairListBeingYn())
             {
                 this.notifyIcon.Dispose();
@@ -450,7 +443,7 @@ namespace CaldeRel
                 Program.CloseMainDb_Total();
                 Environment.Exit(0);
             }
-            Thread.Sleep(0xbb8);
+            Thread.Sleep(3000);
             Program.CheckJego3Yn();
             Program.CheckMoveAvg();
             Program.CheckAddonWori();
@@ -493,19 +486,19 @@ namespace CaldeRel
                         this.notifyIcon.Text = "제조경영Pro";
                         break;
 
-                    case 0x1f:
+                    case 31:
                         this.BackgroundImage = Properties.Resources.popup_제조경영proCS;
                         this.notifyIcon.Icon = Properties.Resources.제조경영procs;
                         this.notifyIcon.Text = "제조경영ProCS";
                         break;
 
-                    case 0x34:
+                    case 52:
                         this.BackgroundImage = Properties.Resources.popup_천년경영3;
                         this.notifyIcon.Icon = Properties.Resources.천년경영3;
                         this.notifyIcon.Text = "천년경영3";
                         break;
 
-                    case 0x35:
+                    case 53:
                         this.BackgroundImage = Properties.Resources.popup_천년경영3CS;
                         this.notifyIcon.Icon = Properties.Resources.천년경영3cs;
                         this.notifyIcon.Text = "천년경영3CS";
@@ -540,27 +533,22 @@ namespace CaldeRel
             this.SetFormLocationToTray(this);
         }
 
-        public void NotifylconDispose(string strMsg)
+        public void NotifyIconDispose(string strMsg)
         {
             this.notifyIcon.Dispose();
         }
 
         public void OutPutMsg(string strMsg)
         {
-            string str = string.Empty;
-            string str2 = string.Empty;
-            string str3 = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + strMsg;
             if (this.listView1.Items.Count > 50)
             {
                 this.listView1.Items.Clear();
             }
-            this.listView1.Items.Add(str3);
+            this.listView1.Items.Add(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + strMsg);
         }
 
         public void OutPutMsg_List(string strMsg)
         {
-            string str = string.Empty;
-
             if (Program.G_Count > 13)
             {
                 Program.G_Count = 0;
@@ -575,24 +563,21 @@ namespace CaldeRel
                 strMsg += ".";
             }
 
-            str = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + strMsg;
-            this.labTitle.Text = str;
+            this.labTitle.Text = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + strMsg;
         }
 
         public void OutPutNotice(string strMsg)
-
         {
-            this.notifyIcon.ShowBalloonTip(0x3e8, "RALNETIA 실시간 점검", strMsg, ToolTipIcon.Info);
+            this.notifyIcon.ShowBalloonTip(1000, "RALNETIA 실시간 점검", strMsg, ToolTipIcon.Info);
         }
 
         private void SetFormLocationToTray(Form form)
         {
             int uAction = 0x30;
-            RECT lpvParam = new RECT();
+            RECT lpvParam;
             SystemParametersInfo(uAction, 0, out lpvParam, 0);
             Size size = form.Size;
-            Point point = new Point(lpvParam.right - size.Width, lpvParam.bottom - size.Height);
-            form.Location = point;
+            form.Location = new Point(lpvParam.right - size.Width, lpvParam.bottom - size.Height);
         }
 
         private void start()
@@ -672,7 +657,7 @@ namespace CaldeRel
                 }
                 else
                 {
-                    long num = long.Parse(GVar.Db3.ExecuteScalar(sql, true).ToString());
+                    long num = long.Parse(GVar.Db3.ExecuteScalar(sql, true));
                     this.labwaitcnt.Text = "실시간 원가계산 대기 건수 : " + num.ToString() + "건";
                     this.btn_ViewWait.Text = "실시간 원가계산 대기 건수 : " + num.ToString() + "건";
                 }

@@ -706,7 +706,7 @@ namespace CaldeRel
             return dt;
         }
 
-        private void SetBreakTiem()
+        private void SetBreakTime()
         {
         }
 

@@ -1948,7 +1948,7 @@ namespace CaldeRel
 
 
 
-        private void SetBreakTiem()
+        private void SetBreakTime()
         {
         }
 

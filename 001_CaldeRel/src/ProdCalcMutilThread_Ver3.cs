@@ -263,7 +263,7 @@ namespace CaldeRel
                     // original sale line instead of by consuming lots.
                     if (dQty < 0 && maintype == "1")        // 지시일반품 가격 가지고 오기
                     {
-                        SetBreakTiem();
+                        SetBreakTime();
                         dTGetPrice = GetReturnDataTable_Ver3((int)dRowOut["scode"],
                                                                       int.Parse(dRowOut["setcode"].ToString()),
                                                                       int.Parse(dRowOut["ccode"].ToString()),
@@ -423,7 +423,7 @@ namespace CaldeRel
                         #endregion
                     #region 일반적인 매출가격 적용하는 내용
                     {
-                        SetBreakTiem();
+                        SetBreakTime();
                         strFilter = string.Empty;
                         strFilter = " qty > 0";
                         strFilter = strFilter + " and pcode = " + dRowOut["pcode"].ToString();
@@ -520,7 +520,7 @@ namespace CaldeRel
                         switch (maintype)
                         {
                             case "1": //외주반품의 경우
-                                SetBreakTiem();
+                                SetBreakTime();
                                 // A sale line that found no lot and no original price is valued at
                                 // quantity × bprice.
                                 if (dUnitPrice == 0.0 && bOldInput == false)
@@ -613,7 +613,7 @@ namespace CaldeRel
                                 }
                                 break;
                             case "2":   //이동의 경우
-                                SetBreakTiem();
+                                SetBreakTime();
                                 // The move price is the total cost divided by the issued quantity,
                                 // rounded to a whole unit. For example, 540 / 5 = 108. An issued
                                 // quantity of 0 gives a non-numeric result here.
@@ -679,7 +679,7 @@ namespace CaldeRel
                                 }
                                 break;
                             case "3":   //실사수정의 경우
-                                SetBreakTiem();
+                                SetBreakTime();
                                 strSql = string.Empty;
                                 strSql = " update stock_edit set";
                                 strSql = strSql + " price_backf =" + Math.Round((double)(dUnitPrice / dOutQty), 0).ToString();
@@ -1659,7 +1659,7 @@ namespace CaldeRel
         /// <summary>
         /// This is called at several steps of the FIFO pass and has no body.
         /// </summary>
-        private void SetBreakTiem()
+        private void SetBreakTime()
         {
         }
 

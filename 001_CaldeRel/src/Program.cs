@@ -108,10 +108,10 @@ namespace CaldeRel
         {
             // The option is stored as integer text. "0" gives false, any other integer gives true.
             // Null or empty keeps the initial true, and non-numeric text throws FormatException.
-            string sQry = GVar.Db.ExecuteScalar("SELECT optvalue FROM options WHERE optname = '자동원가계산_이동평균사용'");
+            string sValue = GVar.Db.ExecuteScalar("SELECT optvalue FROM options WHERE optname = '자동원가계산_이동평균사용'");
 
-            if (string.IsNullOrEmpty(sQry)) return;
-            g_bNoMoveAvgYn = Convert.ToBoolean(Convert.ToInt32(sQry));
+            if (string.IsNullOrEmpty(sValue)) return;
+            g_bNoMoveAvgYn = Convert.ToBoolean(Convert.ToInt32(sValue));
         }
 
         /// <summary>
@@ -366,8 +366,6 @@ namespace CaldeRel
         //재고마감전표 처리목록확인
         public static bool RepairListBeingYn()
         {
-            string sQry = string.Empty;
-
             // The result is just whether a table named repairlist exists.
             return GVar.Db.IsExistTable("repairlist");
         }
@@ -421,15 +419,13 @@ namespace CaldeRel
             // Arguments are [0] app code, [1] server or file location, [2] account and [3]
             // database name. MySQL needs at least four, otherwise Main returns. Access reads only
             // the first two, leaving G_USERID and G_DBNAME empty.
-            string strArgs = string.Empty;
-
             if(args.Length > 0)
             {
                 // Each argument is quoted and joined by spaces, so {53, h} becomes "53" "h".
                 G_FirstArg = string.Join(" ", args.Select(a => "\"" + a + "\""));
                 // int.Parse throws FormatException if the first argument is not an integer.
-                G_APP_CODE = int.Parse(args[0].ToString());           //프로그램 일련번호
-                G_DBIP = args[1].ToString();                          //접속DB IP
+                G_APP_CODE = int.Parse(args[0]);           //프로그램 일련번호
+                G_DBIP = args[1];                          //접속DB IP
 
                 SetVariableInit();
 
@@ -442,10 +438,10 @@ namespace CaldeRel
                     {
                         // The login account is the given name plus "_hid", for example abc becomes
                         // abc_hid. The name as given is kept in G_USERID_REAL.
-                        G_USERID = args[2].ToString() + "_hid";         //접속DB계정
-                        G_DBNAME = args[3].ToString();              //접속DB명
+                        G_USERID = args[2] + "_hid";         //접속DB계정
+                        G_DBNAME = args[3];              //접속DB명
 
-                        G_USERID_REAL = args[2].ToString();       //접속DB계정
+                        G_USERID_REAL = args[2];       //접속DB계정
                     }
                     else
                         return;

@@ -53,7 +53,7 @@ namespace CaldeRel
 
         private void MainDispose(string strMsg)
         {
-            this._MainForm.Invoke(new DgMsgEvtSend(this._MainForm.NotifylconDispose), strMsg);
+            this._MainForm.Invoke(new DgMsgEvtSend(this._MainForm.NotifyIconDispose), strMsg);
         }
 
         ////////////////////////////////////////////////////////////////////////////////////
