@@ -128,8 +128,8 @@ namespace CaldeRel
             return true;
         }
 
-        // 재귀적으로 변하는 값이용 ** iThisLeVel 사용하지 마세요 ! 
-        private double GetCost(string _sPcode, int _iOcode, int iThisLeVel = 1)
+        // 재귀적으로 변하는 값이용 ** iThisLevel 사용하지 마세요 ! 
+        private double GetCost(string _sPcode, int _iOcode, int iThisLevel = 1)
         {
             string sSql = string.Empty;
 
@@ -139,7 +139,7 @@ namespace CaldeRel
 
             // The recursion stops at depth 20 and that branch contributes 0, so a BOM deeper than
             // 20 levels, or a cycle not caught below, is undercounted rather than looping forever.
-            if (iThisLeVel > 20)
+            if (iThisLevel > 20)
             {
                 return dRetVal;
             }
@@ -182,7 +182,7 @@ namespace CaldeRel
                 // Each child cost is multiplied by its bill quantity and summed; for children
                 // costing 100 and 40 with qnt 2 and 3 the result is 100*2 + 40*3 = 320. Each child
                 // is one level deeper; its siblings share that level.
-                dMult = GetCost(Row["pscode"].ToString(), _iOcode, iThisLeVel + 1) * double.Parse(Row["qnt"].ToString());
+                dMult = GetCost(Row["pscode"].ToString(), _iOcode, iThisLevel + 1) * double.Parse(Row["qnt"].ToString());
 
                 dRetVal = dRetVal + dMult;
 

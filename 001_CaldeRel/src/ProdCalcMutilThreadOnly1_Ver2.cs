@@ -68,7 +68,7 @@ namespace CaldeRel
             System.Data.DataTable dtReturn = null;
             System.Data.DataTable dtInTableTemp = null;
             int iReCheck = 0;
-            int iGrpIdx = 10;
+            int iRecheck_Cnt = 10;
 
             dtReturn = new System.Data.DataTable();
             dtReturn.Columns.Add(new System.Data.DataColumn("inputtype", typeof(int)));
@@ -112,18 +112,17 @@ namespace CaldeRel
             }
 
             // A pass is repeated when a price correction hit a receipt that had already been
-            // consumed. iGrpIdx caps this at 11 passes in total.
+            // consumed. iRecheck_Cnt caps this at 11 passes in total.
             do
             {
                 // Each pass restarts from fresh copies of the snapshot, so the quantity deductions
                 // of the previous pass are undone.
                 dtReturn.Clear();
                 m_SetCodesThisPass.Clear();
-                m_dTInTable = null;
                 m_dTInTable = dtInTableTemp.Copy();
 
                 // [최적화] 입고 품목(In) Map 생성: Key = pcode|scode
-                var inMapByMSP = new Dictionary<string, List<System.Data.DataRow>>();
+                var inMapByPS = new Dictionary<string, List<System.Data.DataRow>>();
                 foreach (System.Data.DataRow inrow in m_dTInTable.Rows)
                 {
                     double tQty = (double)inrow["qnt"];
@@ -139,15 +138,15 @@ namespace CaldeRel
                     }
 
                     string key = inrow["pcode"]?.ToString() + "|" + inrow["scode"]?.ToString();
-                    if (!inMapByMSP.ContainsKey(key))
+                    if (!inMapByPS.ContainsKey(key))
                     {
-                        inMapByMSP[key] = new List<System.Data.DataRow>();
+                        inMapByPS[key] = new List<System.Data.DataRow>();
                     }
-                    inMapByMSP[key].Add(inrow);
+                    inMapByPS[key].Add(inrow);
                 }
 
                 // dealdate 순 정렬 (FIFO 재고 소진을 위해 필수)
-                foreach (var list in inMapByMSP.Values)
+                foreach (var list in inMapByPS.Values)
                 {
                     // FIFO order: oldest dealdate first, then part, then code. This gives a stable
                     // order between receipts on the same date.
@@ -172,9 +171,9 @@ namespace CaldeRel
                         double inflowQty = (double)inflow["sumqnt"];
                         string key = inflow["pcode"]?.ToString() + "|" + inflow["scode"]?.ToString();
 
-                        if (inMapByMSP.ContainsKey(key))
+                        if (inMapByPS.ContainsKey(key))
                         {
-                            var candidates = inMapByMSP[key];
+                            var candidates = inMapByPS[key];
                             for (int j = 0; j < candidates.Count && inflowQty > 0; j++)
                             {
                                 var row = candidates[j];
@@ -196,7 +195,7 @@ namespace CaldeRel
                 m_dTInTable.AcceptChanges();
 
                 // [최적화] 입고 품목 전체 Map 생성: Key1 = 일반용(pcode|scode), Key2 = 반품용(code|part)
-                var inMapByMSPAll = new Dictionary<string, List<System.Data.DataRow>>();
+                var inMapByPSAll = new Dictionary<string, List<System.Data.DataRow>>();
                 var inMapByCP = new Dictionary<string, List<System.Data.DataRow>>();
 
                 foreach (System.Data.DataRow inrow in m_dTInTable.Rows)
@@ -205,8 +204,8 @@ namespace CaldeRel
                     // code|part lets return handling find a receipt by its document code and part.
                     string k2 = inrow["code"]?.ToString() + "|" + inrow["part"]?.ToString();
 
-                    if (!inMapByMSPAll.ContainsKey(k1)) inMapByMSPAll[k1] = new List<System.Data.DataRow>();
-                    inMapByMSPAll[k1].Add(inrow);
+                    if (!inMapByPSAll.ContainsKey(k1)) inMapByPSAll[k1] = new List<System.Data.DataRow>();
+                    inMapByPSAll[k1].Add(inrow);
 
                     if (!inMapByCP.ContainsKey(k2)) inMapByCP[k2] = new List<System.Data.DataRow>();
                     inMapByCP[k2].Add(inrow);
@@ -241,7 +240,7 @@ namespace CaldeRel
                     {
                         // With no receipts for pcode|scode, the row is priced at its own bprice.
                         // The VAT and no-VAT costs are then the same.
-                        if (!inMapByMSPAll.ContainsKey(key_in))
+                        if (!inMapByPSAll.ContainsKey(key_in))
                         {
                             dLastPrice = (double)dRow["bprice"];
                             dLastPrice_NoVat = dLastPrice;
@@ -250,7 +249,7 @@ namespace CaldeRel
                         }
                         else
                         {
-                            foreach (System.Data.DataRow inrow in inMapByMSPAll[key_in])
+                            foreach (System.Data.DataRow inrow in inMapByPSAll[key_in])
                             {
                                 if (d_out_qnt == 0) break;
                                 double qty = (double)inrow["qnt"];
@@ -291,12 +290,12 @@ namespace CaldeRel
 
                 // Stops when the pass cap is spent or when no consumed receipt changed price in
                 // this pass.
-                if (iGrpIdx <= 0 || iReCheck <= 0)
+                if (iRecheck_Cnt <= 0 || iReCheck <= 0)
                 {
                     break;
                 }
                 iReCheck = 0;
-                iGrpIdx--;
+                iRecheck_Cnt--;
             } while (true);
 
             return dtReturn;
@@ -310,7 +309,7 @@ namespace CaldeRel
             bExistData = false;
             double returnQty = Math.Abs((double)outRow["qnt"]);
 
-            System.Data.DataTable dtReturn_GreenReturnNAsitConvertParent_Origin_Org = GetReturnDataTable_Ver2(
+            System.Data.DataTable dtOrigin = GetReturnDataTable_Ver2(
                 int.Parse(outRow["scode"].ToString()),
                 outRow["setcode"].ToString(),
                 outRow["ccode"].ToString(),
@@ -318,9 +317,9 @@ namespace CaldeRel
                 m_iOcode,
                 outRow["code"].ToString());
 
-            if (dtReturn_GreenReturnNAsitConvertParent_Origin_Org == null || dtReturn_GreenReturnNAsitConvertParent_Origin_Org.Rows.Count == 0)
+            if (dtOrigin == null || dtOrigin.Rows.Count == 0)
             {
-                dtReturn_GreenReturnNAsitConvertParent_Origin_Org = GetReturnDataTable_Ver2_Today(
+                dtOrigin = GetReturnDataTable_Ver2_Today(
                             int.Parse(outRow["scode"].ToString()),
                             outRow["setcode"].ToString(),
                             outRow["ccode"].ToString(),
@@ -329,15 +328,15 @@ namespace CaldeRel
                             outRow["code"].ToString());
             }
 
-            if (dtReturn_GreenReturnNAsitConvertParent_Origin_Org == null ||
-                dtReturn_GreenReturnNAsitConvertParent_Origin_Org.Rows.Count == 0)
+            if (dtOrigin == null ||
+                dtOrigin.Rows.Count == 0)
             {
                 // 원본 출고 정보가 없는 경우: 현재 단가 기준 계산
                 CalcReturnCostByBasePrice_Ver2(outRow, returnQty, out lastPrice, out lastPriceNoVat, out cost, out costNoVat);
                 // bExistData = true stops UpdateCostToDB_Ver2 from recomputing a zero cost.
                 bExistData = true;
             }
-            else if (TryCalcReturnCostFromOrigin_Ver2(dtReturn_GreenReturnNAsitConvertParent_Origin_Org, outRow, returnQty,
+            else if (TryCalcReturnCostFromOrigin_Ver2(dtOrigin, outRow, returnQty,
                 out lastPrice, out lastPriceNoVat, out cost, out costNoVat))
             {
                 // 원본을 찾은 경우: 원본 단가 기준 계산
@@ -444,12 +443,12 @@ namespace CaldeRel
         /// <summary>
         /// 반품 입고 (원가 갱신 핵심 로직)
         /// </summary>
-        private void UpdateReturnInCost_ByMap_Ver2(System.Data.DataRow dRow, Dictionary<string, List<System.Data.DataRow>> inMapByMSP, Dictionary<int, System.Data.DataRow> inbackMap, double dLastPrice, double dLastPrice_NoVat, ref int ReCheck)
+        private void UpdateReturnInCost_ByMap_Ver2(System.Data.DataRow dRow, Dictionary<string, List<System.Data.DataRow>> inMapByCP, Dictionary<int, System.Data.DataRow> inbackMap, double dLastPrice, double dLastPrice_NoVat, ref int ReCheck)
         {
             string key = dRow["code"]?.ToString() + "|5";
-            if (!inMapByMSP.ContainsKey(key)) return;
+            if (!inMapByCP.ContainsKey(key)) return;
 
-            var candidates = inMapByMSP[key];
+            var candidates = inMapByCP[key];
             for (int j = 0; j < candidates.Count; j++)
             {
                 var inrow = candidates[j];
@@ -466,7 +465,7 @@ namespace CaldeRel
                     dr["price"] = dLastPrice;
                     dr["price_novat"] = dLastPrice_NoVat;
                 }
-                // ( inMapByMSP )가리킴 객체 가져와서 다시 조정
+                // ( inMapByCP )가리킴 객체 가져와서 다시 조정
                 inrow["price"] = dLastPrice;
                 inrow["price_novat"] = dLastPrice_NoVat;
                 inrow.AcceptChanges();
@@ -481,7 +480,7 @@ namespace CaldeRel
         /// <summary>
         /// 계산된 원가를 DB에 Update 및 반품입고건 원가 보정
         /// </summary>
-        private void UpdateCostToDB_Ver2(System.Data.DataRow dRow, double dCost, double dCost_NoVat, double dTotalQty, bool bExistData, Dictionary<string, List<System.Data.DataRow>> inMapByMSP, Dictionary<int, System.Data.DataRow> inbackMap, ref int ReCheck)
+        private void UpdateCostToDB_Ver2(System.Data.DataRow dRow, double dCost, double dCost_NoVat, double dTotalQty, bool bExistData, Dictionary<string, List<System.Data.DataRow>> inMapByCP, Dictionary<int, System.Data.DataRow> inbackMap, ref int ReCheck)
         {
             string sqlString;
             switch (dRow[0].ToString())
@@ -553,16 +552,16 @@ namespace CaldeRel
                         string key = dRow["code"].ToString();
                         string matchKey = "|2";
 
-                        foreach (var kv in inMapByMSP)
+                        foreach (var kv in inMapByCP)
                         {
                             // Matches keys that start with this row's code and end in "|2".
                             if (kv.Key.StartsWith(key + "|") && kv.Key.EndsWith(matchKey))
                             {
                                 // 'key'의 원가 변경 하는 부분. 그 이후 반품건(I) 처리 로직
-                                var cnadidates = kv.Value;
-                                for (int j = 0; j < cnadidates.Count; j++)
+                                var candidates = kv.Value;
+                                for (int j = 0; j < candidates.Count; j++)
                                 {
-                                    var inrow = cnadidates[j];
+                                    var inrow = candidates[j];
                                     double rPrice = double.Parse(inrow["price"].ToString());
                                     // A price already equal to one decimal place is left alone;
                                     // the next candidate is checked.
@@ -714,14 +713,14 @@ namespace CaldeRel
         /// Cost from the bill of materials: the sum of child cost × qnt, with a leaf priced at
         /// buyprice. Example: A = 2 × B and B's buyprice 50 give 100.
         /// </summary>
-        private double GetCost(string _sPcode, int _iOcode, int iThisLeVel = 1)
+        private double GetCost(string _sPcode, int _iOcode, int iThisLevel = 1)
         {
             string sqlString = string.Empty;
             System.Data.DataTable dt = null;
-            double cost = 0.0; ;
+            double cost = 0.0;
 
             // Depth is capped at 20 levels; deeper parts count as 0.
-            if (iThisLeVel > 20)
+            if (iThisLevel > 20)
             {
                 return cost;
             }
@@ -757,7 +756,7 @@ namespace CaldeRel
                 }
 
                 // Each child is one level deeper; its siblings share that level.
-                temp = this.GetCost(bRowMakelist["pscode"].ToString(), _iOcode, iThisLeVel + 1) * double.Parse(bRowMakelist["qnt"].ToString());
+                temp = this.GetCost(bRowMakelist["pscode"].ToString(), _iOcode, iThisLevel + 1) * double.Parse(bRowMakelist["qnt"].ToString());
                 cost = cost + temp;
             }
 

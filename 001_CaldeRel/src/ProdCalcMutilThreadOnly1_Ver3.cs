@@ -108,7 +108,7 @@ namespace CaldeRel
         }
 
         /// <summary>
-        /// FIFO costing. Each pass rebuilds the working inflow table from m_dTInTable_Back,
+        /// FIFO costing. Each pass rebuilds the working inflow table from dTInTableBuff,
         /// consumes it for earlier and current outflows, and writes costs to the database. A later
         /// pass is needed when a write changes the unit price of an inflow that was already
         /// consumed. Such price changes are written into the back copy through inbackMap, so the
@@ -117,7 +117,7 @@ namespace CaldeRel
         private DataTable ProdCalc_FiFo_Ver3()
         {
             DataTable dtReturn = null;
-            DataTable m_dTInTable_Back = null;
+            DataTable dTInTableBuff = null;
             int ReCheck = 0;
             // Allows at most 10 extra passes caused by price changes on consumed inflows.
             int iRecheck_Cnt = 10;
@@ -125,7 +125,7 @@ namespace CaldeRel
             // Starts at -1 so that the first pass counts as 0. It counts every pass, including
             // passes added by ReCheck, so production-driven repeats stop once three passes have
             // already run.
-            int iExceptionCnt = -1;
+            int iCalcCnt = -1;
 
             dtReturn = new DataTable();
             dtReturn.Columns.Add(new DataColumn("inputtype", typeof(int)));
@@ -157,18 +157,18 @@ namespace CaldeRel
             for (int i = 0; i < m_dTInTable.Rows.Count; i++)
             {
                 // keynum is the row's position in the inflow table. It ties a row in each rebuilt
-                // working copy to the same row in m_dTInTable_Back through inbackMap.
+                // working copy to the same row in dTInTableBuff through inbackMap.
                 m_dTInTable.Rows[i]["keynum"] = i;
             }
             m_dTInTable.AcceptChanges();
-            // m_dTInTable_Back is the source of truth between passes. Only price fields are edited
+            // dTInTableBuff is the source of truth between passes. Only price fields are edited
             // in it. Quantities are consumed in the per-pass copy, so every pass starts again from
             // full quantities.
-            m_dTInTable_Back = m_dTInTable.Copy();
+            dTInTableBuff = m_dTInTable.Copy();
 
             //Dictionary 로 빠른 상태
             Dictionary<int, DataRow> inbackMap = new Dictionary<int, DataRow>();
-            foreach (DataRow row in m_dTInTable_Back.Rows)
+            foreach (DataRow row in dTInTableBuff.Rows)
             {
                 int num = int.Parse(row["keynum"].ToString());
                 inbackMap[num] = row;
@@ -177,15 +177,14 @@ namespace CaldeRel
 
             while (true)
             {
-                iExceptionCnt++;
+                iCalcCnt++;
 
                 //재계산을 위한 초기화
                 dtReturn.Clear();
     
-                m_dTInTable = null;
                 // Fresh copy per pass. Consumed quantities and InYn flags from the previous pass
                 // are discarded, and updated prices are kept.
-                m_dTInTable = m_dTInTable_Back.Copy();
+                m_dTInTable = dTInTableBuff.Copy();
 
                 /////////////////////////////////////////////////////
                 // sale.pcode / sale.scode / dealdate 같은 단어장
@@ -291,7 +290,7 @@ namespace CaldeRel
                 foreach (DataRow row in m_dTInTable.Rows)
                 {
                     string key_PS = row["pcode"]?.ToString() + "|" + row["scode"]?.ToString();
-                    string key_MSP = row["midx"]?.ToString() + "|" + row["seq"]?.ToString() + "|" + row["part"]?.ToString(); ;
+                    string key_MSP = row["midx"]?.ToString() + "|" + row["seq"]?.ToString() + "|" + row["part"]?.ToString();
 
                     if (!inMapByPS__fine.ContainsKey(key_PS))
                         inMapByPS__fine[key_PS] = new List<DataRow>();
@@ -402,7 +401,7 @@ namespace CaldeRel
                 if ( Program.G_JEGO3YN == true && Program.G_bCalcMake == true && bAgainYn == true)
                 {
                     bAgainYn = false;
-                    if ( iExceptionCnt >= 3)    // 3회 이상 재귀 타면 탈출
+                    if ( iCalcCnt >= 3)    // 3회 이상 재귀 타면 탈출
                     {
                         break;
                     }
@@ -659,23 +658,23 @@ namespace CaldeRel
                         dCurPrice = System.Convert.ToDouble(GVar.Db.ExecuteScalar(Query, true));
 
 
-                        string sQuery__vat = string.Empty;
+                        string sQuery_NoVat = string.Empty;
                         if (Program.G_DBKIND == "MYSQL")
                         {
-                            sQuery__vat = "SELECT IFNULL(SUM(cost_amt_backf_novat),0)";
-                            sQuery__vat += " FROM sale_d_set ";
-                            sQuery__vat += " WHERE midx = " + dRow["midx"]?.ToString();
-                            sQuery__vat += " AND seq  = " + dRow["seq"]?.ToString();
+                            sQuery_NoVat = "SELECT IFNULL(SUM(cost_amt_backf_novat),0)";
+                            sQuery_NoVat += " FROM sale_d_set ";
+                            sQuery_NoVat += " WHERE midx = " + dRow["midx"]?.ToString();
+                            sQuery_NoVat += " AND seq  = " + dRow["seq"]?.ToString();
                         }
                         else
                         {
-                            sQuery__vat = "SELECT IIF(ISNULL(SUM(cost_amt_backf_novat)),0,SUM(cost_amt_backf_novat))";
-                            sQuery__vat += " FROM sale_d_set";
-                            sQuery__vat += " WHERE midx = " + dRow["midx"]?.ToString();
-                            sQuery__vat += " AND seq  = " + dRow["seq"]?.ToString();
+                            sQuery_NoVat = "SELECT IIF(ISNULL(SUM(cost_amt_backf_novat)),0,SUM(cost_amt_backf_novat))";
+                            sQuery_NoVat += " FROM sale_d_set";
+                            sQuery_NoVat += " WHERE midx = " + dRow["midx"]?.ToString();
+                            sQuery_NoVat += " AND seq  = " + dRow["seq"]?.ToString();
                         }
 
-                        dCurPrice_Novat = System.Convert.ToDouble(GVar.Db.ExecuteScalar(sQuery__vat, true));
+                        dCurPrice_Novat = System.Convert.ToDouble(GVar.Db.ExecuteScalar(sQuery_NoVat, true));
 
                         Query = "update sale_d set";
                         Query = Query + " cost_amt_backf = " + dCurPrice.ToString();
@@ -703,11 +702,10 @@ namespace CaldeRel
                     }
                 break;
                 case "2":	//이동
-                    // Per-unit move price, rounded to a whole number. Example: cost 1050 for 4
-                    // units gives 263 (262.5 rounded to even would give 262; Math.Round here
-                    // yields 262).
-                    price = Math.Round((double)dCost / (double)dRow["qty"], 0);
-                    priceNoVat = Math.Round((double)dCost_NoVat / (double)dRow["qty"], 0);
+                    // Per-unit move price, rounded to a whole number, halves to even. Example: cost
+                    // 1050 for 4 units gives 262.
+                    price = Math.Round(dCost / (double)dRow["qty"], 0);
+                    priceNoVat = Math.Round(dCost_NoVat / (double)dRow["qty"], 0);
                     
                     string sQuery = string.Empty;
 
@@ -771,8 +769,8 @@ namespace CaldeRel
                     sQuery = string.Empty;
 
                     sQuery = " update stock_edit set";
-                    sQuery = sQuery + " price_backf =" + Math.Round((double)dCost / (double)dRow["qty"], 0).ToString();
-                    sQuery = sQuery + " ,price_backf_novat =" + Math.Round((double)dCost_NoVat / (double)dRow["qty"], 0).ToString();
+                    sQuery = sQuery + " price_backf =" + Math.Round(dCost / (double)dRow["qty"], 0).ToString();
+                    sQuery = sQuery + " ,price_backf_novat =" + Math.Round(dCost_NoVat / (double)dRow["qty"], 0).ToString();
                     sQuery += " where ";
                     sQuery = sQuery + " nidx = " + dRow["midx"]?.ToString();
                     GVar.Db.ExecuteNonQuerySilent(sQuery);
@@ -787,8 +785,8 @@ namespace CaldeRel
                         if (dRow["seq"].ToString() == "0")
                         {
                             sQuery = " update makelist_m set";
-                            sQuery = sQuery + " price_backf =" + Math.Round((double)dCost / (double)dRow["qty"], 0).ToString();
-                            sQuery = sQuery + " ,price_backf_novat =" + Math.Round((double)dCost_NoVat / (double)dRow["qty"], 0).ToString();
+                            sQuery = sQuery + " price_backf =" + Math.Round(dCost / (double)dRow["qty"], 0).ToString();
+                            sQuery = sQuery + " ,price_backf_novat =" + Math.Round(dCost_NoVat / (double)dRow["qty"], 0).ToString();
                             sQuery += " where ";
                             sQuery = sQuery + " midx = " + dRow["midx"].ToString();
                             GVar.Db.ExecuteNonQuerySilent(sQuery);
@@ -796,8 +794,8 @@ namespace CaldeRel
                         else
                         {
                             sQuery = " update makelist_d set";
-                            sQuery = sQuery + " price_backf =" + Math.Round((double)dCost / (double)dRow["qty"], 0).ToString();
-                            sQuery = sQuery + " , price_backf_novat =" + Math.Round((double)dCost_NoVat / (double)dRow["qty"], 0).ToString();
+                            sQuery = sQuery + " price_backf =" + Math.Round(dCost / (double)dRow["qty"], 0).ToString();
+                            sQuery = sQuery + " , price_backf_novat =" + Math.Round(dCost_NoVat / (double)dRow["qty"], 0).ToString();
                             sQuery += " , data_updated = data_updated";
                             sQuery += " where ";
                             sQuery = sQuery + " midx = " + dRow["midx"].ToString();
@@ -843,8 +841,8 @@ namespace CaldeRel
                     if (Program.G_WORIYN == true)
                     {
                         sQuery = " update makeord_wori_w set";
-                        sQuery = sQuery + " price_backf =" + Math.Round((double)dCost / (double)dRow["qty"], 0).ToString();
-                        sQuery = sQuery + " , price_backf_novat =" + Math.Round((double)dCost_NoVat / (double)dRow["qty"], 0).ToString();
+                        sQuery = sQuery + " price_backf =" + Math.Round(dCost / (double)dRow["qty"], 0).ToString();
+                        sQuery = sQuery + " , price_backf_novat =" + Math.Round(dCost_NoVat / (double)dRow["qty"], 0).ToString();
                         sQuery += " , data_updated = data_updated";
                         sQuery += " where ";
                         sQuery = sQuery + " midx = " + dRow["midx"].ToString();
@@ -1046,7 +1044,6 @@ namespace CaldeRel
 
             dtReturn.Clear();
 
-            m_dTInTable = null;
             m_dTInTable = m_dTInTable_Back.Copy();
 
             Dictionary<string, List<DataRow>> inMapByPS = new Dictionary<string, List<DataRow>>();
@@ -1387,7 +1384,6 @@ namespace CaldeRel
             double dNewPrice = 0.0;
             double dNewPrice_NoVat = 0.0;
 
-            double dQty_stock = 0.0;
             double dAvgPrice_stock = 0.0;
             double dJegoPrice_stock = 0.0;
             double dAvgPrice_NoVat_stock = 0.0;

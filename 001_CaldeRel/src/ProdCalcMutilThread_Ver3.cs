@@ -101,7 +101,7 @@ namespace CaldeRel
             double dUnitPrice = 0.0;
             double dUnitPrice_NoVat = 0.0;
 
-            DataTable m_dTReturn = null;
+            DataTable dtReturn = null;
             DataTable dTInTableBuff = null;
             DataTable dTGetPrice = null;
 
@@ -116,20 +116,20 @@ namespace CaldeRel
 
             int iCalcCnt = -1;
 
-            m_dTReturn = new DataTable();
+            dtReturn = new DataTable();
 
 
-            m_dTReturn.Columns.Add(new DataColumn("inputtype", typeof(int)));
-            m_dTReturn.Columns.Add(new DataColumn("cost", typeof(double)));
-            m_dTReturn.Columns.Add(new DataColumn("cost_novat", typeof(double)));
-            m_dTReturn.Columns.Add(new DataColumn("key", typeof(string)));
+            dtReturn.Columns.Add(new DataColumn("inputtype", typeof(int)));
+            dtReturn.Columns.Add(new DataColumn("cost", typeof(double)));
+            dtReturn.Columns.Add(new DataColumn("cost_novat", typeof(double)));
+            dtReturn.Columns.Add(new DataColumn("key", typeof(string)));
             if (m_dTOutTable == null)
             {
-                return m_dTReturn;
+                return dtReturn;
             }
             if (m_dTInTable == null)
             {
-                return m_dTReturn;
+                return dtReturn;
             }
 
             // The "InYn" and "keynum" columns are added to the caller's table itself. Adding a
@@ -161,8 +161,7 @@ namespace CaldeRel
             while (true)
             {
                 iCalcCnt++;             // 원가계산 실행횟수 
-                m_dTReturn.Clear();     // 계산된 내용 저장소 초기화 하기
-                m_dTInTable = null;     // 초기화
+                dtReturn.Clear();     // 계산된 내용 저장소 초기화 하기
                 m_dTInTable = dTInTableBuff.Copy();
 
                 #region 출고금액을 갱신할때 관련된 출고전금액을 재계산 하기
@@ -172,9 +171,9 @@ namespace CaldeRel
                 // the beginning of stock.
                 if (m_dTOutBeforeTable != null)
                 {
-                    for (int iPaffor = 0; iPaffor < m_dTOutBeforeTable.Rows.Count; iPaffor++)
+                    for (int i = 0; i < m_dTOutBeforeTable.Rows.Count; i++)
                     {
-                        DataRow dRowOutBefore = m_dTOutBeforeTable.Rows[iPaffor];
+                        DataRow dRowOutBefore = m_dTOutBeforeTable.Rows[i];
                         dTempQty = (double)dRowOutBefore["sumqnt"];
                         strFilter = string.Empty;
                         strFilter = "pcode = " + dRowOutBefore["pcode"].ToString();
@@ -235,9 +234,9 @@ namespace CaldeRel
                 string oldPcode = string.Empty;
                 string oldScode = string.Empty;
 
-                for (int hapq = 0; hapq < m_dTOutTable.Rows.Count; hapq++)
+                for (int i = 0; i < m_dTOutTable.Rows.Count; i++)
                 {
-                    DataRow dRowOut = m_dTOutTable.Rows[hapq];
+                    DataRow dRowOut = m_dTOutTable.Rows[i];
 
                     // When the item or store changes, the last price is reset to -1. A value of -1
                     // means "no lot price seen yet", and later falls back to bprice.
@@ -255,7 +254,6 @@ namespace CaldeRel
                     dUnitPrice = 0.0;              // 단가초기화
                     dUnitPrice_NoVat = 0.0;        // 단가초기화
                     string maintype = dRowOut["maintype"].ToString();
-                    string dealdate = dRowOut["dealdate"].ToString();
                     bool bOldInput = false;
 
                     #region 지시일가격 구하는 가격
@@ -288,7 +286,7 @@ namespace CaldeRel
                             double dTemp_OrgSaleQty = 0;
                             double dTemp_priceM = 0;
                             double dTemp_priceM_NoVat = 0;
-                            bool dRet = false;
+                            bool bFound = false;
 
                             for (int j = 0; j < dTGetPrice.Rows.Count; j++)
                             {
@@ -342,15 +340,15 @@ namespace CaldeRel
                                         dUnitPrice_NoVat = dTempPrice_NoVat * dOutQty;
                                     }
                                     bOldInput = true;
-                                    dRet = true;
+                                    bFound = true;
                                     break;
                                 }
                                 else
                                 {
-                                    // dRet is still false here, so only candidate lines that come
+                                    // bFound is still false here, so only candidate lines that come
                                     // before any hit fall back to bprice. The first line that has
                                     // a cost ends the loop.
-                                    if (!dRet)
+                                    if (!bFound)
                                     {
                                         dUnitPrice = (double)dRowOut["bprice"] * dQty;
                                         dTempPrice = (double)dRowOut["bprice"];
@@ -617,8 +615,8 @@ namespace CaldeRel
                                 // The move price is the total cost divided by the issued quantity,
                                 // rounded to a whole unit. For example, 540 / 5 = 108. An issued
                                 // quantity of 0 gives a non-numeric result here.
-                                dMovePrice = Math.Round((double)(dUnitPrice / dOutQty), 0);
-                                dMovePrice_NoVat = Math.Round((double)(dUnitPrice_NoVat / dOutQty), 0);
+                                dMovePrice = Math.Round(dUnitPrice / dOutQty, 0);
+                                dMovePrice_NoVat = Math.Round(dUnitPrice_NoVat / dOutQty, 0);
                                 strSql = string.Empty;
                                 strSql = " update stock_move set";
                                 strSql = strSql + " price_backf = " + dMovePrice.ToString();
@@ -682,8 +680,8 @@ namespace CaldeRel
                                 SetBreakTime();
                                 strSql = string.Empty;
                                 strSql = " update stock_edit set";
-                                strSql = strSql + " price_backf =" + Math.Round((double)(dUnitPrice / dOutQty), 0).ToString();
-                                strSql = strSql + " ,price_backf_novat =" + Math.Round((double)(dUnitPrice_NoVat / dOutQty), 0).ToString();
+                                strSql = strSql + " price_backf =" + Math.Round(dUnitPrice / dOutQty, 0).ToString();
+                                strSql = strSql + " ,price_backf_novat =" + Math.Round(dUnitPrice_NoVat / dOutQty, 0).ToString();
                                 strSql = strSql + " where ";
                                 strSql = strSql + " nidx " + " = " + (dRowOut["midx"]).ToString();
                                 GVar.Db2.ExecuteNonQuerySilent(strSql);
@@ -698,8 +696,8 @@ namespace CaldeRel
                                 if (dRowOut["seq"].ToString() == "0")     //생산 헤더부분의 가격 계산
                                 {
                                     strSql = " update makelist_m set";
-                                    strSql = strSql + " price_backf =" + Math.Round((double)(dUnitPrice / dOutQty), 0).ToString();
-                                    strSql = strSql + " ,price_backf_novat =" + Math.Round((double)(dUnitPrice_NoVat / dOutQty), 0).ToString();
+                                    strSql = strSql + " price_backf =" + Math.Round(dUnitPrice / dOutQty, 0).ToString();
+                                    strSql = strSql + " ,price_backf_novat =" + Math.Round(dUnitPrice_NoVat / dOutQty, 0).ToString();
                                     strSql = strSql + " where ";
                                     strSql = strSql + " midx = " + dRowOut["midx"].ToString();
                                     GVar.Db2.ExecuteNonQuerySilent(strSql);
@@ -707,8 +705,8 @@ namespace CaldeRel
                                 else
                                 {
                                     strSql = " update makelist_d set";
-                                    strSql = strSql + " price_backf =" + Math.Round((double)(dUnitPrice / dOutQty), 0).ToString();
-                                    strSql = strSql + " , price_backf_novat =" + Math.Round((double)(dUnitPrice_NoVat / dOutQty), 0).ToString();
+                                    strSql = strSql + " price_backf =" + Math.Round(dUnitPrice / dOutQty, 0).ToString();
+                                    strSql = strSql + " , price_backf_novat =" + Math.Round(dUnitPrice_NoVat / dOutQty, 0).ToString();
                                     strSql = strSql + " , data_updated = data_updated";
                                     strSql = strSql + " where ";
                                     strSql = strSql + " midx = " + dRowOut["midx"].ToString();
@@ -726,7 +724,7 @@ namespace CaldeRel
                                         // The loop moves on when there is no part 4 receipt for
                                         // this production, or when its price already matches at
                                         // one decimal.
-                                        if (mClist.Length == 0 || Math.Round(double.Parse(mClist[0]["price"].ToString()), 1) == Math.Round((double)dMakePrice, 1))
+                                        if (mClist.Length == 0 || Math.Round(double.Parse(mClist[0]["price"].ToString()), 1) == Math.Round(dMakePrice, 1))
                                         {
                                             continue;
                                         }
@@ -754,8 +752,8 @@ namespace CaldeRel
                                 if (Program.G_WORIYN)
                                 {
                                     strSql = " update makeord_wori_w set";
-                                    strSql = strSql + " price_backf =" + Math.Round((double)(dUnitPrice / dOutQty), 0).ToString();
-                                    strSql = strSql + " , price_backf_novat =" + Math.Round((double)(dUnitPrice_NoVat / dOutQty), 0).ToString();
+                                    strSql = strSql + " price_backf =" + Math.Round(dUnitPrice / dOutQty, 0).ToString();
+                                    strSql = strSql + " , price_backf_novat =" + Math.Round(dUnitPrice_NoVat / dOutQty, 0).ToString();
                                     strSql = strSql + " , data_updated = data_updated";
                                     strSql = strSql + " where ";
                                     strSql = strSql + " midx = " + dRowOut["midx"].ToString();
@@ -771,7 +769,7 @@ namespace CaldeRel
                 #endregion
 
                 #region remark
-                // 받아온 DB series 전체의 처리가 끝나면 m_dTReturn 값을 return한다.
+                // 받아온 DB series 전체의 처리가 끝나면 dtReturn 값을 return한다.
 
                 //기초치 변경이 있다면 변경했던 개별 데이타 부터 다시 계산한다.
                 if (iChgCnt > 0 && iChangeCnt > 0)
@@ -795,7 +793,7 @@ namespace CaldeRel
 
             // The table is cleared at the start of every pass, so only the last pass's content is
             // returned.
-            return m_dTReturn;
+            return dtReturn;
         }
 
         // 지시일반품 관련 가격 구하기
@@ -934,20 +932,20 @@ namespace CaldeRel
 
             string strFilter;
             
-            DataTable m_dTReturn = null;
+            DataTable dtReturn = null;
 
             m_dTOutTable_Back = null;
             m_dTInTable_Back = null;
             m_dTMoveTable_Back = null;
             m_iMoveSeq = 0;
-            m_dTReturn = new DataTable();
-            m_dTReturn.Columns.Add(new DataColumn("inputtype", typeof(int)));
-            m_dTReturn.Columns.Add(new DataColumn("cost", typeof(double)));
-            m_dTReturn.Columns.Add(new DataColumn("cost_novat", typeof(double)));
-            m_dTReturn.Columns.Add(new DataColumn("key", typeof(string)));
+            dtReturn = new DataTable();
+            dtReturn.Columns.Add(new DataColumn("inputtype", typeof(int)));
+            dtReturn.Columns.Add(new DataColumn("cost", typeof(double)));
+            dtReturn.Columns.Add(new DataColumn("cost_novat", typeof(double)));
+            dtReturn.Columns.Add(new DataColumn("key", typeof(string)));
             if (m_dTOutTable == null)
             {
-                return m_dTReturn;
+                return dtReturn;
             }
 
             // The Back copies keep the original rows and gain a calctype column. The ledger uses
@@ -956,7 +954,7 @@ namespace CaldeRel
 
             if (m_dTInTable == null)
             {
-                return m_dTReturn;
+                return dtReturn;
             }
 
             DataColumn InYn = new DataColumn("InYn", typeof(int));
@@ -975,8 +973,7 @@ namespace CaldeRel
 
             m_dTInTable_Back = m_dTInTable.Copy();
 
-            m_dTReturn.Clear();     // 계산된 내용 저장소 초기화 하기
-            m_dTInTable = null;     // 초기화
+            dtReturn.Clear();     // 계산된 내용 저장소 초기화 하기
             // Pre-consumption works on a copy, but GetBeforeMovePrice reads m_dTInTable_Back. So
             // the quantities it sees were fixed before any of this consumption.
             m_dTInTable = m_dTInTable_Back.Copy();
@@ -985,9 +982,9 @@ namespace CaldeRel
 
             if (m_dTOutBeforeTable != null)
             {
-                for (int iPaffor = 0; iPaffor < m_dTOutBeforeTable.Rows.Count; iPaffor++)
+                for (int i = 0; i < m_dTOutBeforeTable.Rows.Count; i++)
                 {
-                    DataRow dRowOutBefore = m_dTOutBeforeTable.Rows[iPaffor];
+                    DataRow dRowOutBefore = m_dTOutBeforeTable.Rows[i];
                     dTempQty = (double)dRowOutBefore["sumqnt"];
                     strFilter = string.Empty;
                     strFilter = "pcode = " + dRowOutBefore["pcode"].ToString();
@@ -1027,9 +1024,9 @@ namespace CaldeRel
 
             if (m_dTOutBeforeTable_Back != null)
             {
-                for (int iPaffor = 0; iPaffor < m_dTOutBeforeTable_Back.Rows.Count; iPaffor++)
+                for (int i = 0; i < m_dTOutBeforeTable_Back.Rows.Count; i++)
                 {
-                    DataRow dRowOutBefore = m_dTOutBeforeTable_Back.Rows[iPaffor];
+                    DataRow dRowOutBefore = m_dTOutBeforeTable_Back.Rows[i];
 
                     dUnitPrice = 0.0;              // 단가초기화
                     dUnitPrice_NoVat = 0.0;        // 단가초기화
@@ -1048,9 +1045,9 @@ namespace CaldeRel
             #endregion
 
             #region 일반적인 매출가격 적용하는 내용
-            for (int hapq = 0; hapq < m_dTOutTable.Rows.Count; hapq++)
+            for (int i = 0; i < m_dTOutTable.Rows.Count; i++)
             {
-                DataRow dRowOut = m_dTOutTable.Rows[hapq];
+                DataRow dRowOut = m_dTOutTable.Rows[i];
 
                 dQty = (double)dRowOut["qty"];
                 dTempProcQty = dQty;
@@ -1163,19 +1160,19 @@ namespace CaldeRel
                             // The stored value is the average unit cost, found by dividing by the
                             // original issued quantity. An issued quantity of 0 gives a
                             // non-numeric result.
-                            strSql = strSql + " price_backa =" + Math.Round((double)(dUnitPrice / dTempProcQty), 0).ToString();
-                            strSql = strSql + " ,price_backa_novat =" + Math.Round((double)(dUnitPrice_NoVat / dTempProcQty), 0).ToString();
+                            strSql = strSql + " price_backa =" + Math.Round(dUnitPrice / dTempProcQty, 0).ToString();
+                            strSql = strSql + " ,price_backa_novat =" + Math.Round(dUnitPrice_NoVat / dTempProcQty, 0).ToString();
                             strSql = strSql + " , data_updated = data_updated ";
                             strSql = strSql + " where ";
                             strSql = strSql + " nidx" + " = " + dRowOut["midx"].ToString();
-                            strSql = strSql + " and price_backa <> " + Math.Round((double)(dUnitPrice / dTempProcQty), 0).ToString();
+                            strSql = strSql + " and price_backa <> " + Math.Round(dUnitPrice / dTempProcQty, 0).ToString();
                             GVar.Db2.ExecuteNonQuerySilent(strSql);
                             break;
                         case "3":   //실사수정의 경우
                             strSql = string.Empty;
                             strSql = " update stock_edit set";
-                            strSql = strSql + " price_backa =" + Math.Round((double)(dUnitPrice / dTempProcQty), 0).ToString();
-                            strSql = strSql + " ,price_backa_novat =" + Math.Round((double)(dUnitPrice_NoVat / dTempProcQty), 0).ToString();
+                            strSql = strSql + " price_backa =" + Math.Round(dUnitPrice / dTempProcQty, 0).ToString();
+                            strSql = strSql + " ,price_backa_novat =" + Math.Round(dUnitPrice_NoVat / dTempProcQty, 0).ToString();
                             strSql = strSql + " where ";
                             strSql = strSql + " nidx" + " = " + (dRowOut["midx"]).ToString();
                             GVar.Db2.ExecuteNonQuerySilent(strSql);
@@ -1189,8 +1186,8 @@ namespace CaldeRel
                             if (dRowOut["seq"].ToString() == "0")     //생산 헤더부분의 가격 계산
                             {
                                 strSql = " update makelist_m set";
-                                strSql = strSql + " price_backa =" + Math.Round((double)(dUnitPrice / dTempProcQty), 0).ToString();
-                                strSql = strSql + " ,price_backa_novat =" + Math.Round((double)(dUnitPrice_NoVat / dTempProcQty), 0).ToString();
+                                strSql = strSql + " price_backa =" + Math.Round(dUnitPrice / dTempProcQty, 0).ToString();
+                                strSql = strSql + " ,price_backa_novat =" + Math.Round(dUnitPrice_NoVat / dTempProcQty, 0).ToString();
                                 strSql = strSql + " where ";
                                 strSql = strSql + " midx = " + dRowOut["midx"].ToString();
                                 GVar.Db2.ExecuteNonQuerySilent(strSql);
@@ -1198,8 +1195,8 @@ namespace CaldeRel
                             else
                             {
                                 strSql = " update makelist_d set";
-                                strSql = strSql + " price_backa =" + Math.Round((double)(dUnitPrice / dTempProcQty), 0).ToString();
-                                strSql = strSql + " ,price_backa_novat =" + Math.Round((double)(dUnitPrice_NoVat / dTempProcQty), 0).ToString();
+                                strSql = strSql + " price_backa =" + Math.Round(dUnitPrice / dTempProcQty, 0).ToString();
+                                strSql = strSql + " ,price_backa_novat =" + Math.Round(dUnitPrice_NoVat / dTempProcQty, 0).ToString();
                                 strSql = strSql + " , data_updated = data_updated";
                                 strSql = strSql + " where ";
                                 strSql = strSql + " midx = " + dRowOut["midx"].ToString();
@@ -1214,8 +1211,8 @@ namespace CaldeRel
                             if (Program.G_WORIYN)
                             {
                                 strSql = " update makeord_wori_w set";
-                                strSql = strSql + " price_backa =" + Math.Round((double)(dUnitPrice / dTempProcQty), 0).ToString();
-                                strSql = strSql + " ,price_backa_novat =" + Math.Round((double)(dUnitPrice_NoVat / dTempProcQty), 0).ToString();
+                                strSql = strSql + " price_backa =" + Math.Round(dUnitPrice / dTempProcQty, 0).ToString();
+                                strSql = strSql + " ,price_backa_novat =" + Math.Round(dUnitPrice_NoVat / dTempProcQty, 0).ToString();
                                 strSql = strSql + " , data_updated = data_updated";
                                 strSql = strSql + " where ";
                                 strSql = strSql + " midx = " + dRowOut["midx"].ToString();
@@ -1230,7 +1227,7 @@ namespace CaldeRel
             }
             #endregion
 
-            return m_dTReturn;
+            return dtReturn;
         }
 
         private void SetMovePriceColumns()
@@ -1284,8 +1281,8 @@ namespace CaldeRel
             double dTempPrice = 0.0;
             double dTempPrice_NoVat = 0.0;
 
-            double dOutQty = 0.0;
-            double dOutQty_NoVat = 0.0;
+            double dOutPrice = 0.0;
+            double dOutPrice_NoVat = 0.0;
             double dTempQty = 0.0;
             double dOutTempPrice = 0.0;
             double dOutTempPrice_NoVat = 0.0;
@@ -1344,9 +1341,9 @@ namespace CaldeRel
 
                 dQty = _qty;
                 dOutTempPrice = (double)drMoveArr[0]["avgprice"];   // 출고가.
-                dOutQty = dQty * dOutTempPrice;
+                dOutPrice = dQty * dOutTempPrice;
                 dOutTempPrice_NoVat = (double)drMoveArr[0]["avgprice_novat"];   // 출고가.
-                dOutQty_NoVat = dQty * dOutTempPrice_NoVat;
+                dOutPrice_NoVat = dQty * dOutTempPrice_NoVat;
 
                 // When stock is short, only the quantity on hand is costed. The new ledger row
                 // still subtracts the full issue, so its quantity can go negative.
@@ -1362,14 +1359,14 @@ namespace CaldeRel
                 }
 
                 dTempNewQty = dTempQty - dQty;
-                dTempNewUnitPrice = dTempPrice - dOutQty;
-                dTempNewUnitPrice_NoVat = dTempPrice_NoVat - dOutQty_NoVat;
+                dTempNewUnitPrice = dTempPrice - dOutPrice;
+                dTempNewUnitPrice_NoVat = dTempPrice_NoVat - dOutPrice_NoVat;
 
                 // A zero remaining quantity gives an average of 0 instead of a division by zero.
                 if (dTempNewQty != 0)
                 {
-                    dTempNewPrice = Math.Round((double)(dTempNewUnitPrice / dTempNewQty), 2);
-                    dTempNewPrice_NoVat = Math.Round((double)(dTempNewUnitPrice_NoVat / dTempNewQty), 2);
+                    dTempNewPrice = Math.Round(dTempNewUnitPrice / dTempNewQty, 2);
+                    dTempNewPrice_NoVat = Math.Round(dTempNewUnitPrice_NoVat / dTempNewQty, 2);
                 }
                 else
                 {
@@ -1437,20 +1434,20 @@ namespace CaldeRel
 
                             dQty = _qty;
                             dOutTempPrice = (double)drMoveArr[0]["avgprice"];   // 출고가.
-                            dOutQty = dQty * dOutTempPrice;
+                            dOutPrice = dQty * dOutTempPrice;
                             dOutTempPrice_NoVat = (double)drMoveArr[0]["avgprice_novat"];   // 출고가.
-                            dOutQty_NoVat = dQty * dOutTempPrice_NoVat;
-                            _dPrice = _dPrice + dOutQty;
-                            _dPrice_NoVat = _dPrice_NoVat + dOutQty_NoVat;
+                            dOutPrice_NoVat = dQty * dOutTempPrice_NoVat;
+                            _dPrice = _dPrice + dOutPrice;
+                            _dPrice_NoVat = _dPrice_NoVat + dOutPrice_NoVat;
 
                             dTempNewQty = dTempQty - dQty;
-                            dTempNewUnitPrice = dTempPrice - dOutQty;
-                            dTempNewUnitPrice_NoVat = dTempPrice_NoVat - dOutQty_NoVat;
+                            dTempNewUnitPrice = dTempPrice - dOutPrice;
+                            dTempNewUnitPrice_NoVat = dTempPrice_NoVat - dOutPrice_NoVat;
 
                             if (dTempNewQty != 0)
                             {
-                                dTempNewPrice = Math.Round((double)(dTempNewUnitPrice / dTempNewQty), 2);
-                                dTempNewPrice_NoVat = Math.Round((double)(dTempNewUnitPrice_NoVat / dTempNewQty), 2);
+                                dTempNewPrice = Math.Round(dTempNewUnitPrice / dTempNewQty, 2);
+                                dTempNewPrice_NoVat = Math.Round(dTempNewUnitPrice_NoVat / dTempNewQty, 2);
                             }
                             else
                             {
@@ -1517,20 +1514,20 @@ namespace CaldeRel
 
                                 dQty = _qty;
                                 dOutTempPrice = (double)drMoveArr[0]["avgprice"];   // 출고가.
-                                dOutQty = dQty * dOutTempPrice;
+                                dOutPrice = dQty * dOutTempPrice;
                                 dOutTempPrice_NoVat = (double)drMoveArr[0]["avgprice_novat"];   // 출고가.
-                                dOutQty_NoVat = dQty * dOutTempPrice_NoVat;
-                                _dPrice = _dPrice + dOutQty;
-                                _dPrice_NoVat = _dPrice_NoVat + dOutQty_NoVat;
+                                dOutPrice_NoVat = dQty * dOutTempPrice_NoVat;
+                                _dPrice = _dPrice + dOutPrice;
+                                _dPrice_NoVat = _dPrice_NoVat + dOutPrice_NoVat;
 
                                 dTempNewQty = dTempQty - dQty;
-                                dTempNewUnitPrice = dTempPrice - dOutQty;
-                                dTempNewUnitPrice_NoVat = dTempPrice_NoVat - dOutQty_NoVat;
+                                dTempNewUnitPrice = dTempPrice - dOutPrice;
+                                dTempNewUnitPrice_NoVat = dTempPrice_NoVat - dOutPrice_NoVat;
 
                                 if (dTempNewQty != 0)
                                 {
-                                    dTempNewPrice = Math.Round((double)(dTempNewUnitPrice / dTempNewQty), 2);
-                                    dTempNewPrice_NoVat = Math.Round((double)(dTempNewUnitPrice_NoVat / dTempNewQty), 2);
+                                    dTempNewPrice = Math.Round(dTempNewUnitPrice / dTempNewQty, 2);
+                                    dTempNewPrice_NoVat = Math.Round(dTempNewUnitPrice_NoVat / dTempNewQty, 2);
                                 }
                                 else
                                 {
@@ -1563,21 +1560,21 @@ namespace CaldeRel
 
                             dQty = (double)drArr[j]["qty"];
                             dOutTempPrice = (double)drArr[j]["price"];
-                            dOutQty = dQty * dOutTempPrice;
+                            dOutPrice = dQty * dOutTempPrice;
                             dOutTempPrice_NoVat = (double)drArr[j]["price_novat"];
-                            dOutQty_NoVat = dQty * dOutTempPrice_NoVat;
+                            dOutPrice_NoVat = dQty * dOutTempPrice_NoVat;
 
                             // This absorbs the receipt. Quantity and value are added, and the
                             // average is the new value divided by the new quantity, rounded to 2
                             // decimals.
                             dTempNewQty = dTempQty + dQty;
-                            dTempNewUnitPrice = dTempPrice + dOutQty;
-                            dTempNewUnitPrice_NoVat = dTempPrice_NoVat + dOutQty_NoVat;
+                            dTempNewUnitPrice = dTempPrice + dOutPrice;
+                            dTempNewUnitPrice_NoVat = dTempPrice_NoVat + dOutPrice_NoVat;
 
                             if (dTempNewQty != 0)
                             {
-                                dTempNewPrice = Math.Round((double)(dTempNewUnitPrice / dTempNewQty), 2);
-                                dTempNewPrice_NoVat = Math.Round((double)(dTempNewUnitPrice_NoVat / dTempNewQty), 2);
+                                dTempNewPrice = Math.Round(dTempNewUnitPrice / dTempNewQty, 2);
+                                dTempNewPrice_NoVat = Math.Round(dTempNewUnitPrice_NoVat / dTempNewQty, 2);
                             }
                             else
                             {
@@ -1615,20 +1612,20 @@ namespace CaldeRel
                             {
                                 dQty = _qty;
                                 dOutTempPrice = dTempAvgPrice;
-                                dOutQty = dQty * dOutTempPrice;
+                                dOutPrice = dQty * dOutTempPrice;
                                 dOutTempPrice_NoVat = dTempAvgPrice_NoVat;
-                                dOutQty_NoVat = dQty * dOutTempPrice_NoVat;
+                                dOutPrice_NoVat = dQty * dOutTempPrice_NoVat;
                                 _dPrice = _dPrice + (dOutTempPrice * dQty);
                                 _dPrice_NoVat = _dPrice_NoVat + (dOutTempPrice_NoVat * dQty);
 
                                 dTempNewQty = dTempQty - dQty;
-                                dTempNewUnitPrice = dTempPrice - dOutQty;
-                                dTempNewUnitPrice_NoVat = dTempPrice_NoVat - dOutQty_NoVat;
+                                dTempNewUnitPrice = dTempPrice - dOutPrice;
+                                dTempNewUnitPrice_NoVat = dTempPrice_NoVat - dOutPrice_NoVat;
 
                                 if (dTempNewQty != 0)
                                 {
-                                    dTempNewPrice = Math.Round((double)(dTempNewUnitPrice / dTempNewQty), 2);
-                                    dTempNewPrice_NoVat = Math.Round((double)(dTempNewUnitPrice_NoVat / dTempNewQty), 2);
+                                    dTempNewPrice = Math.Round(dTempNewUnitPrice / dTempNewQty, 2);
+                                    dTempNewPrice_NoVat = Math.Round(dTempNewUnitPrice_NoVat / dTempNewQty, 2);
                                 }
                                 else
                                 {

@@ -591,14 +591,14 @@ namespace CaldeRel
         /// 원가계산
         /// </summary>
         /// <returns>계산된 원가</returns>
-        private double GetCost(string _sPcode, int _iOcode, int iThisLeVel=1)
+        private double GetCost(string _sPcode, int _iOcode, int iThisLevel=1)
         {
             string hStr = string.Empty;
             DataTable dt = null;
             double returnValue = 0;
             
             // 무한 루프 방지
-            if (iThisLeVel > 20) return returnValue;
+            if (iThisLevel > 20) return returnValue;
 
             hStr = "";
             hStr += " SELECT pscode, qnt FROM bomlist";
@@ -629,7 +629,7 @@ namespace CaldeRel
                 // Cost is the sum of part cost times quantity, e.g. parts costing 100 ×2 and 50 ×3
                 // give 350; a part with no bill of materials uses its base price. Each part is one
                 // level deeper; its siblings share that level.
-                dtemp = GetCost(dr["pscode"].ToString(), _iOcode, iThisLeVel + 1) * double.Parse(dr["qnt"].ToString());
+                dtemp = GetCost(dr["pscode"].ToString(), _iOcode, iThisLevel + 1) * double.Parse(dr["qnt"].ToString());
                 
 
                 returnValue += dtemp;
