@@ -719,9 +719,9 @@ namespace CaldeRel
             MsgRun(dtPCalc.Rows.Count.ToString() + "건[상품]의 원가계산 진행중...");
             for (i = 0; i < dtPCalc.Rows.Count; i++)
             {
-                if (SetRepairState(int.Parse(dtPCalc.Rows[i]["code"].ToString()), 1))
+                if (SetRepairState(int.Parse(dtPCalc.Rows[i]["code"].ToString()), (int)RepairState.begin))
                 {
-                    dtPCalc.Rows[i]["repair_state"] = 1;
+                    dtPCalc.Rows[i]["repair_state"] = (int)RepairState.begin;
                     dtPCalc.Rows[i].AcceptChanges();
                 }
             }
@@ -731,7 +731,7 @@ namespace CaldeRel
             {
                 DataRow dr_Ori = dtPCalc.Rows[i];
 
-                if (int.Parse(dr_Ori["repair_state"].ToString()) == 1)
+                if (int.Parse(dr_Ori["repair_state"].ToString()) == (int)RepairState.begin)
                 {
                     for (j = 0; j < dtOffice.Rows.Count; j++)
                     {
@@ -749,7 +749,7 @@ namespace CaldeRel
                             ProdCalc_Each_Ver3(int.Parse(dtOffice.Rows[j]["code"].ToString()), dr_Ori["key_code"].ToString(), DateTime.Parse(cale_date));
                         }
                     }
-                    SetRepairState(int.Parse(dtPCalc.Rows[i]["code"].ToString()), 2);
+                    SetRepairState(int.Parse(dtPCalc.Rows[i]["code"].ToString()), (int)RepairState.end);
                 }
             }
             #endregion

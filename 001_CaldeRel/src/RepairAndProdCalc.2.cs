@@ -562,7 +562,7 @@ namespace CaldeRel
                                 {
                                     // The bracketed figure is old balance minus new balance, so a
                                     // positive number means the stored balance was too high.
-                                    sMsg = "[#] 거래처 잔액[미불]: [" + r["code"]?.ToString() + "] " + r["compname"]?.ToString() + " " + GetDecimalFormat(ConvertToDouble(r[sColumnName2].ToString()), 0, true, true) + " -> " + GetDecimalFormat(ConvertToDouble(dValue.ToString()), 0, true, true) + " (" + GetDecimalFormat((ConvertToDouble(r[sColumnName2].ToString()) - Convert.ToDouble(dValue)), 0, true, true) + ")"; ;
+                                    sMsg = "[#] 거래처 잔액[미불]: [" + r["code"]?.ToString() + "] " + r["compname"]?.ToString() + " " + GetDecimalFormat(ConvertToDouble(r[sColumnName2].ToString()), 0, true, true) + " -> " + GetDecimalFormat(ConvertToDouble(dValue.ToString()), 0, true, true) + " (" + GetDecimalFormat((ConvertToDouble(r[sColumnName2].ToString()) - Convert.ToDouble(dValue)), 0, true, true) + ")";
                                 }
                                 else
                                 {
@@ -590,9 +590,8 @@ namespace CaldeRel
         /// </summary>
         private DataTable GetGroupBySum_Ver2(DataTable dt)
         {
-            DataTable cleanTable = new DataTable();
             // Clone copies columns only, so the result starts with no rows.
-            cleanTable = dt.Clone();
+            DataTable cleanTable = dt.Clone();
 
             if (Program.G_DBKIND == "MYSQL")
             {
@@ -816,9 +815,9 @@ namespace CaldeRel
             {
                 // Each request is claimed by moving it to state 1. Only rows whose claim succeeded
                 // are processed below.
-                if (SetRepairState(int.Parse(dt.Rows[i]["code"].ToString()), 1))
+                if (SetRepairState(int.Parse(dt.Rows[i]["code"].ToString()), (int)RepairState.begin))
                 {
-                    dt.Rows[i]["repair_state"] = 1;
+                    dt.Rows[i]["repair_state"] = (int)RepairState.begin;
                     // AcceptChanges keeps the local state change from being treated as a pending
                     // edit of the DataTable.
                     dt.Rows[i].AcceptChanges();
@@ -831,13 +830,13 @@ namespace CaldeRel
             {
                 DataRow R = dt.Rows[i];
                 // Unclaimed rows stay at 0 and are left for a later run.
-                if (int.Parse(R["repair_state"].ToString()) == 1)
+                if (int.Parse(R["repair_state"].ToString()) == (int)RepairState.begin)
                 {
                     if (BfValueCreate_Ver3(R["key_code"].ToString()))
                     {
                         // State 2 marks the request done. On failure it goes back to 0 so it will
                         // be retried.
-                        SetRepairState(int.Parse(R["code"].ToString()), 2);
+                        SetRepairState(int.Parse(R["code"].ToString()), (int)RepairState.end);
                     }
                     else
                     {

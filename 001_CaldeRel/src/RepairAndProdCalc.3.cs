@@ -21,7 +21,7 @@ namespace CaldeRel
         {
             string sTable1 = string.Empty;
             string sTable2 = string.Empty;
-            string sFiralValue = string.Empty;
+            string sFirstValue = string.Empty;
             string sSecondValue = string.Empty;
             string sRecvbl = string.Empty;
             string sSelect = string.Empty;
@@ -42,7 +42,7 @@ namespace CaldeRel
                     {
                         sTable1 = "buy_m";
                         sTable2 = "buy_d";
-                        sFiralValue = "payment";
+                        sFirstValue = "payment";
                         sSecondValue = "begin_arrear";
                         sRecvbl = "bef_arrear";
                     }
@@ -50,7 +50,7 @@ namespace CaldeRel
                     {
                         sTable1 = "sale_m";
                         sTable2 = "sale_d";
-                        sFiralValue = "receive";
+                        sFirstValue = "receive";
                         sSecondValue = "begin_recvbl";
                         sRecvbl = "bef_recvbl";
                     }
@@ -107,7 +107,7 @@ namespace CaldeRel
                         // Payments and receipts lower the balance. amount + dc + usepoint is
                         // negated, so a sale total of 500 followed by a receipt of 300 with 20
                         // discount gives a net of +180.
-                        sSelect += @" SELECT ccode, SUM(amount + dc + usepoint) * -1 AS sumval FROM " + sFiralValue;
+                        sSelect += @" SELECT ccode, SUM(amount + dc + usepoint) * -1 AS sumval FROM " + sFirstValue;
                         sSelect += " WHERE amount + dc + usepoint <> 0";
 
                         if (CaldeRel.Program.G_DBKIND == "MYSQL")
@@ -186,7 +186,7 @@ namespace CaldeRel
             }
 
             // 2025-03-05 단일사업장이거나, 사업장별 잔액 계산하지 않을 경우 Skip
-            if (OptionGetValue("addon_사업장별거래처잔액관리", "0").ToString() == "250305")
+            if (OptionGetValue("addon_사업장별거래처잔액관리", "0") == "250305")
             {
                 OfficeBfValueCreate_Ver3(_sCcode);
             }
@@ -204,7 +204,6 @@ namespace CaldeRel
 
             string _sQuery = string.Empty;
             int i = 0;
-            string sWhere;
             int iBal = 0;
             int iCurr = 0;
             DataTable asDataTable = null;
@@ -248,10 +247,7 @@ namespace CaldeRel
 
             if (asDataTable.Rows.Count == 0) return;
 
-            sWhere = string.Empty;
-
-            sWhere = "repair_type = 2";
-            iBal = asDataTable.Select(sWhere).Length;
+            iBal = asDataTable.Select("repair_type = 2").Length;
             iCurr = asDataTable.Rows.Count - iBal;
 
             if (iBal > 0)
@@ -273,9 +269,9 @@ namespace CaldeRel
             // processed.
             for (i = 0; i < asDataTable.Rows.Count; i++)
             {
-                if (SetRepairState(int.Parse(asDataTable.Rows[i]["code"].ToString()), 1))
+                if (SetRepairState(int.Parse(asDataTable.Rows[i]["code"].ToString()), (int)RepairState.begin))
                 {
-                    asDataTable.Rows[i]["repair_state"] = 1;
+                    asDataTable.Rows[i]["repair_state"] = (int)RepairState.begin;
                     asDataTable.Rows[i].AcceptChanges();
                 }
             }
@@ -335,7 +331,7 @@ namespace CaldeRel
             {
                 System.Data.DataRow drw = _dtTable.Rows[i];
                 bool crt;
-                if (int.Parse(drw["repair_state"].ToString()) != 1) continue;
+                if (int.Parse(drw["repair_state"].ToString()) != (int)RepairState.begin) continue;
                 {
                     switch (int.Parse(drw["repair_type"].ToString()))
                     {
@@ -343,7 +339,7 @@ namespace CaldeRel
                             crt = CurrentStockRepair_Ver3(drw["key_code"].ToString());
                             if (crt)
                             {
-                                SetRepairState(int.Parse(drw["code"].ToString()), 2);
+                                SetRepairState(int.Parse(drw["code"].ToString()), (int)RepairState.end);
                             }
                             else
                             {
@@ -359,7 +355,7 @@ namespace CaldeRel
                     crt = CurrentBalanceRepair_Ver3(drw["key_code"].ToString());
                     if (crt)
                     {
-                        SetRepairState(int.Parse(drw["code"].ToString()), 2);
+                        SetRepairState(int.Parse(drw["code"].ToString()), (int)RepairState.end);
                     }
                     else
                     {
@@ -373,7 +369,7 @@ namespace CaldeRel
         {
             string sTable = string.Empty;
             string _sWhere = string.Empty;
-            string sQuery = string.Empty;
+            string sMsg = string.Empty;
 
             // Non-numeric codes are rejected before anything is built. The code is pasted straight
             // into the SQL text, so it must parse as a number.
@@ -811,15 +807,15 @@ namespace CaldeRel
                 dtab.Columns.Add("sumqty", typeof(double));
                 dtab.Columns.Add("bEmpty", typeof(string));
 
-                foreach (var adsd in query_Result)
+                foreach (var item in query_Result)
                 {
                     DataRow drNew = dtab.NewRow();
 
-                    drNew["pcode"] = adsd.pcode;
-                    drNew["scode"] = adsd.scode;
-                    drNew["ocode"] = adsd.ocode;
-                    drNew["sumqty"] = adsd.sumqty;
-                    drNew["bEmpty"] = adsd.empty;
+                    drNew["pcode"] = item.pcode;
+                    drNew["scode"] = item.scode;
+                    drNew["ocode"] = item.ocode;
+                    drNew["sumqty"] = item.sumqty;
+                    drNew["bEmpty"] = item.empty;
 
                     dtab.Rows.Add(drNew);
                 }
@@ -903,12 +899,12 @@ namespace CaldeRel
                         {
                             return false;
                         }
-                        sQuery = string.Format("[#] 재고량 복구: 상품코드={0}, 사업장코드={1}, 창고코드={2} 수량={3} -> {4})",
+                        sMsg = string.Format("[#] 재고량 복구: 상품코드={0}, 사업장코드={1}, 창고코드={2} 수량={3} -> {4})",
                             drwTable1["pcode"].ToString(), drwTable1["ocode"].ToString(), drwTable1["scode"].ToString(), drwTable1["qty"].ToString(), iChk.ToString()
                             );
 
-                        MsgRun(sQuery);
-                        CaldeRel.GVar.logGlobal.WriteLineSucc(sQuery);
+                        MsgRun(sMsg);
+                        CaldeRel.GVar.logGlobal.WriteLineSucc(sMsg);
                     }
                 }
             }

@@ -34,9 +34,6 @@ namespace CaldeRel
             string xsSQL = string.Empty;
             string xsMemo = string.Empty;
 
-            string xsMBalNm = string.Empty;
-            string xsDBalNm = string.Empty;
-
             try
             {
                 // Pass 0 repairs the payable side (purchases against payments). Pass 1 repairs the
@@ -195,12 +192,12 @@ namespace CaldeRel
             this.CurrentPointRepair_Ver3(_sCcode);
 
             //사업장별거래처잔액관리
-            if (OptionGetValue("addon_사업장별거래처잔액관리", "0").ToString() == "250305")
+            if (OptionGetValue("addon_사업장별거래처잔액관리", "0") == "250305")
             {
                 // The per-site repair runs only when the option holds exactly this value. Its
                 // result is ignored, and true is returned either way.
                 this.OfficeXCurrentBalanceRepair_Ver3(_sCcode);
-            };
+            }
 
             return true;
         }
@@ -210,7 +207,7 @@ namespace CaldeRel
 
             // Points are repaired only when the option holds exactly this value. Any other value,
             // including the default "0", leaves cur_pt untouched.
-            if (OptionGetValue("addon_포인트관리", "0").ToString() != "931745")
+            if (OptionGetValue("addon_포인트관리", "0") != "931745")
             {
                 return;
             }
@@ -303,10 +300,9 @@ namespace CaldeRel
         /// </summary>
         private DataTable GetGroupBySum_Ver3(System.Data.DataTable dt)
         {
-            System.Data.DataTable dtNew = new System.Data.DataTable();
             // Clone copies only the schema, so the result starts empty and has the same column
             // types as the input.
-            dtNew = dt.Clone();
+            System.Data.DataTable dtNew = dt.Clone();
 
             var query = dt.AsEnumerable()
                         .GroupBy(tab => new
@@ -442,7 +438,6 @@ namespace CaldeRel
         /// </summary>
         private string GetDecimalFormat(double _conval, int _decimalplaces, bool _showcomma = true, bool _showzero = true)
         {
-            string strval = string.Empty;
             int dplaces = 0;
             // Decimals are kept whenever _showzero is true or the value has a fraction.
             if (_showzero || _conval != Math.Round(_conval)) dplaces = _decimalplaces;
@@ -470,7 +465,7 @@ namespace CaldeRel
         {
 
             //사업장별거래처잔액관리
-            if (OptionGetValue("addon_사업장별거래처잔액관리", "0").ToString() != "250305")
+            if (OptionGetValue("addon_사업장별거래처잔액관리", "0") != "250305")
             {
                 return true;
             }
@@ -485,9 +480,6 @@ namespace CaldeRel
             string xsSQL = string.Empty;
             string xsMemo = string.Empty;
             string xsValue = string.Empty;
-
-            string xsMBalNm = string.Empty;
-            string xsDBalNm = string.Empty;
 
             try
             {
@@ -679,14 +671,14 @@ namespace CaldeRel
         private void OfficeXCurrentPointRepair_Ver3(string _sCcode)
         {
             //사업장별거래처잔액관리
-            if (OptionGetValue("addon_사업장별거래처잔액관리", "0").ToString() != "250305")
+            if (OptionGetValue("addon_사업장별거래처잔액관리", "0") != "250305")
             {
                 return;
             }
 
             // Both options must be on, because points are kept per site only when per-site
             // balances are active.
-            if (OptionGetValue("addon_포인트관리", "0").ToString() != "931745")
+            if (OptionGetValue("addon_포인트관리", "0") != "931745")
             {
                 return;
             }
@@ -796,9 +788,7 @@ namespace CaldeRel
             string xsPercol = string.Empty;
             string xsBegin = string.Empty;
             string xsBefore = string.Empty;
-            string xsCur = string.Empty;
             string xsSQL = string.Empty;
-            string xsMemo = string.Empty;
             string xsValue = string.Empty;
 
             try

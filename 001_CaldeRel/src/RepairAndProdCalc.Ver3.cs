@@ -679,9 +679,9 @@ namespace CaldeRel
             // pending change.
             for (i = 0; i <= (dtobjs.Rows.Count - 1); i++)
             {
-                if (SetRepairState(int.Parse(dtobjs.Rows[i]["code"].ToString()), 1))
+                if (SetRepairState(int.Parse(dtobjs.Rows[i]["code"].ToString()), (int)RepairState.begin))
                 {
-                    dtobjs.Rows[i]["repair_state"] = 1;
+                    dtobjs.Rows[i]["repair_state"] = (int)RepairState.begin;
                     dtobjs.Rows[i].AcceptChanges();
                 }
             }
@@ -689,7 +689,7 @@ namespace CaldeRel
             for (i = 0; i <= (dtobjs.Rows.Count - 1); i++)
             {
                 DataRow dr = dtobjs.Rows[i];
-                if (int.Parse(dr["repair_state"].ToString()) == 1)
+                if (int.Parse(dr["repair_state"].ToString()) == (int)RepairState.begin)
                 {
                     for (j = 0; j <= (dt_offices.Rows.Count - 1); j++)
                     {
@@ -715,7 +715,7 @@ namespace CaldeRel
 
                     // This runs once all offices are finished, even when some were skipped for
                     // lacking a date.
-                    SetRepairState(int.Parse(dtobjs.Rows[i]["code"].ToString()), 2);
+                    SetRepairState(int.Parse(dtobjs.Rows[i]["code"].ToString()), (int)RepairState.end);
                 }
             }
             MsgRun(Convert.ToString(dtobjs.Rows.Count) + "건[상품]의 원가계산 완료...");

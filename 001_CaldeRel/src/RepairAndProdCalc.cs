@@ -510,8 +510,8 @@ namespace CaldeRel
                 // Claim each queued request by moving it to state 1 before any work. Only rows
                 // whose state update succeeded are marked 1 in the local copy. AcceptChanges
                 // clears the pending edit so the table reflects what is stored.
-                if (SetRepairState(int.Parse(dTable.Rows[i]["code"].ToString()), 1)) {
-                    dTable.Rows[i]["repair_state"] = 1;
+                if (SetRepairState(int.Parse(dTable.Rows[i]["code"].ToString()), (int)RepairState.begin)) {
+                    dTable.Rows[i]["repair_state"] = (int)RepairState.begin;
                     dTable.Rows[i].AcceptChanges();
                 }
             }
@@ -525,12 +525,12 @@ namespace CaldeRel
                 DataRow dr = dTable.Rows[i];
 
                 // Rows that could not be claimed stay at 0 and are left for a later pass.
-                if (int.Parse(dr["repair_state"].ToString()) == 1) 
+                if (int.Parse(dr["repair_state"].ToString()) == (int)RepairState.begin) 
                 {
                     // On success the request is closed as state 2. On failure it goes back to 0 so
                     // a later pass picks it up again, with no limit on retries.
                     if (BfValueCreate_Ver2(dr["key_code"].ToString()))
-                        SetRepairState(int.Parse(dr["code"].ToString()), 2);
+                        SetRepairState(int.Parse(dr["code"].ToString()), (int)RepairState.end);
                     else
                         SetRepairState(int.Parse(dr["code"].ToString()), 0);
                 }
@@ -701,7 +701,6 @@ namespace CaldeRel
 
             string sSql = string.Empty;
             int iComBaln = 0, iCurJago = 0;
-            string sTemp;       // 문자변수
             int i = 0;
             DataTable dTable = null;
             
@@ -742,12 +741,10 @@ namespace CaldeRel
             if (dTable.Rows.Count == 0)
                 return;
 
-            sTemp = string.Empty;
-            sTemp = "repair_type = 2";
             // Type 2 rows are balance repairs and the rest are counted as stock. For example, 10
             // rows with 4 of type 2 give 4 balance and 6 stock. This holds only while the query
             // returns just types 1 and 2.
-            iComBaln = dTable.Select(sTemp).Length;
+            iComBaln = dTable.Select("repair_type = 2").Length;
             iCurJago = dTable.Rows.Count - iComBaln;
 
             if (iComBaln > 0)
@@ -765,9 +762,9 @@ namespace CaldeRel
             {
                 // Same claim step as the base balance queue: only rows moved to state 1 here are
                 // handled by RepairBody_Ver2.
-                if (SetRepairState(int.Parse(dTable.Rows[i]["code"].ToString()), 1))
+                if (SetRepairState(int.Parse(dTable.Rows[i]["code"].ToString()), (int)RepairState.begin))
                 {
-                    dTable.Rows[i]["repair_state"] = 1;
+                    dTable.Rows[i]["repair_state"] = (int)RepairState.begin;
                     dTable.Rows[i].AcceptChanges();
                 }
             }
@@ -833,7 +830,7 @@ namespace CaldeRel
                 DataRow dr = _dtTable.Rows[i];
                 // Rows still at state 0 were not claimed and are skipped, so one request is never
                 // repaired while another pass holds it.
-                if (int.Parse(dr["repair_state"].ToString()) == 1) 
+                if (int.Parse(dr["repair_state"].ToString()) == (int)RepairState.begin) 
                 {
 
                     // Only type 1 (stock, keyed by product code) and type 2 (balance, keyed by
@@ -842,13 +839,13 @@ namespace CaldeRel
                     {
                         case 1:
                             if (CurrentStockRepair_Ver2(dr["key_code"].ToString()))
-                                SetRepairState(int.Parse(dr["code"].ToString()), 2);
+                                SetRepairState(int.Parse(dr["code"].ToString()), (int)RepairState.end);
                             else
                                 SetRepairState(int.Parse(dr["code"].ToString()), 0);
                             break;
                         case 2:
                             if (CurrentBalanceRepair_Ver2(dr["key_code"].ToString()))
-                                SetRepairState(int.Parse(dr["code"].ToString()), 2);
+                                SetRepairState(int.Parse(dr["code"].ToString()), (int)RepairState.end);
                             else
                                 SetRepairState(int.Parse(dr["code"].ToString()), 0);
                             break;
