@@ -555,7 +555,6 @@ namespace CaldeRel
         /// <returns>실패여부</returns>
         private bool OptionSetValue(string _key, string _value)
         {
-            string hStrOption = string.Empty;
             string hStrSQL = string.Empty;
             string sSafeKey = (_key ?? string.Empty).Replace("'", "''");
 

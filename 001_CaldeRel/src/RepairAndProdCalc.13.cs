@@ -126,7 +126,7 @@ namespace CaldeRel
         /// </summary>
         private void ProdCalc_FiFo_Ver2(int _iOcode, string _sPcode, DateTime _dtDate)
         {
-            string sCalcDateSt, sCalcMonthEt, sCalcDateEd;
+            string sCalcBeginMonth, sCalcBeginDate, sCalcDateEd;
             string sWhereAdd1, sWhereAdd2, sWhereAdd3;
             DataTable dtOut = null;
             DataTable dtIn = null;
@@ -134,7 +134,7 @@ namespace CaldeRel
 
             // Opening stock month: receipts are read from its first day, outflows before _dtDate
             // are summed from that day to the day before _dtDate.
-            GetCalcDates_Ver2(_dtDate, out sCalcDateSt, out sCalcMonthEt, out sCalcDateEd);
+            GetCalcDates_Ver2(_dtDate, out sCalcBeginMonth, out sCalcBeginDate, out sCalcDateEd);
             int iSetYn = SetWhere_Ver2(_sPcode, _iOcode, out sWhereAdd1, out sWhereAdd2, out sWhereAdd3);
 
             SetOutTableCostInit(_iOcode, _dtDate, sWhereAdd1, sWhereAdd2, sWhereAdd3);
@@ -143,20 +143,20 @@ namespace CaldeRel
             if (Program.G_USERID_REAL == "customer0001")
             {
                 dtOut = GetOutDataTable_Ver2_cosmic(_iOcode, _dtDate, sWhereAdd1, sWhereAdd2, sWhereAdd3, iSetYn);
-                dtBeg = GetOutBeforeDataTable_Ver2_cosmic(sCalcMonthEt, sCalcDateEd, sCalcDateSt, _iOcode, sWhereAdd1, sWhereAdd2, sWhereAdd3, iSetYn);
+                dtBeg = GetOutBeforeDataTable_Ver2_cosmic(sCalcBeginDate, sCalcDateEd, sCalcBeginMonth, _iOcode, sWhereAdd1, sWhereAdd2, sWhereAdd3, iSetYn);
             }
             else
             {
                 dtOut = GetOutDataTable_Ver2(_iOcode, _dtDate, sWhereAdd1, sWhereAdd2, sWhereAdd3, iSetYn);
-                dtBeg = GetOutBeforeDataTable_Ver2(sCalcMonthEt, sCalcDateEd, sCalcDateSt, _iOcode, sWhereAdd1, sWhereAdd2, sWhereAdd3, iSetYn);
+                dtBeg = GetOutBeforeDataTable_Ver2(sCalcBeginDate, sCalcDateEd, sCalcBeginMonth, _iOcode, sWhereAdd1, sWhereAdd2, sWhereAdd3, iSetYn);
             }
 
             //////////////////////////////입고
-            dtIn = GetInDataTable_Ver2(sCalcMonthEt, sCalcDateEd, sCalcDateSt, _iOcode, sWhereAdd1, sWhereAdd2, sWhereAdd3, iSetYn);
+            dtIn = GetInDataTable_Ver2(sCalcBeginDate, sCalcDateEd, sCalcBeginMonth, _iOcode, sWhereAdd1, sWhereAdd2, sWhereAdd3, iSetYn);
 
             ManualResetEvent doneEvent = new ManualResetEvent(false);
             ProdCalcMutilThreadOnly1_Ver2 olgData = new ProdCalcMutilThreadOnly1_Ver2(doneEvent, dtOut, dtIn, dtBeg, _MainForm, 0, _iOcode);
-            ThreadPool.QueueUserWorkItem(olgData.ThreadPoolCallback, (object)(0));
+            ThreadPool.QueueUserWorkItem(olgData.ThreadPoolCallback, 0);
 
             doneEvent.WaitOne();
             doneEvent.Dispose();
@@ -167,7 +167,6 @@ namespace CaldeRel
         /// </summary>
         private string SetWhere_SetProd_Base(string _sPcode)
         {
-            string strPcodeWhere = string.Empty;
 
             // Lists the direct components of the set _sPcode; _sPcode is spliced into the SQL
             // unquoted.
@@ -178,12 +177,12 @@ namespace CaldeRel
             string strPcode;
             if (dtPCode != null && dtPCode.Rows.Count > 0)
             {
-                List<string> paremtEIds = new List<string>();
+                List<string> lChildPcodes = new List<string>();
                 foreach (DataRow row in dtPCode.Rows)
                 {
-                    paremtEIds.Add(row["child_pcode"].ToString());
+                    lChildPcodes.Add(row["child_pcode"].ToString());
                 }
-                strPcode = string.Join(",", paremtEIds);
+                strPcode = string.Join(",", lChildPcodes);
             }
             else
             {
@@ -201,7 +200,6 @@ namespace CaldeRel
         /// </summary>
         private string SetWhere_SetProd_SetTotal(string _sPcode)
         {
-            string strPcodeWhere = string.Empty;
 
             // Joins three lists: the components of _sPcode, each component's boru_code and each
             // component's box_code. Missing codes become 0, and the outer GROUP BY removes
@@ -251,12 +249,12 @@ namespace CaldeRel
             string strPcode;
             if (dtPCode != null && dtPCode.Rows.Count > 0)
             {
-                List<string> paremtEIds = new List<string>();
+                List<string> lChildPcodes = new List<string>();
                 foreach (DataRow row in dtPCode.Rows)
                 {
-                    paremtEIds.Add(row["child_pcode"].ToString());
+                    lChildPcodes.Add(row["child_pcode"].ToString());
                 }
-                strPcode = string.Join(",", paremtEIds);
+                strPcode = string.Join(",", lChildPcodes);
             }
             else
             {
@@ -273,7 +271,6 @@ namespace CaldeRel
         /// </summary>
         private string SetWhere_SetProd_Prod2(string _sPcode, string _sBoruCode, string _sBoxCode)
         {
-            string strPcodeWhere = string.Empty;
 
             string strQry = string.Empty;
             strQry = "SELECT a.child_pcode FROM product_set AS a WHERE ";
@@ -309,12 +306,12 @@ namespace CaldeRel
             string strPcode;
             if (dtPCode != null && dtPCode.Rows.Count > 0)
             {
-                List<string> paremtEIds = new List<string>();
+                List<string> lChildPcodes = new List<string>();
                 foreach (DataRow row in dtPCode.Rows)
                 {
-                    paremtEIds.Add(row["child_pcode"].ToString());
+                    lChildPcodes.Add(row["child_pcode"].ToString());
                 }
-                strPcode = string.Join(",", paremtEIds);
+                strPcode = string.Join(",", lChildPcodes);
             }
             else
             {

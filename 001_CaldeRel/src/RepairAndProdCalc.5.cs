@@ -382,8 +382,7 @@ namespace CaldeRel
                 return;
             }
 
-            dCalcPercent = 0;
-            dCalcPercent = ((double.Parse(iCnt.ToString()) / double.Parse(m_iTotalCnt.ToString()) * 100));
+            dCalcPercent = (double)iCnt / m_iTotalCnt * 100;
             dCalcPercent = Math.Round(dCalcPercent, 1);
 
             if (dCalcPercent % 0.5 == 0 && dCalcPercent > 0 && dCalcPercent != m_dPercent_bef)
@@ -634,7 +633,7 @@ namespace CaldeRel
         {
             int i = 0;
 
-            string sCalcDateSt, sCalcMonthEt, sCalcDateEd;
+            string sCalcBeginMonth, sCalcBeginDate, sCalcDateEd;
             string sPcode = string.Empty;
             int iocode = 0;
             DataTable dtOut = null;
@@ -644,7 +643,7 @@ namespace CaldeRel
 
             string sWhereAdd1, sWhereAdd2, sWhereAdd3;
 
-            GetCalcDates_Ver2(_dtSDate, out sCalcDateSt, out sCalcMonthEt, out sCalcDateEd);
+            GetCalcDates_Ver2(_dtSDate, out sCalcBeginMonth, out sCalcBeginDate, out sCalcDateEd);
 
 
             ManualResetEvent[] doneEvents;
@@ -660,9 +659,8 @@ namespace CaldeRel
             dtIn = null;
             dtBeg = null;
 
-            DataRow dtpRow = _nMRow;
-            sPcode = dtpRow["pcode"].ToString();
-            iocode = int.Parse(dtpRow["ocode"].ToString());
+            sPcode = _nMRow["pcode"].ToString();
+            iocode = int.Parse(_nMRow["ocode"].ToString());
 
             iSetYn = SetWhere_Ver2(sPcode, iocode, out sWhereAdd1, out sWhereAdd2, out sWhereAdd3);
 
@@ -672,23 +670,23 @@ namespace CaldeRel
             dtOut = GetOutDataTable_Ver2_New(iocode, _dtSDate, _dtEDate, sWhereAdd1, sWhereAdd2, sWhereAdd3, iSetYn);
 
             //////////////////////////////입고
-            dtIn = GetInDataTable_Ver2(sCalcMonthEt, sCalcDateEd, sCalcDateSt, iocode, sWhereAdd1, sWhereAdd2, sWhereAdd3, iSetYn);
+            dtIn = GetInDataTable_Ver2(sCalcBeginDate, sCalcDateEd, sCalcBeginMonth, iocode, sWhereAdd1, sWhereAdd2, sWhereAdd3, iSetYn);
 
             //////////////////////////////기초재고출고
             if (Program.G_USERID_REAL == "customer0001")
             {
-                dtBeg = GetOutBeforeDataTable_Ver2_cosmic(sCalcMonthEt, sCalcDateEd, sCalcDateSt, iocode, sWhereAdd1, sWhereAdd2, sWhereAdd3, iSetYn);
+                dtBeg = GetOutBeforeDataTable_Ver2_cosmic(sCalcBeginDate, sCalcDateEd, sCalcBeginMonth, iocode, sWhereAdd1, sWhereAdd2, sWhereAdd3, iSetYn);
             }
             else
             {
-                dtBeg = GetOutBeforeDataTable_Ver2(sCalcMonthEt, sCalcDateEd, sCalcDateSt, iocode, sWhereAdd1, sWhereAdd2, sWhereAdd3, iSetYn);
+                dtBeg = GetOutBeforeDataTable_Ver2(sCalcBeginDate, sCalcDateEd, sCalcBeginMonth, iocode, sWhereAdd1, sWhereAdd2, sWhereAdd3, iSetYn);
             }
 
 
             doneEvents[i] = new ManualResetEvent(false);
             olgData = new ProdCalcMutilThreadOnly1_Ver2(doneEvents[i], dtOut, dtIn, dtBeg, _MainForm, i, iocode);
             oDataLogic[i] = olgData;
-            ThreadPool.QueueUserWorkItem(olgData.ThreadPoolCallback, (object)(i));
+            ThreadPool.QueueUserWorkItem(olgData.ThreadPoolCallback, i);
 
             ManualResetEvent.WaitAll(doneEvents);
             doneEvents[i].Dispose();
@@ -703,26 +701,26 @@ namespace CaldeRel
         /// first day, from which receipts are read, and the day before _dtSDate, up to which earlier
         /// outflows are summed.
         /// </summary>
-        private void GetCalcDates_Ver2(DateTime _dtSDate, out string sCalcDateSt, out string sCalcMonthEt, out string sCalcDateEd)
+        private void GetCalcDates_Ver2(DateTime _dtSDate, out string sCalcBeginMonth, out string sCalcBeginDate, out string sCalcDateEd)
         {
             string sBeginMonth = GetLastBeginMonth_Ver2(_dtSDate);
 
             if (sBeginMonth != "0000-00")
             {
-                sCalcDateSt = sBeginMonth.Replace("-", "");
-                sCalcMonthEt = sBeginMonth + "-01";
+                sCalcBeginMonth = sBeginMonth.Replace("-", "");
+                sCalcBeginDate = sBeginMonth + "-01";
             }
             else
             {
-                sCalcDateSt = "000000";
+                sCalcBeginMonth = "000000";
 
                 if (Program.G_DBKIND == "MYSQL")
                 {
-                    sCalcMonthEt = "0000-00-00";
+                    sCalcBeginDate = "0000-00-00";
                 }
                 else
                 {
-                    sCalcMonthEt = "0000-01-01";
+                    sCalcBeginDate = "0000-01-01";
                 }
             }
 

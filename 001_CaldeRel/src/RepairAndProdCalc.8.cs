@@ -22,7 +22,7 @@ namespace CaldeRel
         private void CalcBody_Ver3(DataRow _nMRow, DateTime _dtSDate, DateTime _dtEDate, String _sBaseMonth, int _iCalcType)
         {
             int nNum = 0
-                , bProdType
+                , nProdType
                 , ithCount;
 
             string sWHERE
@@ -34,9 +34,9 @@ namespace CaldeRel
                 , sPCode
                 , sOutPastCalcEDatStrVal;
 
-            String sSetParentPCode = string.Empty;
+            String sSetChildPCodes = string.Empty;
             String sBoruPCode = string.Empty;
-            String sKomoPCode = string.Empty;
+            String sBoxPCode = string.Empty;
             DataTable dtTemp = null;
             DataTable dtTemp1 = null;
             DataTable dtTemp2 = null;
@@ -69,8 +69,8 @@ namespace CaldeRel
             }
 
             ManualResetEvent[] doneEvents;
-            ProdCalcMutilThreadOnly1_Ver3[] f = null;
-            ProdCalcMutilThreadOnly1_Ver3 ar;
+            ProdCalcMutilThreadOnly1_Ver3[] threadArray = null;
+            ProdCalcMutilThreadOnly1_Ver3 prodCalc;
 
             // This is the last day before the range. Earlier shipments are gathered up to here, so
             // they never overlap the current range. A start on the 1st gives the last day of the
@@ -84,28 +84,27 @@ namespace CaldeRel
             ithCount = 1;
 
             doneEvents = new ManualResetEvent[ithCount];
-            f = new ProdCalcMutilThreadOnly1_Ver3[ithCount];
+            threadArray = new ProdCalcMutilThreadOnly1_Ver3[ithCount];
             dtTemp = null;
             dtTemp1 = null;
             dtTemp2 = null;
             dtSpecial = null;
 
             sBoruPCode = String.Empty;
-            sKomoPCode = String.Empty;
+            sBoxPCode = String.Empty;
 
-            DataRow wnMRow = _nMRow;
-            sPCode = wnMRow["pcode"].ToString();
-            int sOcode = int.Parse(wnMRow["ocode"].ToString());
-            sSetParentPCode = string.Empty;
+            sPCode = _nMRow["pcode"].ToString();
+            int iOcode = int.Parse(_nMRow["ocode"].ToString());
+            sSetChildPCodes = string.Empty;
 
             string sTmpSql = "SELECT set_yn, boru_code, box_code FROM product_m WHERE code = " + sPCode;
             dtSpecial = GVar.Db.GetDataTable(sTmpSql, true, true);
             if (dtSpecial == null)
             {
                 // A failed lookup is treated the same as a plain product with no related codes.
-                bProdType = 1;
+                nProdType = 1;
                 sBoruPCode = String.Empty;
-                sKomoPCode = String.Empty;
+                sBoxPCode = String.Empty;
             }
             else
             {
@@ -115,27 +114,27 @@ namespace CaldeRel
                     // into the filters. Either of them may be empty.
                     if (int.Parse(dtSpecial.Rows[0]["set_yn"].ToString()) == 0)
                     {
-                        bProdType = 1;
+                        nProdType = 1;
                         sBoruPCode = dtSpecial.Rows[0]["boru_code"].ToString();
-                        sKomoPCode = dtSpecial.Rows[0]["box_code"].ToString();
+                        sBoxPCode = dtSpecial.Rows[0]["box_code"].ToString();
                     }
                     else if (int.Parse(dtSpecial.Rows[0]["set_yn"].ToString()) == 1)
                     {
-                        bProdType = 2;
+                        nProdType = 2;
                         sBoruPCode = String.Empty;
-                        sKomoPCode = String.Empty;
-                        // Only set_yn 1 fills sSetParentPCode. That switches both product filters
+                        sBoxPCode = String.Empty;
+                        // Only set_yn 1 fills sSetChildPCodes. That switches both product filters
                         // below to an IN list.
-                        sSetParentPCode = SetWhere_SetProd_SetTotal(sPCode);
+                        sSetChildPCodes = SetWhere_SetProd_SetTotal(sPCode);
                     }
                     else
                     {
                         // Any set_yn value other than 0 or 1 falls through to a lookup of the
                         // product's children in product_set.
                         dtSpecial = null;
-                        bProdType = 2;
+                        nProdType = 2;
                         sBoruPCode = String.Empty;
-                        sKomoPCode = String.Empty;
+                        sBoxPCode = String.Empty;
 
                         sTmpSql = "SELECT a.code, a.boru_code, a.box_code FROM product_m AS a";
                         sTmpSql += " INNER JOIN(SELECT a.child_pcode FROM product_set AS a";
@@ -146,13 +145,13 @@ namespace CaldeRel
 
                         if (dtSpecial != null && dtSpecial.Rows.Count == 1)
                         {
-                            bProdType = 1;
+                            nProdType = 1;
                             // When the product has exactly one child, the calculation runs on that
                             // child's code as a plain product. With zero or several children it
                             // stays type 2 under the original code.
                             sPCode = dtSpecial.Rows[0]["code"].ToString();
                             sBoruPCode = dtSpecial.Rows[0]["boru_code"].ToString();
-                            sKomoPCode = dtSpecial.Rows[0]["box_code"].ToString();
+                            sBoxPCode = dtSpecial.Rows[0]["box_code"].ToString();
                         }
                     }
                 }
@@ -160,9 +159,9 @@ namespace CaldeRel
                 {
                     // No row, or more than one row, for the code is treated as a plain product
                     // with no related codes.
-                    bProdType = 1;
+                    nProdType = 1;
                     sBoruPCode = String.Empty;
-                    sKomoPCode = String.Empty;
+                    sBoxPCode = String.Empty;
                 }
             }
 
@@ -171,61 +170,61 @@ namespace CaldeRel
             sWHERE_Base = String.Empty;
             sWHERE_Prod = String.Empty;
 
-            if (sSetParentPCode == string.Empty)
+            if (sSetChildPCodes == string.Empty)
             {
-                sWHERE_Prod = SetWhere_SetProd_Prod2(sPCode, sBoruPCode, sKomoPCode);
+                sWHERE_Prod = SetWhere_SetProd_Prod2(sPCode, sBoruPCode, sBoxPCode);
             }
             else
             {
                 sWHERE_Prod = " AND d.pcode in (";
-                sWHERE_Prod += sSetParentPCode;
+                sWHERE_Prod += sSetChildPCodes;
                 sWHERE_Prod += " )";
             }
 
-            // Code 1 is excluded from every query, per the existing comment on the next line.
-            sWHERE = " AND s.ocode = " + sOcode.ToString();
+            // Product code 1 (잡비) is left out of every query.
+            sWHERE = " AND s.ocode = " + iOcode.ToString();
             sWHERE += " AND d.pcode <> 1"; // 잡비 상품은 계산에 포함 시키지 않는다..
 
-            if (sSetParentPCode == string.Empty)
+            if (sSetChildPCodes == string.Empty)
             {
                 // The sales filter is the product code OR'd with whichever of the two related
                 // codes are non-empty.
-                if (sBoruPCode == string.Empty && sKomoPCode == string.Empty)
+                if (sBoruPCode == string.Empty && sBoxPCode == string.Empty)
                 {
                     sWHERE_SalesType = " AND d.pcode = " + sPCode;
                 }
-                else if (sBoruPCode != string.Empty && sKomoPCode == string.Empty)
+                else if (sBoruPCode != string.Empty && sBoxPCode == string.Empty)
                 {
                     sWHERE_SalesType = " AND (d.pcode = " + sPCode;
                     sWHERE_SalesType = sWHERE_SalesType + " OR d.pcode = " + sBoruPCode;
                     sWHERE_SalesType += ")";
                 }
-                else if (sBoruPCode == string.Empty && sKomoPCode != string.Empty)
+                else if (sBoruPCode == string.Empty && sBoxPCode != string.Empty)
                 {
                     sWHERE_SalesType = " AND (d.pcode = " + sPCode;
-                    sWHERE_SalesType = sWHERE_SalesType + " OR d.pcode = " + sKomoPCode;
+                    sWHERE_SalesType = sWHERE_SalesType + " OR d.pcode = " + sBoxPCode;
                     sWHERE_SalesType += ")";
                 }
-                else if (sBoruPCode != string.Empty && sKomoPCode != string.Empty)
+                else if (sBoruPCode != string.Empty && sBoxPCode != string.Empty)
                 {
                     sWHERE_SalesType = " AND (d.pcode = " + sPCode;
                     sWHERE_SalesType = sWHERE_SalesType + " OR d.pcode = " + sBoruPCode;
-                    sWHERE_SalesType = sWHERE_SalesType + " OR d.pcode = " + sKomoPCode;
+                    sWHERE_SalesType = sWHERE_SalesType + " OR d.pcode = " + sBoxPCode;
                     sWHERE_SalesType += ")";
                 }
             }
             else
             {
-                // A set's filter matches any of its parent codes or the product itself.
+                // A set's filter matches any of its component codes or the product itself.
                 sWHERE_SalesType = " AND (d.pcode in (";
-                sWHERE_SalesType += sSetParentPCode;
+                sWHERE_SalesType += sSetChildPCodes;
                 sWHERE_SalesType += ")";
                 sWHERE_SalesType = sWHERE_SalesType + " OR d.pcode = " + sPCode;
                 sWHERE_SalesType += ")";
             }
 
             // The base clause is built only for set products. For plain products it stays empty.
-            if (bProdType == 2)
+            if (nProdType == 2)
             {
                 sWHERE_Base = SetWhere_SetProd_Base(sPCode);
             }
@@ -233,24 +232,23 @@ namespace CaldeRel
             // The clearing must run before the data is gathered. The worker then starts from
             // zeroed cost fields inside the range rather than values from an earlier run.
             SetCostInit_Ver3(_dtSDate, _dtEDate, sWHERE, sWHERE_SalesType, _iCalcType);
-            dtTemp = GetOutDataTable_Ver3_Between(sOcode, _dtSDate.ToString("yyyy-MM-dd"), _dtEDate.ToString("yyyy-MM-dd"), sWHERE, sWHERE_SalesType, sWHERE_Base, bProdType, sWHERE_Prod);
+            dtTemp = GetOutDataTable_Ver3_Between(iOcode, _dtSDate.ToString("yyyy-MM-dd"), _dtEDate.ToString("yyyy-MM-dd"), sWHERE, sWHERE_SalesType, sWHERE_Base, nProdType, sWHERE_Prod);
 
             // Purchases are read from the base month start through the end of the range, so
             // opening stock covers the whole period.
-            dtTemp1 = GetInDataTable_Ver3_Between(sBefore, _dtEDate.ToString("yyyy-MM-dd"), sDate, sOcode, sWHERE, sWHERE_SalesType, sWHERE_Base, bProdType, _iCalcType, sWHERE_Prod);
+            dtTemp1 = GetInDataTable_Ver3_Between(sBefore, _dtEDate.ToString("yyyy-MM-dd"), sDate, iOcode, sWHERE, sWHERE_SalesType, sWHERE_Base, nProdType, _iCalcType, sWHERE_Prod);
 
             // These two tables both cover base month start through the day before the range and
             // feed the earlier-shipment part of the calculation.
-            dtTemp2 = GetOutBeforeDataTable_Ver3_Between(sBefore, sOutPastCalcEDatStrVal, sDate, sOcode, sWHERE, sWHERE_SalesType, sWHERE_Base, bProdType, sWHERE_Prod);
-            dtTemp3 = GetOutDataTable_Ver3_Between(sOcode, sBefore, sOutPastCalcEDatStrVal, sWHERE, sWHERE_SalesType, sWHERE_Base, bProdType, sWHERE_Prod);
+            dtTemp2 = GetOutBeforeDataTable_Ver3_Between(sBefore, sOutPastCalcEDatStrVal, sDate, iOcode, sWHERE, sWHERE_SalesType, sWHERE_Base, nProdType, sWHERE_Prod);
+            dtTemp3 = GetOutDataTable_Ver3_Between(iOcode, sBefore, sOutPastCalcEDatStrVal, sWHERE, sWHERE_SalesType, sWHERE_Base, nProdType, sWHERE_Prod);
 
             doneEvents[nNum] = new ManualResetEvent(false);
-            ar = new ProdCalcMutilThreadOnly1_Ver3(doneEvents[nNum], dtTemp, dtTemp1, dtTemp2, dtTemp3, _MainForm, nNum, sOcode, _iCalcType);
-            f[nNum] = ar;
-            ThreadPool.QueueUserWorkItem(new WaitCallback(ar.ThreadPoolCallback), nNum);
+            prodCalc = new ProdCalcMutilThreadOnly1_Ver3(doneEvents[nNum], dtTemp, dtTemp1, dtTemp2, dtTemp3, _MainForm, nNum, iOcode, _iCalcType);
+            threadArray[nNum] = prodCalc;
+            ThreadPool.QueueUserWorkItem(new WaitCallback(prodCalc.ThreadPoolCallback), nNum);
             // Wait for all threads in pool to calculate.
-            WaitHandle[] waitHandles = doneEvents;
-            WaitHandle.WaitAll(waitHandles);
+            WaitHandle.WaitAll(doneEvents);
             doneEvents[nNum].Dispose();
 
             // The original row's pcode is recorded here, not sPCode. sPCode may have been replaced
@@ -293,7 +291,6 @@ namespace CaldeRel
             String sRst;
             String sSQL;
 
-            sRst = string.Empty;
             sRst = OptionGetValue("최종기초년월", "000000");
             // "000000" is the option's default when it is unset, and it means there is no base
             // month.

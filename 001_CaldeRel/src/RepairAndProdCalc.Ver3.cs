@@ -638,7 +638,7 @@ namespace CaldeRel
         {
             MsgRun_Last("실시간 점검중");
             string _sSQL = string.Empty;
-            string sRepairState = string.Empty;
+            string sCaleDate = string.Empty;
             DataTable dt = null;
             DataTable dtobjs = null;
             DataTable dt_offices = null;
@@ -702,14 +702,14 @@ namespace CaldeRel
                             CalcStandReNew(true);
                             return;
                         }
-                        sRepairState = dr["cale_date"].ToString();
+                        sCaleDate = dr["cale_date"].ToString();
                         // An empty date and the MySQL zero date both mean there is no start date,
                         // so the office is skipped. The item still moves to state 2. Other text
                         // goes to DateTime.Parse under the current culture and throws if it is
                         // unparseable.
-                        if (sRepairState != "" && sRepairState != "0000-00-00")
+                        if (sCaleDate != "" && sCaleDate != "0000-00-00")
                         {
-                            ProdCalc_Each_Ver3((int.Parse(dt_offices.Rows[j]["code"].ToString())), dr["key_code"].ToString(), DateTime.Parse(sRepairState));
+                            ProdCalc_Each_Ver3((int.Parse(dt_offices.Rows[j]["code"].ToString())), dr["key_code"].ToString(), DateTime.Parse(sCaleDate));
                         }
                     }
 

@@ -1046,11 +1046,10 @@ namespace CaldeRel
         }
 
         /// <summary>
-        /// 반환된 virtualByteBuffer의 내용을 String 형태로 반환
+        /// 반환된 byte[]의 내용을 String 형태로 반환
         /// </summary>
         private string ReturnBufferValue(byte[] _Byte)
         {
-            string sValue = string.Empty;
             byte[] bBuffer = _Byte;
 
             // The whole array is decoded as UTF-8. A null array throws here.
