@@ -29,17 +29,17 @@ namespace CaldeRel
         /// </summary>
         private void CalcBody_Ver3(DataTable _dtTable, DateTime _dtSDate, DateTime _dtEDate, string _sBaseMonth, int _iCalcType)
         {
-            int iLoofCnt = 0;
+            int iLoopCnt = 0;
 
-            string sSQl_Sub = string.Empty;
-            string sSQl_Sub1 = string.Empty;
-            string sSQl_Sub2 = string.Empty;
-            string sSQl_Sub3 = string.Empty;
+            string sBoruCode = string.Empty;
+            string sWHERE_Prod2 = string.Empty;
+            string sWHERE_Set = string.Empty;
+            string sBoxCode = string.Empty;
             string sWHERE = string.Empty;
             string sWHERE_Prod = string.Empty;
 
 
-            int iDefault;
+            int nProdType;
             DataTable dt1 = null;
             DataTable dt2 = null;
             DataTable dt3 = null;
@@ -80,8 +80,8 @@ namespace CaldeRel
             ManualResetEvent[] manualEvents = new ManualResetEvent[_dtTable.Rows.Count];
             ProdCalcMutilThread_Ver3[] threadArray = new ProdCalcMutilThread_Ver3[_dtTable.Rows.Count];
 
-            iLoofCnt = 0;
-            for (; iLoofCnt < _dtTable.Rows.Count; iLoofCnt++)
+            iLoopCnt = 0;
+            for (; iLoopCnt < _dtTable.Rows.Count; iLoopCnt++)
             {
                 // dt4 is not reset here, but it is overwritten unconditionally further down in
                 // every iteration.
@@ -90,26 +90,26 @@ namespace CaldeRel
                 dt3 = null;
                 dt5 = null;
 
-                sSQl_Sub = string.Empty;
-                sSQl_Sub1 = string.Empty;
-                sSQl_Sub2 = string.Empty;
-                sSQl_Sub3 = string.Empty;
+                sBoruCode = string.Empty;
+                sWHERE_Prod2 = string.Empty;
+                sWHERE_Set = string.Empty;
+                sBoxCode = string.Empty;
 
-                DataRow oDRow = _dtTable.Rows[iLoofCnt];
+                DataRow oDRow = _dtTable.Rows[iLoopCnt];
                 #region [기초금액을 뽑기위해 추가]
-                string sPcode = oDRow["pcode"].ToString(); ;
+                string sPcode = oDRow["pcode"].ToString();
                 int iOcode = int.Parse(oDRow["ocode"].ToString());
                 string sOver = string.Empty;
                 // sPcode is joined into the SQL unquoted, so it must be a numeric product code.
                 string sSQL = "SELECT set_yn, boru_code, box_code FROM product_m WHERE code = " + sPcode;
                 dt5 = GVar.Db2.GetDataTable(sSQL, true, true);
                 // If the lookup fails, the product is treated as a single item with no alternate
-                // codes. iDefault=1 means a single item and 2 means a set.
+                // codes. nProdType=1 means a single item and 2 means a set.
                 if (dt5 == null)
                 {
-                    iDefault = 1;
-                    sSQl_Sub = string.Empty;
-                    sSQl_Sub3 = string.Empty;
+                    nProdType = 1;
+                    sBoruCode = string.Empty;
+                    sBoxCode = string.Empty;
                 }
                 else if (dt5.Rows.Count == 1)
                 {
@@ -117,18 +117,18 @@ namespace CaldeRel
                     // for filtering.
                     if (int.Parse(dt5.Rows[0]["set_yn"].ToString()) == 0) //낱개 구성
                     {
-                        iDefault = 1;
-                        sSQl_Sub = dt5.Rows[0]["boru_code"].ToString();
-                        sSQl_Sub3 = dt5.Rows[0]["box_code"].ToString();
+                        nProdType = 1;
+                        sBoruCode = dt5.Rows[0]["boru_code"].ToString();
+                        sBoxCode = dt5.Rows[0]["box_code"].ToString();
                     }
                     else if (int.Parse(dt5.Rows[0]["set_yn"].ToString()) == 1)   //세트 구성
                     {
                         // A set. sOver becomes a subquery that lists every child code together
                         // with each child's boru_code and box_code. A NULL code is mapped to 0 so
                         // the UNION keeps a value and the IN list compares numbers.
-                        iDefault = 2;
-                        sSQl_Sub = string.Empty;
-                        sSQl_Sub3 = string.Empty;
+                        nProdType = 2;
+                        sBoruCode = string.Empty;
+                        sBoxCode = string.Empty;
                         sOver = " SELECT a.child_pcode FROM";
                         sOver += " (SELECT a.child_pcode";
                         sOver += " FROM product_set AS a";
@@ -174,9 +174,9 @@ namespace CaldeRel
                         // child, that child replaces sPcode and the row is costed as that single
                         // item. Otherwise it stays a set, with no sOver and no alternate codes.
                         dt5 = null;
-                        iDefault = 2;
-                        sSQl_Sub = string.Empty;
-                        sSQl_Sub3 = string.Empty;
+                        nProdType = 2;
+                        sBoruCode = string.Empty;
+                        sBoxCode = string.Empty;
                         sSQL = "SELECT a.code, a.boru_code, a.box_code FROM product_m AS a";
                         sSQL += " INNER JOIN(SELECT a.child_pcode FROM product_set AS a";
                         sSQL += " WHERE";
@@ -187,10 +187,10 @@ namespace CaldeRel
                         {
                             if (dt5.Rows.Count == 1)
                             {
-                                iDefault = 1;
+                                nProdType = 1;
                                 sPcode = dt5.Rows[0]["code"].ToString();
-                                sSQl_Sub = dt5.Rows[0]["boru_code"].ToString();
-                                sSQl_Sub3 = dt5.Rows[0]["box_code"].ToString();
+                                sBoruCode = dt5.Rows[0]["boru_code"].ToString();
+                                sBoxCode = dt5.Rows[0]["box_code"].ToString();
                             }
                         }
                     }
@@ -199,55 +199,55 @@ namespace CaldeRel
                 {
                     // Zero or several product_m rows for the code fall back to single-item
                     // handling.
-                    iDefault = 1;
-                    sSQl_Sub = string.Empty;
-                    sSQl_Sub3 = string.Empty;
+                    nProdType = 1;
+                    sBoruCode = string.Empty;
+                    sBoxCode = string.Empty;
                 }
                 #endregion
-                sSQl_Sub1 = string.Empty;
-                sSQl_Sub2 = string.Empty;
+                sWHERE_Prod2 = string.Empty;
+                sWHERE_Set = string.Empty;
                 
-                // sSQl_Sub1 restricts d.pcode to the children of this product and of its alternate
+                // sWHERE_Prod2 restricts d.pcode to the children of this product and of its alternate
                 // codes. A set uses its expanded sOver list instead. An empty boru_code or
                 // box_code is simply left out of the OR list.
                 if (sOver == string.Empty)
                 {
-                    sSQl_Sub1 = " AND d.pcode in (SELECT a.child_pcode";
-                    sSQl_Sub1 += " FROM product_set AS a";
-                    sSQl_Sub1 += " WHERE";
+                    sWHERE_Prod2 = " AND d.pcode in (SELECT a.child_pcode";
+                    sWHERE_Prod2 += " FROM product_set AS a";
+                    sWHERE_Prod2 += " WHERE";
                     // A value that is read but empty from the database produces the same branch as
                     // a missing alternate code. If a code is present but the value is "0", the
                     // clause becomes "parent_pcode = 0".
-                    if (sSQl_Sub == string.Empty && sSQl_Sub3 == string.Empty)
+                    if (sBoruCode == string.Empty && sBoxCode == string.Empty)
                     {
-                        sSQl_Sub1 += " a.parent_pcode = " + sPcode;
+                        sWHERE_Prod2 += " a.parent_pcode = " + sPcode;
                     }
-                    else if (sSQl_Sub != string.Empty && sSQl_Sub3 == string.Empty)
+                    else if (sBoruCode != string.Empty && sBoxCode == string.Empty)
                     {
-                        sSQl_Sub1 += "(a.parent_pcode = " + sPcode;
-                        sSQl_Sub1 += " OR a.parent_pcode = " + sSQl_Sub;
-                        sSQl_Sub1 += ")";
+                        sWHERE_Prod2 += "(a.parent_pcode = " + sPcode;
+                        sWHERE_Prod2 += " OR a.parent_pcode = " + sBoruCode;
+                        sWHERE_Prod2 += ")";
                     }
-                    else if (sSQl_Sub == string.Empty && sSQl_Sub3 != string.Empty)
+                    else if (sBoruCode == string.Empty && sBoxCode != string.Empty)
                     {
-                        sSQl_Sub1 += "(a.parent_pcode = " + sPcode;
-                        sSQl_Sub1 += " OR a.parent_pcode = " + sSQl_Sub3;
-                        sSQl_Sub1 += ")";
+                        sWHERE_Prod2 += "(a.parent_pcode = " + sPcode;
+                        sWHERE_Prod2 += " OR a.parent_pcode = " + sBoxCode;
+                        sWHERE_Prod2 += ")";
                     }
-                    else if (sSQl_Sub != string.Empty && sSQl_Sub3 != string.Empty)
+                    else if (sBoruCode != string.Empty && sBoxCode != string.Empty)
                     {
-                        sSQl_Sub1 += "(a.parent_pcode = " + sPcode;
-                        sSQl_Sub1 += " OR a.parent_pcode = " + sSQl_Sub;
-                        sSQl_Sub1 += " OR a.parent_pcode = " + sSQl_Sub3;
-                        sSQl_Sub1 += ")";
+                        sWHERE_Prod2 += "(a.parent_pcode = " + sPcode;
+                        sWHERE_Prod2 += " OR a.parent_pcode = " + sBoruCode;
+                        sWHERE_Prod2 += " OR a.parent_pcode = " + sBoxCode;
+                        sWHERE_Prod2 += ")";
                     }
-                    sSQl_Sub1 += " GROUP BY a.child_pcode)";
+                    sWHERE_Prod2 += " GROUP BY a.child_pcode)";
                 }
                 else
                 {
-                    sSQl_Sub1 = " AND d.pcode in (";
-                    sSQl_Sub1 += sOver;
-                    sSQl_Sub1 += " )";
+                    sWHERE_Prod2 = " AND d.pcode in (";
+                    sWHERE_Prod2 += sOver;
+                    sWHERE_Prod2 += " )";
                 }
 
 
@@ -262,27 +262,27 @@ namespace CaldeRel
                 // matches the set code or any of its expanded children.
                 if (sOver == string.Empty)
                 {
-                    if (sSQl_Sub == string.Empty && sSQl_Sub3 == string.Empty)
+                    if (sBoruCode == string.Empty && sBoxCode == string.Empty)
                     {
                         sWHERE_Prod = " AND d.pcode = " + sPcode;
                     }
-                    else if (sSQl_Sub != string.Empty && sSQl_Sub3 == string.Empty)
+                    else if (sBoruCode != string.Empty && sBoxCode == string.Empty)
                     {
                         sWHERE_Prod = " AND (d.pcode = " + sPcode;
-                        sWHERE_Prod += " OR d.pcode = " + sSQl_Sub;
+                        sWHERE_Prod += " OR d.pcode = " + sBoruCode;
                         sWHERE_Prod += ")";
                     }
-                    else if (sSQl_Sub == string.Empty && sSQl_Sub3 != string.Empty)
+                    else if (sBoruCode == string.Empty && sBoxCode != string.Empty)
                     {
                         sWHERE_Prod = " AND (d.pcode = " + sPcode;
-                        sWHERE_Prod += " OR d.pcode = " + sSQl_Sub3;
+                        sWHERE_Prod += " OR d.pcode = " + sBoxCode;
                         sWHERE_Prod += ")";
                     }
-                    else if (sSQl_Sub != string.Empty && sSQl_Sub3 != string.Empty)
+                    else if (sBoruCode != string.Empty && sBoxCode != string.Empty)
                     {
                         sWHERE_Prod = " AND (d.pcode = " + sPcode;
-                        sWHERE_Prod += " OR d.pcode = " + sSQl_Sub;
-                        sWHERE_Prod += " OR d.pcode = " + sSQl_Sub3;
+                        sWHERE_Prod += " OR d.pcode = " + sBoruCode;
+                        sWHERE_Prod += " OR d.pcode = " + sBoxCode;
                         sWHERE_Prod += ")";
                     }
                 }
@@ -294,45 +294,44 @@ namespace CaldeRel
                     sWHERE_Prod += " OR d.pcode = " + sPcode;
                     sWHERE_Prod += ")";
                 }
-                // For sets, sSQl_Sub2 further limits rows to the direct children from product_set.
-                if (iDefault == 2)
+                // For sets, sWHERE_Set further limits rows to the direct children from product_set.
+                if (nProdType == 2)
                 {
-                    sSQl_Sub2 = " AND d.pcode in ( select child_pcode from product_set as pset where pset.parent_pcode = " + sPcode + ")";
+                    sWHERE_Set = " AND d.pcode in ( select child_pcode from product_set as pset where pset.parent_pcode = " + sPcode + ")";
                 }
 
                 // 매출 초기화
                 SetCostInit_Ver3(_dtSDate, _dtEDate, sWHERE, sWHERE_Prod, _iCalcType);
 
                 // Sales within the requested range.
-                dt1 = GetOutDataTable_Ver3_Between(iOcode, _dtSDate.ToString("yyyy-MM-dd"), _dtEDate.ToString("yyyy-MM-dd"), sWHERE, sWHERE_Prod, sSQl_Sub2, iDefault, sSQl_Sub1);
+                dt1 = GetOutDataTable_Ver3_Between(iOcode, _dtSDate.ToString("yyyy-MM-dd"), _dtEDate.ToString("yyyy-MM-dd"), sWHERE, sWHERE_Prod, sWHERE_Set, nProdType, sWHERE_Prod2);
                 // Incoming stock from the begin-balance date through the range end.
-                dt2 = GetInDataTable_Ver3_Between(sDate, _dtEDate.ToString("yyyy-MM-dd"), sPrevYm, iOcode, sWHERE, sWHERE_Prod, sSQl_Sub2, iDefault, _iCalcType, sSQl_Sub1);
+                dt2 = GetInDataTable_Ver3_Between(sDate, _dtEDate.ToString("yyyy-MM-dd"), sPrevYm, iOcode, sWHERE, sWHERE_Prod, sWHERE_Set, nProdType, _iCalcType, sWHERE_Prod2);
                 // dt3 and dt4 cover the opening period: activity from the begin-balance date up to
                 // the day before the start. dt4 reuses the in-range out query with the earlier
                 // dates.
-                dt3 = GetOutBeforeDataTable_Ver3_Between(sDate, sPrevDate, sPrevYm, iOcode, sWHERE, sWHERE_Prod, sSQl_Sub2, iDefault, sSQl_Sub1);
-                dt4 = GetOutDataTable_Ver3_Between(iOcode, sDate, sPrevDate, sWHERE, sWHERE_Prod, sSQl_Sub2, iDefault, sSQl_Sub1);
+                dt3 = GetOutBeforeDataTable_Ver3_Between(sDate, sPrevDate, sPrevYm, iOcode, sWHERE, sWHERE_Prod, sWHERE_Set, nProdType, sWHERE_Prod2);
+                dt4 = GetOutDataTable_Ver3_Between(iOcode, sDate, sPrevDate, sWHERE, sWHERE_Prod, sWHERE_Set, nProdType, sWHERE_Prod2);
 
 
                 // The event is created unsignalled. The worker is expected to Set it when it
                 // finishes, or WaitAll below never returns.
-                manualEvents[iLoofCnt] = new ManualResetEvent(false);
-                ProdCalcMutilThread_Ver3 prodCalc = new ProdCalcMutilThread_Ver3(manualEvents[iLoofCnt], dt1, dt2, dt3, dt4, this._MainForm, iLoofCnt, iOcode, _iCalcType);
-                threadArray[iLoofCnt] = prodCalc;
-                ThreadPool.QueueUserWorkItem(new WaitCallback(prodCalc.ThreadPoolCallback), iLoofCnt);
+                manualEvents[iLoopCnt] = new ManualResetEvent(false);
+                ProdCalcMutilThread_Ver3 prodCalc = new ProdCalcMutilThread_Ver3(manualEvents[iLoopCnt], dt1, dt2, dt3, dt4, this._MainForm, iLoopCnt, iOcode, _iCalcType);
+                threadArray[iLoopCnt] = prodCalc;
+                ThreadPool.QueueUserWorkItem(new WaitCallback(prodCalc.ThreadPoolCallback), iLoopCnt);
             }
             // Recording in calclist_temp starts only after every worker has finished. An exception
             // inside a worker that skips Set would hang this method.
-            WaitHandle[] waitHandles = manualEvents;   
-            WaitHandle.WaitAll(waitHandles);
+            WaitHandle.WaitAll(manualEvents);
             foreach (ManualResetEvent manualEvent in manualEvents) manualEvent.Dispose();
 
-            iLoofCnt = 0;
-            for (; iLoofCnt < _dtTable.Rows.Count; iLoofCnt++)
+            iLoopCnt = 0;
+            for (; iLoopCnt < _dtTable.Rows.Count; iLoopCnt++)
             {
                 // The original pcode from the row is recorded, even when a one-child set had
                 // replaced sPcode with its child above.
-                IntCalcList_Temp_V3(_dtTable.Rows[iLoofCnt]["pcode"].ToString(), int.Parse(_dtTable.Rows[iLoofCnt]["ocode"].ToString()), _sBaseMonth, _iCalcType);
+                IntCalcList_Temp_V3(_dtTable.Rows[iLoopCnt]["pcode"].ToString(), int.Parse(_dtTable.Rows[iLoopCnt]["ocode"].ToString()), _sBaseMonth, _iCalcType);
             }
             
 

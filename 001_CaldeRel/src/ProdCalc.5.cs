@@ -17,7 +17,7 @@ namespace CaldeRel
       int _iBmanage,
       string _sWHERE_Prod2)
     {
-      DataTable dataTable = (DataTable)null;
+      DataTable dataTable = null;
       string ocode = _iOcode_Sub.ToString();
       string dateRange = Program.G_DBKIND == "MYSQL"
         ? "s.dealdate between '" + _sSDate_Sub + "' AND '" + _sEDate_Sub + "'"
@@ -243,11 +243,11 @@ namespace CaldeRel
       catch (Exception ex)
       {
         GVar.logGlobal2.WriteLineExceptionError("[선입선출 기간내 매출자료]", ex.ToString());
-        return (DataTable)null;
+        return null;
       }
       if (dataTable == null)
-        return (DataTable)null;
-      return dataTable.Rows.Count == 0 ? (DataTable)null : dataTable;
+        return null;
+      return dataTable.Rows.Count == 0 ? null : dataTable;
     }
   }
 }

@@ -677,7 +677,7 @@ namespace CaldeRel
 
                             strQueryContent += string.Format(", ({0}, {1}, {2}, '{3}', '{4}')", new object[] {
                                 m_dtFirstSale.Rows[index]["pcode"].ToString(),
-                                4,
+                                (int)RepairType.ProdCalc,
                                 0,
                                 dtSale.ToString("yyyy-MM-dd"),
                                 dtCreate.ToString("yyyy-MM-dd HH:mm:ss")

@@ -25,7 +25,7 @@ namespace CaldeRel
             int nRowPoint = 0;
 
             double dOutPrice = 0;
-            double dOutPriceVat = 0;
+            double dOutPrice_NoVat = 0;
 
             bool bBoru3120Put = false;
 
@@ -107,9 +107,9 @@ namespace CaldeRel
             double dTemp = 0.0;		// 계산값 임시 저장변수
 
             double dPriceData = 0.0;
-            double dPriceDataVat = 0.0;
+            double dPriceData_NoVat = 0.0;
 
-            bool dInYn = false;
+            bool bInYn = false;
 
 
             //만약 하루 돌리고 입고내역이 변경되었다면 두번 돌리기
@@ -190,8 +190,8 @@ namespace CaldeRel
                 double OutInCompPrice = 0.0;
                 double OutInCompPrice_novat = 0.0;
 
-                double OPqty = -1;
-                double OPqty_NoVat = -1;
+                double dLastPrice = -1;
+                double dLastPrice_NoVat = -1;
 
                 string pcode_Now = string.Empty;
                 string scode_Now = string.Empty;
@@ -203,32 +203,31 @@ namespace CaldeRel
                 {
                     DataRow dr = dtOut.Rows[i];
 
-                    // OPqty resets only when the product/site pair changes. Within one pair the
+                    // dLastPrice resets only when the product/site pair changes. Within one pair the
                     // last used price carries over to later shortage and return rows. Because of
                     // this, dtOut is expected to be sorted by pcode and scode.
                     if (pcode_Now != dr["pcode"].ToString() || scode_Now != dr["scode"].ToString())
                     {
-                        OPqty = -1;
-                        OPqty_NoVat = -1;
+                        dLastPrice = -1;
+                        dLastPrice_NoVat = -1;
                         pcode_Now = dr["pcode"].ToString();
                         scode_Now = dr["scode"].ToString();
                     }
                     dOutput = (double)dr["qty"];
                     dTemp = dOutput;
                     dPriceData = 0.0;
-                    dPriceDataVat = 0.0;
+                    dPriceData_NoVat = 0.0;
 
                     string tmpMainType = dr["maintype"].ToString();
-                    string tmpDealDate = dr["dealdate"].ToString();
 
-                    dInYn = false;
+                    bInYn = false;
                     #region # 2012-02-15추가 #
                     // A negative sale (maintype 1) is a return. It is costed at the price of the
                     // sale it returns, not from FIFO layers, and it never consumes receipt
                     // quantity.
                     if (dOutput < 0 && tmpMainType == "1")
                     {
-                        int pcode = (int)dr["scode"];
+                        int scode = (int)dr["scode"];
                         int setcode = int.Parse(dr["setcode"].ToString());
 
                         int ccode = int.Parse(dr["ccode"].ToString());
@@ -236,19 +235,19 @@ namespace CaldeRel
                         tempDate = Convert.ToDateTime(dr["dealdate"].ToString());
 
 
-                        dtTemp = GetReturnDataTable_Ver3(pcode, setcode, ccode, tempDate.ToString("yyyy-MM-dd"), int.Parse(dr["midx"].ToString()), int.Parse(dr["seq"].ToString()), int.Parse(dr["ocode"].ToString()));
+                        dtTemp = GetReturnDataTable_Ver3(scode, setcode, ccode, tempDate.ToString("yyyy-MM-dd"), int.Parse(dr["midx"].ToString()), int.Parse(dr["seq"].ToString()), int.Parse(dr["ocode"].ToString()));
 
                         // No matching original sale was found, so the return is costed at the
                         // row's own bprice for both the VAT and non-VAT amounts.
                         if (dtTemp == null)
                         {
-                            OPqty = (double)dr["bprice"];
-                            dPriceData = OPqty * dOutput;
+                            dLastPrice = (double)dr["bprice"];
+                            dPriceData = dLastPrice * dOutput;
 
-                            OPqty_NoVat = (double)dr["bprice"];
-                            dPriceDataVat = OPqty_NoVat * dOutput;
+                            dLastPrice_NoVat = (double)dr["bprice"];
+                            dPriceData_NoVat = dLastPrice_NoVat * dOutput;
 
-                            dInYn = true;
+                            bInYn = true;
 
                         }
                         else
@@ -292,10 +291,10 @@ namespace CaldeRel
                                 {
                                     Qty = (double)dtRF.Rows[0]["qty"];
                                     Price = (double)dtRF.Rows[0]["price"];
-                                    OPqty = Math.Round(Price / Qty, 2);
+                                    dLastPrice = Math.Round(Price / Qty, 2);
 
                                     Price_novat = (double)dtRF.Rows[0]["price_novat"];
-                                    OPqty_NoVat = Math.Round(Price_novat / Qty, 2);
+                                    dLastPrice_NoVat = Math.Round(Price_novat / Qty, 2);
 
                                     // A full return reverses the stored sale cost exactly. A
                                     // partial return uses the unit price rounded to 2 decimals
@@ -304,14 +303,14 @@ namespace CaldeRel
                                     if (Qty == Math.Abs(dTemp))
                                     {
                                         dPriceData = Price * -1;
-                                        dPriceDataVat = Price_novat * -1;
+                                        dPriceData_NoVat = Price_novat * -1;
                                     }
                                     else
                                     {
-                                        dPriceData = OPqty * dTemp;
-                                        dPriceDataVat = OPqty_NoVat * dTemp;
+                                        dPriceData = dLastPrice * dTemp;
+                                        dPriceData_NoVat = dLastPrice_NoVat * dTemp;
                                     }
-                                    dInYn = true;
+                                    bInYn = true;
                                     bFindYn = true;
 
                                     break;
@@ -321,12 +320,12 @@ namespace CaldeRel
                                     if (!bFindYn)
                                     {
                                         dPriceData = (double)dr["bprice"] * dOutput;
-                                        OPqty = (double)dr["bprice"];
+                                        dLastPrice = (double)dr["bprice"];
 
-                                        dPriceDataVat = (double)dr["bprice"] * dOutput;
-                                        OPqty_NoVat = (double)dr["bprice"];
+                                        dPriceData_NoVat = (double)dr["bprice"] * dOutput;
+                                        dLastPrice_NoVat = (double)dr["bprice"];
 
-                                        dInYn = true;
+                                        bInYn = true;
                                     }
 
                                 }
@@ -351,9 +350,9 @@ namespace CaldeRel
                                 // Prices are compared after rounding up to whole units. If both
                                 // VAT and non-VAT prices already match, nothing is rewritten and
                                 // no rerun is triggered.
-                                if (Math.Ceiling(double.Parse(selectnums[j]["price"].ToString())) == Math.Ceiling(OPqty))
+                                if (Math.Ceiling(double.Parse(selectnums[j]["price"].ToString())) == Math.Ceiling(dLastPrice))
                                 {
-                                    if (Math.Ceiling(double.Parse(selectnums[j]["price_novat"].ToString())) == Math.Ceiling(OPqty_NoVat))
+                                    if (Math.Ceiling(double.Parse(selectnums[j]["price_novat"].ToString())) == Math.Ceiling(dLastPrice_NoVat))
                                     {
                                         break;
                                     }
@@ -366,16 +365,16 @@ namespace CaldeRel
                                 DataRow[] tmpSelect = dtInTemp.Select(strQuerys);
                                 if (tmpSelect.Length == 1)
                                 {
-                                    tmpSelect[0]["price"] = OPqty;
-                                    tmpSelect[0]["price_novat"] = OPqty_NoVat;
+                                    tmpSelect[0]["price"] = dLastPrice;
+                                    tmpSelect[0]["price_novat"] = dLastPrice_NoVat;
                                     tmpSelect[0].AcceptChanges();
                                 }
                                 // Only a return row that was already consumed counts toward nRec.
                                 // An unconsumed row just takes the new price for later passes.
                                 if (int.Parse(selectnums[j]["InYn"].ToString()) == 1)
                                 {
-                                    selectnums[j]["price"] = OPqty;
-                                    selectnums[j]["price_novat"] = OPqty_NoVat;
+                                    selectnums[j]["price"] = dLastPrice;
+                                    selectnums[j]["price_novat"] = dLastPrice_NoVat;
 
                                     selectnums[j].AcceptChanges();
 
@@ -384,8 +383,8 @@ namespace CaldeRel
                                 }
                                 else
                                 {
-                                    selectnums[j]["price"] = OPqty;
-                                    selectnums[j]["price_novat"] = OPqty_NoVat;
+                                    selectnums[j]["price"] = dLastPrice;
+                                    selectnums[j]["price_novat"] = dLastPrice_NoVat;
 
                                     selectnums[j].AcceptChanges();
 
@@ -421,18 +420,18 @@ namespace CaldeRel
                             //재고량에 없는 상품의 출고일 경우
                             if (selectnum2.Length == 0)
                             {
-                                OPqty = (double)dr["bprice"];
-                                OPqty_NoVat = (double)dr["bprice"];
+                                dLastPrice = (double)dr["bprice"];
+                                dLastPrice_NoVat = (double)dr["bprice"];
                             }
                             else
                             {
-                                OPqty = (double)selectnum2[0]["price"];
-                                OPqty_NoVat = (double)selectnum2[0]["price_novat"];
+                                dLastPrice = (double)selectnum2[0]["price"];
+                                dLastPrice_NoVat = (double)selectnum2[0]["price_novat"];
                                 selectnum2[0]["InYn"] = 1;
                             }
 
-                            dPriceData = dPriceData + (OPqty * dOutput);
-                            dPriceDataVat = dPriceDataVat + (OPqty_NoVat * dOutput);
+                            dPriceData = dPriceData + (dLastPrice * dOutput);
+                            dPriceData_NoVat = dPriceData_NoVat + (dLastPrice_NoVat * dOutput);
 
                             #endregion
                         }
@@ -454,21 +453,21 @@ namespace CaldeRel
                                 {
                                     //단가*출고수
                                     dPriceData = dPriceData + ((double)selectnum[j]["price"] * dMoon);
-                                    OPqty = (double)selectnum[j]["price"];
+                                    dLastPrice = (double)selectnum[j]["price"];
 
-                                    dPriceDataVat = dPriceDataVat + ((double)selectnum[j]["price_novat"] * dMoon);
-                                    OPqty_NoVat = (double)selectnum[j]["price_novat"];
-                                    dInYn = true;
+                                    dPriceData_NoVat = dPriceData_NoVat + ((double)selectnum[j]["price_novat"] * dMoon);
+                                    dLastPrice_NoVat = (double)selectnum[j]["price_novat"];
+                                    bInYn = true;
                                 }
                                 else
                                 {
                                     // This branch only runs when the row's quantity is not
                                     // positive, which the qty > 0 filter above should already
                                     // exclude.
-                                    if (OPqty > 0)
+                                    if (dLastPrice > 0)
                                     {
-                                        dPriceData = dPriceData + (OPqty * dOutput);
-                                        dPriceDataVat = dPriceDataVat + (OPqty_NoVat * dOutput);
+                                        dPriceData = dPriceData + (dLastPrice * dOutput);
+                                        dPriceData_NoVat = dPriceData_NoVat + (dLastPrice_NoVat * dOutput);
                                     }
                                 }
 
@@ -485,18 +484,18 @@ namespace CaldeRel
                             }
 
                             // Quantity was left over after all layers ran out. It is costed at the
-                            // last layer price used for this product/site (OPqty carries over
+                            // last layer price used for this product/site (dLastPrice carries over
                             // between rows), or at bprice if none has been found yet.
                             if (dOutput > 0)
                             {
-                                if (OPqty == -1)
+                                if (dLastPrice == -1)
                                 {
-                                    OPqty = (double)dr["bprice"];
-                                    OPqty_NoVat = (double)dr["bprice"];
+                                    dLastPrice = (double)dr["bprice"];
+                                    dLastPrice_NoVat = (double)dr["bprice"];
                                 }
 
-                                dPriceData = dPriceData + (OPqty * dOutput);
-                                dPriceDataVat = dPriceDataVat + (OPqty_NoVat * dOutput);
+                                dPriceData = dPriceData + (dLastPrice * dOutput);
+                                dPriceData_NoVat = dPriceData_NoVat + (dLastPrice_NoVat * dOutput);
                             }
                         }
 
@@ -513,14 +512,14 @@ namespace CaldeRel
                             //바로 위에서 노란셀의 처리에 해당하는 출고일때 여러상품에서 출고된 경우
                             #region # 테이블: sale_d_set, sale_d #
 
-                            if (dInYn == false)
+                            if (bInYn == false)
                             {
                                 // Only a sale with no cost from any source gets the fallback qty ×
                                 // bprice.
                                 if (dPriceData == 0)
                                 {
                                     dPriceData = (double)dr["qty"] * (double)dr["bprice"];
-                                    dPriceDataVat = (double)dr["qty"] * (double)dr["bprice"];
+                                    dPriceData_NoVat = (double)dr["qty"] * (double)dr["bprice"];
                                 }
                             }
                             #region # 테이블:sale_d_set #
@@ -534,7 +533,7 @@ namespace CaldeRel
                                 strQuerys = " update sale_d_set set";
                                 strQuerys = strQuerys + " cost_amt_backf = " + dPriceData.ToString();
                                 strQuerys = strQuerys
-                                + " ,cost_amt_backf_novat = " + dPriceDataVat.ToString()
+                                + " ,cost_amt_backf_novat = " + dPriceData_NoVat.ToString()
                                 + " where "
                                 + " midx = " + dr["midx"]?.ToString()
                                 + " and seq = " + dr["seq"]?.ToString()
@@ -607,7 +606,7 @@ namespace CaldeRel
                                 strQuerys = string.Empty;
                                 strQuerys = " update sale_d set";
                                 strQuerys = strQuerys + " cost_amt_backf = " + dPriceData.ToString();
-                                strQuerys = strQuerys + " ,cost_amt_backf_novat = " + dPriceDataVat.ToString();
+                                strQuerys = strQuerys + " ,cost_amt_backf_novat = " + dPriceData_NoVat.ToString();
                                 strQuerys = strQuerys + " ,data_updated = data_updated ";
                                 strQuerys = strQuerys + " where ";
                                 strQuerys = strQuerys + " midx = " + dr["midx"]?.ToString();
@@ -625,13 +624,13 @@ namespace CaldeRel
                             // the total cost divided by the original quantity, rounded to a whole
                             // unit. A zero quantity produces NaN or infinity here.
                             double dMovePrice = Math.Round((dPriceData / dTemp), 0);
-                            double dMovePriceVat = Math.Round((dPriceDataVat / dTemp), 0);
+                            double dMovePrice_NoVat = Math.Round((dPriceData_NoVat / dTemp), 0);
 
                             // stock_move 테이블 단가계산 데이터 업데이트
                             strQuerys = string.Empty;
                             strQuerys = " update stock_move set";
                             strQuerys = strQuerys + " price_backf = " + dMovePrice.ToString();
-                            strQuerys = strQuerys + " ,price_backf_novat = " + dMovePriceVat.ToString();
+                            strQuerys = strQuerys + " ,price_backf_novat = " + dMovePrice_NoVat.ToString();
                             strQuerys = strQuerys + " , data_updated = data_updated ";
                             strQuerys = strQuerys + " where ";
                             strQuerys = strQuerys + " nidx = " + dr["midx"]?.ToString();
@@ -670,13 +669,13 @@ namespace CaldeRel
                                             if (tmpSelect.Length == 1)
                                             {
                                                 tmpSelect[0]["price"] = dMovePrice;
-                                                tmpSelect[0]["price_novat"] = dMovePriceVat;
+                                                tmpSelect[0]["price_novat"] = dMovePrice_NoVat;
                                                 tmpSelect[0].AcceptChanges();
                                             }
                                             if (int.Parse(selectnums[j]["InYn"].ToString()) == 1)
                                             {
                                                 selectnums[j]["price"] = dMovePrice;
-                                                selectnums[j]["price_novat"] = dMovePriceVat;
+                                                selectnums[j]["price_novat"] = dMovePrice_NoVat;
 
                                                 selectnums[j].AcceptChanges();
 
@@ -686,7 +685,7 @@ namespace CaldeRel
                                             else
                                             {
                                                 selectnums[j]["price"] = dMovePrice;
-                                                selectnums[j]["price_novat"] = dMovePriceVat;
+                                                selectnums[j]["price_novat"] = dMovePrice_NoVat;
 
                                                 selectnums[j].AcceptChanges();
 
@@ -703,7 +702,7 @@ namespace CaldeRel
                             strQuerys = string.Empty;
                             strQuerys = " update stock_edit set";
                             strQuerys = strQuerys + " price_backf =" + Math.Round((dPriceData / dTemp), 0).ToString();
-                            strQuerys = strQuerys + " ,price_backf_novat =" + Math.Round((dPriceDataVat / dTemp), 0).ToString();
+                            strQuerys = strQuerys + " ,price_backf_novat =" + Math.Round((dPriceData_NoVat / dTemp), 0).ToString();
                             strQuerys = strQuerys + " where ";
                             strQuerys = strQuerys + " nidx = " + dr["midx"]?.ToString();
 
@@ -725,7 +724,7 @@ namespace CaldeRel
                             {
                                 query = " update makelist_m set";
                                 query = query + " price_backf =" + Math.Round((dPriceData / dTemp), 0);
-                                query = query + " ,price_backf_novat =" + Math.Round((dPriceDataVat / dTemp), 0);
+                                query = query + " ,price_backf_novat =" + Math.Round((dPriceData_NoVat / dTemp), 0);
                                 query = query + " where ";
                                 query = query + " midx = " + dr["midx"].ToString();
 
@@ -735,7 +734,7 @@ namespace CaldeRel
                             {
                                 query = " update makelist_d set";
                                 query = query + " price_backf =" + Math.Round((dPriceData / dTemp), 0);
-                                query = query + " , price_backf_novat =" + Math.Round((dPriceDataVat / dTemp), 0);
+                                query = query + " , price_backf_novat =" + Math.Round((dPriceData_NoVat / dTemp), 0);
                                 query = query + " , data_updated = data_updated";
                                 query = query + " where ";
                                 query = query + " midx = " + dr["midx"].ToString();
@@ -748,7 +747,7 @@ namespace CaldeRel
                                     // (part 4, seq 0) now has a different price, only dtInTemp is
                                     // updated and bBoru3120Put is set, so the next pass uses the
                                     // new finished-goods cost.
-                                    UpdateMastPrice_F(dr["midx"].ToString(), out dOutPrice, out dOutPriceVat);
+                                    UpdateMastPrice_F(dr["midx"].ToString(), out dOutPrice, out dOutPrice_NoVat);
 
                                     query = string.Empty;
                                     query = "midx = " + dr["midx"].ToString();
@@ -770,7 +769,7 @@ namespace CaldeRel
                                     if (tmpSelect.Length != 0)
                                     {
                                         tmpSelect[0]["price"] = dOutPrice;
-                                        tmpSelect[0]["price_novat"] = dOutPriceVat;
+                                        tmpSelect[0]["price_novat"] = dOutPrice_NoVat;
                                         bBoru3120Put = true;
                                     }
                                 }
@@ -784,7 +783,7 @@ namespace CaldeRel
                             {
                                 query = " update makeord_wori_w set";
                                 query = query + " price_backf =" + Math.Round((dPriceData / dTemp), 0);
-                                query = query + " , price_backf_novat =" + Math.Round((dPriceDataVat / dTemp), 0);
+                                query = query + " , price_backf_novat =" + Math.Round((dPriceData_NoVat / dTemp), 0);
                                 query = query + " , data_updated = data_updated";
                                 query = query + " where ";
                                 query = query + " midx = " + dr["midx"].ToString();
@@ -1161,7 +1160,7 @@ namespace CaldeRel
             // 마감일부터 출고일 전일까지의 출고 내역 (one row per outflow, replayed into the ledger below)
             m_dTOutBeforeTable_Back = GetOutDataTable_Ver3_Between(_iOcode, dLastDate, DCompDate, strQuery, strPcodeIn, strQuery3020Part, nProdType, sb_boru_query);
 
-            #region # Move Table 셋팅 (W3 SetMovePriceColumns) #
+            #region # Move Table 셋팅 (as in ProdCalcMutilThreadOnly1_Ver3.SetMovePriceColumns) #
             // The ledger holds one snapshot per event (stock quantity, stock value, average, with
             // and without VAT); the highest seq of a pcode/scode is its current state.
             m_dTMoveTable_Back = new DataTable();
@@ -1189,9 +1188,9 @@ namespace CaldeRel
 
             double dTemp = 0.0;         // 출고량
             double dPriceData = 0.0;    // 출고원가 (GetBeforeMovePrice_New returns the total, not a unit price)
-            double dPriceDataVat = 0.0;
+            double dPriceData_NoVat = 0.0;
             double dSumPrice = 0.0;
-            double dSumPriceVat = 0.0;
+            double dSumPrice_NoVat = 0.0;
 
             // 출고일 이전 출고 반영: the earlier outflows only move the ledger; their costs are dropped.
             if (m_dTOutBeforeTable_Back != null)
@@ -1200,7 +1199,7 @@ namespace CaldeRel
                 {
                     GetBeforeMovePrice_New((int)dr["pcode"], (int)dr["scode"],
                         Convert.ToDateTime(dr["dealdate"].ToString()).ToString("yyyy-MM-dd"),
-                        (double)dr["qty"], out dPriceData, out dPriceDataVat);
+                        (double)dr["qty"], out dPriceData, out dPriceData_NoVat);
                 }
             }
 
@@ -1214,7 +1213,7 @@ namespace CaldeRel
 
                 GetBeforeMovePrice_New((int)dr["pcode"], (int)dr["scode"],
                     Convert.ToDateTime(dr["dealdate"].ToString()).ToString("yyyy-MM-dd"),
-                    dTemp, out dPriceData, out dPriceDataVat);
+                    dTemp, out dPriceData, out dPriceData_NoVat);
 
                 switch (dr["maintype"].ToString())
                 {
@@ -1224,7 +1223,7 @@ namespace CaldeRel
                             // Set component: its cost goes to sale_d_set, and the sale_d line is
                             // set to the sum of all its components.
                             GVar.Db.ExecuteNonQuerySilent(" update sale_d_set set cost_amt_backa = ?, cost_amt_backa_novat = ?, data_updated = data_updated"
-                                + " where midx = ? and seq = ? and pcode = ?", dPriceData, dPriceDataVat, dr["midx"], dr["seq"], dr["pcode"]);
+                                + " where midx = ? and seq = ? and pcode = ?", dPriceData, dPriceData_NoVat, dr["midx"], dr["seq"], dr["pcode"]);
 
                             if (Program.G_DBKIND == "MYSQL")
                             {
@@ -1238,33 +1237,33 @@ namespace CaldeRel
 
                             DataTable dtSum = GVar.Db.GetDataTable(query, dr["midx"], dr["seq"]);
                             dSumPrice = Convert.ToDouble(dtSum.Rows[0][0]);
-                            dSumPriceVat = Convert.ToDouble(dtSum.Rows[0][1]);
+                            dSumPrice_NoVat = Convert.ToDouble(dtSum.Rows[0][1]);
                         }
                         else
                         {
                             dSumPrice = dPriceData;
-                            dSumPriceVat = dPriceDataVat;
+                            dSumPrice_NoVat = dPriceData_NoVat;
                         }
 
                         GVar.Db.ExecuteNonQuerySilent(" update sale_d set cost_amt_backa = ?, cost_amt_backa_novat = ?, data_updated = data_updated where midx = ? and seq = ?",
-                            dSumPrice, dSumPriceVat, dr["midx"], dr["seq"]);
+                            dSumPrice, dSumPrice_NoVat, dr["midx"], dr["seq"]);
                         break;
                     case "2":   //이동
                         // Moves, adjustments, production and order work store a unit price rounded
                         // to a whole unit.
                         GVar.Db.ExecuteNonQuerySilent(" update stock_move set price_backa = ?, price_backa_novat = ?, data_updated = data_updated where nidx = ? and price_backa <> ?",
-                            Math.Round(dPriceData / dTemp, 0), Math.Round(dPriceDataVat / dTemp, 0), dr["midx"], Math.Round(dPriceData / dTemp, 0));
+                            Math.Round(dPriceData / dTemp, 0), Math.Round(dPriceData_NoVat / dTemp, 0), dr["midx"], Math.Round(dPriceData / dTemp, 0));
                         // The move's receiving side (part 2) is folded into the other store's
                         // average at this price.
                         foreach (DataRow drIn in m_dTInTable_Back.Select("midx = " + dr["midx"]?.ToString() + " and part = 2"))
                         {
                             drIn["price"] = Math.Round(dPriceData / dTemp, 0);
-                            drIn["price_novat"] = Math.Round(dPriceDataVat / dTemp, 0);
+                            drIn["price_novat"] = Math.Round(dPriceData_NoVat / dTemp, 0);
                         }
                         break;
                     case "3":   //수정
                         GVar.Db.ExecuteNonQuerySilent(" update stock_edit set price_backa = ?, price_backa_novat = ? where nidx = ?",
-                            Math.Round(dPriceData / dTemp, 0), Math.Round(dPriceDataVat / dTemp, 0), dr["midx"]);
+                            Math.Round(dPriceData / dTemp, 0), Math.Round(dPriceData_NoVat / dTemp, 0), dr["midx"]);
                         break;
                     case "4":   //본생산
                         if (!Program.G_JEGO3YN || !Program.G_bCalcMake)
@@ -1277,10 +1276,10 @@ namespace CaldeRel
                         if (dr["seq"].ToString() == "0")
                         {
                             GVar.Db.ExecuteNonQuerySilent(" update makelist_m set price_backa = ?, price_backa_novat = ? where midx = ?",
-                                Math.Round(dPriceData / dTemp, 0), Math.Round(dPriceDataVat / dTemp, 0), dr["midx"]);
+                                Math.Round(dPriceData / dTemp, 0), Math.Round(dPriceData_NoVat / dTemp, 0), dr["midx"]);
                         }
                         else if (GVar.Db.ExecuteNonQuerySilent(" update makelist_d set price_backa = ?, price_backa_novat = ?, data_updated = data_updated where midx = ? AND seq = ?",
-                            Math.Round(dPriceData / dTemp, 0), Math.Round(dPriceDataVat / dTemp, 0), dr["midx"], dr["seq"]) > 0)
+                            Math.Round(dPriceData / dTemp, 0), Math.Round(dPriceData_NoVat / dTemp, 0), dr["midx"], dr["seq"]) > 0)
                         {
                             UpdateMastPrice_A(dr["midx"].ToString());
                         }
@@ -1289,7 +1288,7 @@ namespace CaldeRel
                         if (Program.G_WORIYN)
                         {
                             GVar.Db.ExecuteNonQuerySilent(" update makeord_wori_w set price_backa = ?, price_backa_novat = ?, data_updated = data_updated where midx = ? AND seq = ? AND wseq = ?",
-                                Math.Round(dPriceData / dTemp, 0), Math.Round(dPriceDataVat / dTemp, 0), dr["midx"], dr["seq"], dr["wseq"]);
+                                Math.Round(dPriceData / dTemp, 0), Math.Round(dPriceData_NoVat / dTemp, 0), dr["midx"], dr["seq"], dr["wseq"]);
                         }
                         break;
                 }

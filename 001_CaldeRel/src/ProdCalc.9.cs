@@ -29,7 +29,7 @@ namespace CaldeRel
         }
 
         // 대상테이블에 대상 코드 상태 변경
-        private bool SetRepairState(int _iCode, int _iType)
+        private bool SetRepairState(int _iCode, int _iState)
         {
             string sSql = string.Empty;
 
@@ -38,7 +38,7 @@ namespace CaldeRel
 
                 sSql = "";
                 sSql = "UPDATE repairlist SET";
-                sSql = sSql + " repair_state = " + _iType.ToString();
+                sSql = sSql + " repair_state = " + _iState.ToString();
                 sSql += " WHERE";
                 sSql = sSql + " code = " + _iCode.ToString();
 
@@ -86,8 +86,7 @@ namespace CaldeRel
         private bool OptionSetValue(string _key, string _value)
         {
 
-            string sSql,
-                   sSubVal = string.Empty;
+            string sSql;
 
 
             // The row is tested first because this keeps either an update or an insert, never

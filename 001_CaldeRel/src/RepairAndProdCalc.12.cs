@@ -506,7 +506,7 @@ namespace CaldeRel
         /// <summary>
         /// 대상 수리항목의 수리상태값을 변경한다.
         /// </summary>
-        private bool SetRepairState(int _iCode, int _iType)
+        private bool SetRepairState(int _iCode, int _iState)
         {
             string hStr = string.Empty;
 
@@ -514,7 +514,7 @@ namespace CaldeRel
             {
                 hStr = "";
                 hStr = "UPDATE repairlist SET";
-                hStr += " repair_state = " + _iType;
+                hStr += " repair_state = " + _iState;
                 hStr += " WHERE";
                 hStr += " code = " + _iCode;
 
