@@ -1,11 +1,11 @@
 #!/bin/bash
-# Builds everything and runs all tests. Starts its own MariaDB for them (001_CaldeRel/db.sh) and
+# Builds everything and runs all tests. Starts its own MariaDB for them (CaldeRel/db.sh) and
 # stops it again; the forms run on a virtual X display.
 set -e
 cd "$(dirname "$0")"
 dotnet build Projects.slnx
-bash 001_CaldeRel/db.sh start
-trap 'bash 001_CaldeRel/db.sh stop' EXIT
+bash CaldeRel/db.sh start
+trap 'bash CaldeRel/db.sh stop' EXIT
 export MONO_IOMAP=all
 set +e
 xvfb-run -a dotnet test Projects.slnx --no-build 2>&1 | tee /tmp/calderel-test.log

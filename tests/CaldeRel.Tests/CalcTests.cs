@@ -49,7 +49,7 @@ namespace CaldeRel.Tests
         }
 
         [Fact]
-        public void J9_Ver2_MonthlyTotalsThenQueuedRequest()
+        public void Ver2_MonthlyTotalsThenQueuedRequest()
         {
             var w = Open(12, "calc_v2",
                 "INSERT INTO office VALUES (1)",
@@ -101,7 +101,7 @@ namespace CaldeRel.Tests
         }
 
         [Fact]
-        public void J10_Ver3_MonthlyTotalsThenQueuedRequests_MovingAverageOnAndOff()
+        public void Ver3_MonthlyTotalsThenQueuedRequests_MovingAverageOnAndOff()
         {
             var w = Open(53, "calc_v3",
                 "INSERT INTO offices VALUES (1)",
@@ -173,11 +173,11 @@ namespace CaldeRel.Tests
         }
 
         /// <summary>
-        /// J9 with sets: a set's cost is written once per pass, however many passes the worker
+        /// Ver2 cost calculation with sets: a set's cost is written once per pass, however many passes the worker
         /// needs; a set's return with no earlier sale at all is priced at the set's buyprice.
         /// </summary>
         [Fact]
-        public void J9_Ver2_SetCostOncePerPass_SetReturnWithoutOrigin()
+        public void Ver2_SetCostOncePerPass_SetReturnWithoutOrigin()
         {
             var w = Open(12, "calc_v2",
                 "INSERT INTO office VALUES (1)",
@@ -199,11 +199,11 @@ namespace CaldeRel.Tests
         }
 
         /// <summary>
-        /// J9 for the account customer0001, whose passes read set sales through their parts:
+        /// Ver2 cost calculation for the account customer0001, whose passes read set sales through their parts:
         /// set S = 2 C; C bought 01-05 10 @100 and 01-06 10 @200; S 3 sold 01-07, C 2 on 01-08, C 7 on 02-03.
         /// </summary>
         [Fact]
-        public void J9_Ver2_SetSalesThroughTheirParts_Customer0001()
+        public void Ver2_SetSalesThroughTheirParts_Customer0001()
         {
             var w = Open(12, "calc_v2c",
                 "INSERT INTO office VALUES (1)",
@@ -226,12 +226,12 @@ namespace CaldeRel.Tests
         }
 
         /// <summary>
-        /// J10 with the production and order add-ons on: rows that reach the cost pass by two ways
+        /// Ver3 cost calculation with the production and order add-ons on: rows that reach the cost pass by two ways
         /// are counted once, and rows from different sources are all counted. Each product below
         /// stands alone; buys are 01-05 and 01-06 at 1100 (1000) and 1320 (1200) unless said.
         /// </summary>
         [Fact]
-        public void J10_Ver3_ProductionOrdersAndSetsCountedOnce()
+        public void Ver3_ProductionOrdersAndSetsCountedOnce()
         {
             var w = Open(53, "calc_v3",
                 "INSERT INTO offices VALUES (1), (2)",
@@ -278,7 +278,7 @@ namespace CaldeRel.Tests
         }
 
         [Fact]
-        public void J11_FinishedRequestsDeleted_StuckOnesRequeued_RestartOption()
+        public void FinishedRequestsDeleted_StuckOnesRequeued_RestartOption()
         {
             var w = Open(12, "calc_v2",
                 "INSERT INTO office VALUES (1)",

@@ -11,7 +11,7 @@ using Xunit;
 namespace CaldeRel.Tests
 {
     /// <summary>
-    /// The worker's data repair (J6, J7, J8) through RepairStart, as each cycle of ProdCalcStart calls it.
+    /// The worker's data repair through RepairStart, as each cycle of ProdCalcStart calls it, and its forced close.
     /// The closing month is two months back (M0); OLD is in M0 and over 30 days ago, NEW two days ago,
     /// BEF before M0 (left out).
     /// </summary>
@@ -107,7 +107,7 @@ INSERT INTO repairlist (key_code,repair_type,data_created) VALUES ('13',3,NOW() 
         const string V3Stock = "SELECT pcode, ocode, scode, qty FROM stock_current ORDER BY 1, 2, 3";
 
         [Fact]
-        public void J7_Ver2_FullPassOnce_BaseBalances_QueuedRequests()
+        public void Ver2_FullPassOnce_BaseBalances_QueuedRequests()
         {
             var w = Load(12, "rep", "rep_v2", V2);
             Cycle(w);
@@ -129,7 +129,7 @@ INSERT INTO repairlist (key_code,repair_type,data_created) VALUES ('13',3,NOW() 
         }
 
         [Fact]
-        public void J7_Brameza4js_StockCheckAtSixAndTwenty()
+        public void Brameza4js_StockCheckAtSixAndTwenty()
         {
             var w = Load(11, "brameza4js", "rep_bz", V2 + "; INSERT INTO options VALUES ('실시간점검1회성', '1'); UPDATE customer SET bef_date = CURDATE(); DELETE FROM repairlist");
             Program.G_sLastMon = Program.G_sDateForm = string.Empty;      // as at start-up: no begin month worked out yet
@@ -169,7 +169,7 @@ INSERT INTO repairlist (key_code,repair_type,data_created) VALUES ('13',3,NOW() 
         }
 
         [Fact]
-        public void J8_Ver3_FullPassWithOfficeBalancesAndPoints()
+        public void Ver3_FullPassWithOfficeBalancesAndPoints()
         {
             var w = Load(53, "rep", "rep_v3", V3);
             Cycle(w);
@@ -192,7 +192,7 @@ INSERT INTO repairlist (key_code,repair_type,data_created) VALUES ('13',3,NOW() 
         }
 
         [Fact]
-        public void J6_ForcedCloseOptionEndsTheProgram()
+        public void ForcedCloseOptionEndsTheProgram()
         {
             TestDb.Sh("create 3 repj6 rep_j6");     // the program's account; the test reads as another
             TestDb.Open(53, "rep", "rep_j6");

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace CaldeRel.Tests
 {
-    /// <summary>Start-up (J1, J12) through the program itself, and the status board (J2-J5).</summary>
+    /// <summary>Start-up and the update check through the program itself, and the status board with its buttons.</summary>
     public class StartupTests
     {
         static readonly string Dir = AppDomain.CurrentDomain.BaseDirectory;

@@ -6,7 +6,7 @@ using CaldeRel;
 namespace CaldeRel.Tests
 {
     /// <summary>
-    /// A database of one family made by 001_CaldeRel/db.sh on the MariaDB that test.sh starts, and
+    /// A database of one family made by CaldeRel/db.sh on the MariaDB that test.sh starts, and
     /// Program's globals pointed at it as Main and SetVariableInit set them.
     /// </summary>
     static class TestDb
@@ -95,7 +95,7 @@ namespace CaldeRel.Tests
 
         public static void Sh(string args)
         {
-            ProcessStartInfo psi = new ProcessStartInfo("bash", Path.Combine(Root, "001_CaldeRel", "db.sh") + " " + args)
+            ProcessStartInfo psi = new ProcessStartInfo("bash", Path.Combine(Root, "CaldeRel", "db.sh") + " " + args)
             {
                 UseShellExecute = false,
                 RedirectStandardError = true,
